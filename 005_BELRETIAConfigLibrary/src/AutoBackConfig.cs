@@ -255,7 +255,7 @@ namespace BELRETIA.Config.Library
                 // This opens the file under BELRETIAPath, while GetDB opens the one under the
                 // application base directory. The two only meet when BELRETIAPath equals that base
                 // directory.
-                ConnectionString cs = new ConnectionString();
+                ConnectionString cs = new ConnectionString { Connection = ConnectionType.Shared };
                 cs.Filename = databasePath;
                 var dbObj = new LiteDatabase(cs);
 
@@ -280,7 +280,7 @@ namespace BELRETIA.Config.Library
                 }
 
 
-                ConnectionString cs = new ConnectionString();
+                ConnectionString cs = new ConnectionString { Connection = ConnectionType.Shared };
                 cs.Filename = p1 + "ConfigDB.db";
                 var dbObj = new LiteDatabase(cs);
 
@@ -298,7 +298,7 @@ namespace BELRETIA.Config.Library
         {
             try
             {
-                ConnectionString cs = new ConnectionString();
+                ConnectionString cs = new ConnectionString { Connection = ConnectionType.Shared };
                 cs.Filename = filePath;
                 var dbObj = new LiteDatabase(cs);
 
@@ -633,7 +633,7 @@ namespace BELRETIA.Config.Library
             {
                 var colect = db.GetCollection<SelectedDataBase>("SelectedDataBase");
                 // This predicate is meant to match every document, which empties the collection.
-                colect.Delete(c => c.ID != null || c.ID == null);
+                colect.DeleteMany(c => c.ID != null || c.ID == null);
 
                 return true;
             }
@@ -863,7 +863,7 @@ namespace BELRETIA.Config.Library
                 {
                     if (colect.Count() > 0)
                     {
-                        var result = colect.Delete(c => c.Id != null);
+                        var result = colect.DeleteMany(c => c.Id != null);
                         // This returns false only when documents were counted but none were
                         // deleted.
                         if (result > 0) return true;
@@ -1000,7 +1000,7 @@ namespace BELRETIA.Config.Library
                 {
                     if (colect.Count() > 0)
                     {
-                        var result = colect.Delete(c => c.Id != null);
+                        var result = colect.DeleteMany(c => c.Id != null);
                         if (result > 0) return true;
                         return false;
                     }
@@ -1064,7 +1064,7 @@ namespace BELRETIA.Config.Library
                 {
                     if (colect.Count() > 0)
                     {
-                        var result = colect.Delete(c => c.id != null);
+                        var result = colect.DeleteMany(c => c.id != null);
                         if (result > 0) return true;
                         return false;
                     }
@@ -1135,7 +1135,7 @@ namespace BELRETIA.Config.Library
                 {
                     if (colect.Count() > 0)
                     {
-                        var result = colect.Delete(c => c.Id != null);
+                        var result = colect.DeleteMany(c => c.Id != null);
                         if (result > 0) return true;
                         return false;
                     }
@@ -1275,6 +1275,16 @@ namespace BELRETIA.Config.Library
         /// 备份分类（0总中心数据库，1自定义-总中心，2ERP）
         /// </summary>
         public int? Category { get; set; }
+
+        /// <summary>
+        /// 是否勾选备份
+        /// </summary>
+        public bool IsChecked { get; set; }
+
+        /// <summary>
+        /// 是否代表服务器上的全部数据库
+        /// </summary>
+        public bool IsMakeOnline { get; set; }
     }
 
     /// <summary>

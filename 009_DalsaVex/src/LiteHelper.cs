@@ -18,7 +18,7 @@ namespace DalsaVex
                 {
                     Directory.CreateDirectory(path);
                 }
-                return new LiteDatabase(new ConnectionString() { Filename = path + "ConfigDB.db" });
+                return new LiteDatabase(new ConnectionString() { Filename = path + "ConfigDB.db", Connection = ConnectionType.Shared });
             }
             catch (Exception)
             {
