@@ -13,11 +13,19 @@ namespace BackEnd.Tests
     {
         protected static readonly string Base = AppDomain.CurrentDomain.BaseDirectory;
 
+        /// <summary>
+        /// The key's drive folder (LiteDBHelper.BELRETIAPath) of this test.
+        /// </summary>
+        protected readonly string Drive;
+
         protected CleanBase()
         {
             foreach (var d in new[] { "data", "Logs" })
                 if (Directory.Exists(Path.Combine(Base, d))) Directory.Delete(Path.Combine(Base, d), true);
             BELRETIA.Config.Library.AutoBackConfig.BELRETIAPath = Base;
+            Drive = NewFolder();
+            BELRETIA.DB.Library.LiteDBHelper.BELRETIAPath = Drive;
+            BELRETIA.USBPlus.Library.BELRETIAPlusHandler.DeviceFolder = null;
         }
 
         protected static string NewFolder()

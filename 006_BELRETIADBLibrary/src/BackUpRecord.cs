@@ -100,6 +100,10 @@ namespace BELRETIA.DB.Library
         /// 是否压缩备份文件
         /// </summary>
         public bool? IsCompressBackUpFile { get; set; }
+        /// <summary>
+        /// 备份状态，0待处理
+        /// </summary>
+        public int BackUpState { get; set; }
 
 
 

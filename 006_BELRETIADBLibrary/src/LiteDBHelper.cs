@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using BELRETIA.Config.Library.Entity;
 using System.IO;
 using System.Reflection;
 using BRIVEVEL.Utility.Library;
@@ -27,7 +26,7 @@ namespace BELRETIA.DB.Library
 					Directory.CreateDirectory(BELRETIAPath + "data\\");
 				}
 				var path = BELRETIAPath + "data\\" + "BELRETIABackUpDB.db";
-				var connSrc = new ConnectionString();
+				var connSrc = new ConnectionString { Connection = ConnectionType.Shared };
 				connSrc.Filename = path;
 				var db = new LiteDatabase(connSrc);
 				return db;
@@ -48,7 +47,7 @@ namespace BELRETIA.DB.Library
 				{
 					Directory.CreateDirectory(path);
 				}
-				var connSrc = new ConnectionString();
+				var connSrc = new ConnectionString { Connection = ConnectionType.Shared };
 				connSrc.Password= "YOUR_LOCAL_DB_PASSWORD";
 				connSrc.Filename = path + "BackupDB.db";
 				var db = new LiteDatabase(connSrc);
@@ -420,7 +419,7 @@ namespace BELRETIA.DB.Library
 		{
 			var belretiaBackupDB = GetDB();
 
-			LiteCollection<BackUpRecord> localBackCollention;
+			ILiteCollection<BackUpRecord> localBackCollention;
 			List<BackUpRecord> retutnResult;
 			try
 			{
@@ -518,7 +517,7 @@ namespace BELRETIA.DB.Library
 			try
 			{
 				var localCollention = db.GetCollection<BackUpRecord>();
-				var count = localCollention.Delete(c => ids.Contains(c.Id));
+				var count = localCollention.DeleteMany(c => ids.Contains(c.Id));
 				return count;
 			}
 			catch (Exception)
@@ -548,7 +547,7 @@ namespace BELRETIA.DB.Library
 				// The matching records are read before the delete, because their file names are
 				// needed afterwards to remove the backup files.
 				var list = localCollention.FindAll().Where(c => c.BackUpTimer <= date && c.BackUpCate == BackUpCate.自动备份).ToList();
-				var count = localCollention.Delete(c => c.BackUpTimer <= date && c.BackUpCate == BackUpCate.自动备份);
+				var count = localCollention.DeleteMany(c => c.BackUpTimer <= date && c.BackUpCate == BackUpCate.自动备份);
 				if (count > 0)
 				{
 					foreach (var item in list)
@@ -1035,7 +1034,7 @@ namespace BELRETIA.DB.Library
 		/// The collection is kept to a single row. The first row is overwritten if one exists,
 		/// otherwise a new one is created.
 		/// </summary>
-		public static bool SaveLastBackUpTime(BELRETIA.Config.Library.Entity.BackUpRule rule, DateTime time)
+		public static bool SaveLastBackUpTime(BackUpRule rule, DateTime time)
 		{
 			var db = GetLocalhostDB();
 			if (db == null) return false;
@@ -1282,7 +1281,7 @@ namespace BELRETIA.DB.Library
 				// January. Entries with a null CreateTime are not less than the date, so they are
 				// kept.
 				var date = DateTime.Today.AddDays(-35);
-				localCollent.Delete(c => c.CreateTime < date);
+				localCollent.DeleteMany(c => c.CreateTime < date);
 			}
 			catch (Exception ex)
 			{
@@ -1315,7 +1314,7 @@ namespace BELRETIA.DB.Library
 
 				// The predicate Id != Guid.Empty is used to delete every migrated row from the
 				// account database.
-				accoundb.GetCollection<NextBackUpTime>().Delete(c => c.Id != Guid.Empty);
+				accoundb.GetCollection<NextBackUpTime>().DeleteMany(c => c.Id != Guid.Empty);
 
 
 				var lastBackupCollection = localdb.GetCollection<LastBackUpTime>();
@@ -1328,7 +1327,7 @@ namespace BELRETIA.DB.Library
 						lastBackupCollection.Insert(item.Id, item);
 					}
 				}
-				accoundb.GetCollection<LastBackUpTime>().Delete(c => c.Id != Guid.Empty);
+				accoundb.GetCollection<LastBackUpTime>().DeleteMany(c => c.Id != Guid.Empty);
 			}
 			catch (Exception ex)
 			{ }
@@ -1353,7 +1352,7 @@ namespace BELRETIA.DB.Library
 				{
 					Directory.CreateDirectory(path);
 				}
-				var connSrc = new ConnectionString();
+				var connSrc = new ConnectionString { Connection = ConnectionType.Shared };
 				connSrc.Filename = path + "BELRETIACloud.db";
 				connSrc.Password = "YOUR_CLOUD_DB_PASSWORD";
 				var db = new LiteDatabase(connSrc);
@@ -1748,7 +1747,7 @@ namespace BELRETIA.DB.Library
 				var localCollent = db.GetCollection<CloudFileInfo>();
 				// Only entries in State -1, 20 or 30 created before the date are removed. The
 				// result is true even when nothing matched.
-				var count = localCollent.Delete(c => c.CreateTime < date && (c.State == -1 || c.State == 20 || c.State == 30));
+				var count = localCollent.DeleteMany(c => c.CreateTime < date && (c.State == -1 || c.State == 20 || c.State == 30));
 				return true;
 			}
 			catch (Exception)
@@ -1899,7 +1898,7 @@ namespace BELRETIA.DB.Library
 					localCollent.Delete(fileInfo.id);
 
 					var localCollent2 = db.GetCollection<ServerFileInfoPartInfo>();
-					localCollent2.Delete(c => c.FileId == fileInfo.id);
+					localCollent2.DeleteMany(c => c.FileId == fileInfo.id);
 				}
 
 				return true;
@@ -1999,7 +1998,7 @@ namespace BELRETIA.DB.Library
 			try
 			{
 				var localCollent = db.GetCollection<ServerFileInfoPartInfo>();
-				localCollent.Delete(c => c.FileId == serverFileId);
+				localCollent.DeleteMany(c => c.FileId == serverFileId);
 				return true;
 			}
 			catch (Exception)
@@ -2048,6 +2047,15 @@ namespace BELRETIA.DB.Library
 
 		public static void BackUpConventionUpdate(BackUpConvention data)
 		{
+			try
+			{
+				var db = GetLocalhostDB();
+				var localCollent = db.GetCollection<BackUpConvention>();
+				localCollent.Update(data);
+			}
+			catch (Exception)
+			{
+			}
 		}
 
 		public static void BackUpConventionRemoveByDate(DateTime over_date)
@@ -2057,7 +2065,7 @@ namespace BELRETIA.DB.Library
 				var db = GetLocalhostDB();
 				var localCollent = db.GetCollection<BackUpConvention>();
 				// Conventions created before the given date are removed.
-				localCollent.Delete(c => c.CreateTime<over_date);
+				localCollent.DeleteMany(c => c.CreateTime<over_date);
 			}
 			catch (Exception)
 			{
