@@ -48,7 +48,7 @@ namespace BELRETIA.WinService
                 // whether to run. BELRETIABackTaskRunState stops a second tick from starting a backup
                 // while one is already running. For M4 the interval itself is the schedule, so
                 // this guard is skipped.
-                if (BELRETIABackUpRule != BackUpRule.M4)
+                if (BELRETIABackUpRule != BackUpRule.间隔时间备份)
                 {
                     if (BELRETIABackTaskRunState)
                     {
@@ -57,7 +57,7 @@ namespace BELRETIA.WinService
                 }
 
                 //判定备份任务规则
-                if (BELRETIABackUpRule == BackUpRule.M1)
+                if (BELRETIABackUpRule == BackUpRule.按时间备份)
                 {
                     // M1 is a daily rule. It runs only when both the hour and the minute match,
                     // for example M1_1 = 2 and M1_2 = 30 fires at 02:30. Every other tick clears
@@ -70,7 +70,7 @@ namespace BELRETIA.WinService
 
                     BELRETIABackTaskRunState = true;
                 }
-                else if (BELRETIABackUpRule == BackUpRule.M2)
+                else if (BELRETIABackUpRule == BackUpRule.按周备份)
                 {
                     // This refreshes the time taken at the start of the tick. The later logging
                     // and records still use this value.
@@ -137,7 +137,7 @@ namespace BELRETIA.WinService
 
                     BELRETIABackTaskRunState = true;
                 }
-                else if (BELRETIABackUpRule == BackUpRule.M3)
+                else if (BELRETIABackUpRule == BackUpRule.按月备份)
                 {
                     // M3 is a monthly rule. It needs the day, hour and minute to match. If M3_1 is
                     // a day the month does not have, such as 31 in April, nothing runs that month.
@@ -177,7 +177,7 @@ namespace BELRETIA.WinService
 
                 BackUpTimer.Stop();
 
-                if (BELRETIABackUpRule != BackUpRule.M4)
+                if (BELRETIABackUpRule != BackUpRule.间隔时间备份)
                 {
                     // For minute-based rules the thread sleeps 61 seconds with the timer stopped,
                     // so the matching minute has passed before ticks resume. Without this wait the
@@ -376,7 +376,7 @@ namespace BELRETIA.WinService
 
                     Log.WriteLog("远程服务器返回结果:" + json, true);
 
-                    Dictionary<string, string> model = json.JsonToObject<Dictionary<string, string>>();
+                    Dictionary<string, string> model = JsonHelper.JsonToObject<Dictionary<string, string>>(json);
 
                     if (model != null)
                     {
@@ -396,7 +396,7 @@ namespace BELRETIA.WinService
                         }
                         catch (Exception err)
                         {
-                            Log.WriteLog(("远程信息解析异常:" + err.Message).ObjectToJson(), false);
+                            Log.WriteLog(JsonHelper.ObjectToJson("远程信息解析异常:" + err.Message), false);
                         }
                     }
                     else
@@ -468,9 +468,9 @@ namespace BELRETIA.WinService
                         record.Id = Guid.NewGuid();
                         // Remote server backups are recorded as ICCard. All other backups are
                         // recorded as USBDisk.
-                        record.BackUpCate = (AutoBackConfig.ConnType == 2 ? BackUpCate.ICCard : BackUpCate.USBDisk);
+                        record.BackUpCate = (AutoBackConfig.ConnType == 2 ? BackUpCate.远程备份 : BackUpCate.自动备份);
                         record.BackUpTimer = DateTime.Now;
-                        record.BackUpType = BackUpType.Auto;
+                        record.BackUpType = BackUpType.自动备份;
                         record.DbBackUpName = "";
                         record.DbName = item.DbName;
                         record.IsSmallFile = false;
@@ -643,7 +643,7 @@ namespace BELRETIA.WinService
                                         // here.
                                         if (!IsPlus)
                                         {
-                                            SendWeixinMessage(uLastBackUpRecord.Code, 1, "您的账友通备份数据【" + item.DbName + "】成功", item.DbName);
+                                            SendWeixinMessage(uLastBackUpRecord.Code, 1, "您的账友通备份数据【" + item.DbName + "】成功", item.DbName, "");
                                             SendBackUpResultMessage(uLastBackUpRecord.Code, item.DbName, "ok");
                                         }
                                     }
@@ -653,7 +653,7 @@ namespace BELRETIA.WinService
                             {
                                 if (!IsPlus)
                                 {
-                                    SendWeixinMessage(uLastBackUpRecord.Code, 1, "您的账友通备份数据【" + item.DbName + "】成功", item.DbName);
+                                    SendWeixinMessage(uLastBackUpRecord.Code, 1, "您的账友通备份数据【" + item.DbName + "】成功", item.DbName, "");
                                     SendBackUpResultMessage(uLastBackUpRecord.Code, item.DbName, "ok");
                                 }
                             }

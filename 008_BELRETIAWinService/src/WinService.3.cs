@@ -19,7 +19,6 @@ using BELRETIA.WinService.Properties;
 using BRIVEVEL.MSSQL.Library;
 using BRIVEVEL.Utility.Library;
 using BRIVEVEL.Utility.WinForm.Library;
-using BELRETIA.OSS.Libaray;
 
 namespace BELRETIA.WinService
 {
@@ -393,7 +392,7 @@ namespace BELRETIA.WinService
                     if (isStartTask == true)
                     {
                         //当客户端启动时，并且最后备份时间的备份规则为按间隔备份，同时备份时间后面加上间隔时间大于备份开始时间
-                        if (isFromClient == false && lastbackuptime != null && lastbackuptime.BackUpRule == BackUpRule.TimeIntervalRule)
+                        if (isFromClient == false && lastbackuptime != null && lastbackuptime.BackUpRule == BackUpRule.间隔时间备份)
                         {
                             // Step forward from the last backup in whole intervals until one is
                             // past now. For example, with last 08:00, a 90-minute interval and now
@@ -418,7 +417,7 @@ namespace BELRETIA.WinService
                         else
                         {
                             //将当前备份时间保存本地下次备份时间（此情况适应于第一次启动本客户端时或者最后上次备份时间和备份规则为空时客户端启动）
-                            LiteDBHelper.SaveLastBackUpTime(BackUpRule.TimeIntervalRule, now.Value);
+                            LiteDBHelper.SaveLastBackUpTime(BackUpRule.间隔时间备份, now.Value);
 
                             // The start time is recorded first, so a later restart can realign to
                             // this interval grid.
@@ -429,7 +428,7 @@ namespace BELRETIA.WinService
                     {
                         // While the service is running, the stored value is the upcoming run time
                         // rather than now. A restart then steps from that point.
-                        LiteDBHelper.SaveLastBackUpTime(BackUpRule.TimeIntervalRule, now.Value.AddMinutes(timespan));
+                        LiteDBHelper.SaveLastBackUpTime(BackUpRule.间隔时间备份, now.Value.AddMinutes(timespan));
 
                         nexttime.NextBackUpdateTime = now.Value.AddMinutes(timespan);
                     }
@@ -588,7 +587,7 @@ namespace BELRETIA.WinService
             {
                 // Candidates are common backups flagged for cloud upload whose cloud status is
                 // unset or false.
-                var uploadFiles = LiteDBHelper.GetRecords().Where(c => c.IsUploadCloud && c.BackUpCate == BackUpCate.Common && (!c.YunBackUpStatus.HasValue || !c.YunBackUpStatus.Value)).ToList();
+                var uploadFiles = LiteDBHelper.GetRecords().Where(c => c.IsUploadCloud && c.BackUpCate == BackUpCate.自动备份 && (!c.YunBackUpStatus.HasValue || !c.YunBackUpStatus.Value)).ToList();
                 if(uploadFiles.Count>0)
                 {
                     var backupIds = uploadFiles.Select(c => c.Id).ToList();

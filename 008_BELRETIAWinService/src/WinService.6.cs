@@ -22,54 +22,7 @@ namespace BELRETIA.WinService
 {
     partial class WinService : ServiceBase
     {
-        private bool IsStopShowClient = false;
-
-        /// <summary>
-        /// 账友通临时SN
-        /// </summary>
-        private string ZYTSN_Temp
-        {
-            get
-            {
-                // The SN is rebuilt from system info on every access, with its four parts joined
-                // by hyphens.
-                var systeminfo = ComputerInfo.GetBELRETIASystemInfo();
-                var sn = systeminfo.SN_U + "-" + systeminfo.SN_D + "-" + systeminfo.SN_M + "-" + systeminfo.SN_Name;
-                return sn;
-            }
-        }
-
-        /// <summary>
-        /// 账友通盘符
-        /// </summary>
-        private string BELRETIADriveName { get; set; }
-
         #region  写文件到加强版
-
-        /// <summary>
-        /// 自动备份计时器
-        /// </summary>
-        private System.Timers.Timer BackUpTimer { get; set; }
-
-        /// <summary>
-        /// 加强版写文件线程
-        /// </summary>
-        public static Task PlusWriteThread { get; set; }
-
-        /// <summary>
-        /// 加强版写文件线程取消源
-        /// </summary>
-        public static CancellationTokenSource PlusWriteThreadTokenSource { get; set; }
-
-        /// <summary>
-        /// 加强版写文件计时器计数
-        /// </summary>
-        private int PlusWriteMinute { get; set; }
-
-        /// <summary>
-        /// 加强版写文件计时器
-        /// </summary>
-        private MillisecondTimer PlusWriteTimer { get; set; }
 
         /// <summary>
         /// 写文件到加强版
@@ -244,7 +197,7 @@ namespace BELRETIA.WinService
                                     if (belretiaSpace < filesize)
                                     {
                                         //账友通空间 + 备份文件大小 > 需要存储的文件大小
-                                        var list = LiteDBHelper.GetRecords().Where(c => c.BackUpType == BackUpType.Manual && !string.IsNullOrEmpty(c.DbBackUpName)).OrderBy(c => c.BackUpTimer).ToList();
+                                        var list = LiteDBHelper.GetRecords().Where(c => c.BackUpType == BackUpType.手动备份 && !string.IsNullOrEmpty(c.DbBackUpName)).OrderBy(c => c.BackUpTimer).ToList();
                                         var plusfiles = BELRETIAPlusHandler.获取隐藏区文件信息列表(BELRETIADriveName);
                                         double zipsize = 0;
                                         foreach (var item2 in list)
@@ -661,11 +614,6 @@ namespace BELRETIA.WinService
         #endregion
 
         #region 系统处理
-        /// <summary>
-        /// 客户端状态检测计时器
-        /// </summary>
-        private MillisecondTimer ClientStateTimer { get; set; }
-
 
         /// <summary>
         /// 循环检查客户端状态，如果已经退出则重新启动
@@ -787,11 +735,6 @@ namespace BELRETIA.WinService
             });
             task.Start();
         }
-
-        /// <summary>
-        /// 等待发送的信息列表
-        /// </summary>
-        public List<SendServerMessage> SendMessageList { get; set; }
 
         /// <summary>
         /// 发送微信消息

@@ -44,7 +44,7 @@ namespace BELRETIA.WinService
                         {
                             try
                             {
-                                var url = $"http://voice.example/OamApi/CreateWaitCall";
+                                var url = CommParams.Setting("VoiceApiUrl", "http://voice.example/OamApi/CreateWaitCall");
                                 var param = new NameValueCollection();
                                 param.Add("zytsn", EncryptHelper.DESEncode(ZYTSN_Temp, "DES_KEY1"));
                                 param.Add("category", "1");

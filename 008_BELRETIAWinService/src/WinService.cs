@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using BRIVEVEL.MSSQL.Library;
 using BRIVEVEL.Utility.Library;
 using BRIVEVEL.Utility.WinForm.Library;
-using ScoreSoftEmailTools;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -17,8 +16,6 @@ using BELRETIA.DB.Library;
 using System.Configuration.Install;
 using BELRETIA.WinService.Logics;
 using System.Collections.Concurrent;
-using BELRETIA.USB.FormatUsb;
-using BELRETIA.WinService.AutoBackService;
 using System.Threading;
 using BELRETIA.USB.Library;
 using System.Data.SqlClient;
@@ -263,6 +260,7 @@ bool DBState { get; set; }
         {
             InitializeComponent();
             BELRETIAPlusHandler.UpdateCodec();
+            WCFService.Service = this;
         }
 
    
@@ -956,7 +954,7 @@ bool DBState { get; set; }
                     LiteDBHelper.DeleteLastBackTime();
                     if (config.M1)
                     {
-                        BELRETIABackUpRule = BackUpRule.按时间点备份;
+                        BELRETIABackUpRule = BackUpRule.按时间备份;
 
                     }
                     else if (config.M2)
@@ -1002,7 +1000,7 @@ bool DBState { get; set; }
                     LastBackUpTime lastBackupTime = LiteDBHelper.GetLastBackUpTime();
                     int minuts = config.M4_1 * 60 + config.M4_2;
 
-                    if (!isFromClient && lastBackupTime != null && lastBackupTime.BackUpRule == BackUpRule.按时间间隔备份)
+                    if (!isFromClient && lastBackupTime != null && lastBackupTime.BackUpRule == BackUpRule.间隔时间备份)
                     {
                         // Step forward from the last interval backup in whole periods until the
                         // first time still in the future, so a restart keeps the original
@@ -1028,10 +1026,10 @@ bool DBState { get; set; }
                         // the first backup comes one full period from now, and now is stored as
                         // the new base for later restarts.
                         BackUpTimer.Interval = minuts * 60 * 1000;
-                        LiteDBHelper.SaveLastBackUpTime(BackUpRule.按时间间隔备份, System.DateTime.Now);
+                        LiteDBHelper.SaveLastBackUpTime(BackUpRule.间隔时间备份, System.DateTime.Now);
                     }
                     BackUpTimerInterval = minuts * 60 * 1000;
-                    BELRETIABackUpRule = BackUpRule.按时间间隔备份;
+                    BELRETIABackUpRule = BackUpRule.间隔时间备份;
 
                 }
                 // This keeps the settings the running task started with, next to the rule chosen

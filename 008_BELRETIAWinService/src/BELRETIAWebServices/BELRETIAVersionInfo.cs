@@ -3,30 +3,13 @@ namespace BELRETIA.WinService.BELRETIAWebServices {
     using System;
     
     
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
-    [System.Runtime.Serialization.DataContractAttribute(Name="BELRETIAVersionInfo", Namespace="http://schemas.datacontract.org/2004/07/ZYB.Web")]
-    [System.SerializableAttribute()]
-    public partial class BELRETIAVersionInfo : object, System.Runtime.Serialization.IExtensibleDataObject, System.ComponentModel.INotifyPropertyChanged {
-        
-        [System.NonSerializedAttribute()]
-        private System.Runtime.Serialization.ExtensionDataObject extensionDataField;
+    public partial class BELRETIAVersionInfo {
         
         [System.Runtime.Serialization.OptionalFieldAttribute()]
         private Z_ZYBVersion VersionField;
         
         [System.Runtime.Serialization.OptionalFieldAttribute()]
         private Z_ZYBVersionDesc VersionDescField;
-        
-        [global::System.ComponentModel.BrowsableAttribute(false)]
-        public System.Runtime.Serialization.ExtensionDataObject ExtensionData {
-            get {
-                return this.extensionDataField;
-            }
-            set {
-                this.extensionDataField = value;
-            }
-        }
         
         [System.Runtime.Serialization.DataMemberAttribute()]
         public Z_ZYBVersion Version {
@@ -53,14 +36,15 @@ namespace BELRETIA.WinService.BELRETIAWebServices {
                 }
             }
         }
-        
-        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
-        
-        protected void RaisePropertyChanged(string propertyName) {
-            System.ComponentModel.PropertyChangedEventHandler propertyChanged = this.PropertyChanged;
-            if ((propertyChanged != null)) {
-                propertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
-            }
-        }
+    }
+    
+    [System.Runtime.Serialization.DataContractAttribute(Name="Z_ZYBVersion", Namespace="http://schemas.datacontract.org/2004/07/ZYB.Web")]
+    [System.SerializableAttribute()]
+    public partial class Z_ZYBVersion : object {
+    }
+    
+    [System.Runtime.Serialization.DataContractAttribute(Name="Z_ZYBVersionDesc", Namespace="http://schemas.datacontract.org/2004/07/ZYB.Web")]
+    [System.SerializableAttribute()]
+    public partial class Z_ZYBVersionDesc : object {
     }
 }

@@ -4,15 +4,12 @@ using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Forms;
 using BELRETIA.DB.Library;
-using BELRETIA.DB.Library.Logics;
-using BELRETIA.DB.Library.Const;
 using BELRETIA.Config.Library;
 using BELRETIA.OSS.Libaray;
 using BRIVEVEL.Utility.WinForm.Library;
 using System.Net.Sockets;
 using System.Management;
 using System.IO.Compression;
-using BELRETIA.Config.Library.Logics;
 using BELRETIA.USBPlus.Library;
 using BRIVEVEL.Utility.Library;
 
@@ -25,7 +22,7 @@ namespace BELRETIA.WinService.Logics
         {
             get
             {
-                return "http://cloud.vendor.example";
+                return CommParams.Setting("CloudServiceHost", "http://cloud.vendor.example");
             }
         }
 
@@ -490,7 +487,7 @@ namespace BELRETIA.WinService.Logics
         {
             try
             {
-                String cloudhost = "http://203.0.113.10:8011/api/ZYB/GetOrderState";
+                String cloudhost = CommParams.Setting("CloudOrderStateUrl", "http://203.0.113.10:8011/api/ZYB/GetOrderState");
                 String appid = "YOUR_APP_ID";
                 String appuserkey = "YOUR_APP_KEY";
                 Random rd = new Random();

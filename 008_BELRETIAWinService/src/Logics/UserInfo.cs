@@ -2,11 +2,7 @@ using System;
 using System.Windows.Forms;
 
 using BRIVEVEL.Utility.Library;
-using BELRETIA.DB.Library.Logics;
-using BELRETIA.DB.Library.Const;
 using BELRETIA.USBPlus.Library;
-using BELRETIA.USBPlus.Library.Logics;
-using BELRETIA.Config.Library.Logics;
 namespace BELRETIA.WinService.Logics
 {
     public class UserInfo

@@ -1,0 +1,65 @@
+using System;
+using System.Threading;
+
+namespace BRIVEVEL.Utility.WinForm.Library
+{
+    /// <summary>
+    /// 毫秒级计时器：Start后每隔Interval毫秒触发一次Tick，直到Stop
+    /// </summary>
+    public class MillisecondTimer : IDisposable
+    {
+        private Timer timer;
+
+        private int interval = 1000;
+
+        public event EventHandler Tick;
+
+        public bool IsRunning { get; private set; }
+
+        public int Interval
+        {
+            get { return interval; }
+            set
+            {
+                interval = value;
+                if (IsRunning)
+                {
+                    timer.Change(value, value);
+                }
+            }
+        }
+
+        public void Start()
+        {
+            if (timer == null)
+            {
+                timer = new Timer(state =>
+                {
+                    var tick = Tick;
+                    if (tick != null) tick(this, EventArgs.Empty);
+                });
+            }
+            IsRunning = true;
+            timer.Change(interval, interval);
+        }
+
+        public void Stop()
+        {
+            IsRunning = false;
+            if (timer != null)
+            {
+                timer.Change(Timeout.Infinite, Timeout.Infinite);
+            }
+        }
+
+        public void Dispose()
+        {
+            Stop();
+            if (timer != null)
+            {
+                timer.Dispose();
+                timer = null;
+            }
+        }
+    }
+}
