@@ -1,10 +1,11 @@
 using System;
 using System.Threading;
+using BRIVEVEL.Utility.Library;
 
 namespace BRIVEVEL.Utility.WinForm.Library
 {
     /// <summary>
-    /// 毫秒级计时器：Start后每隔Interval毫秒触发一次Tick，直到Stop
+    /// 毫秒级计时器：Start后每隔Interval毫秒触发一次Tick，直到Stop；Tick中的异常记录日志后忽略
     /// </summary>
     public class MillisecondTimer : IDisposable
     {
@@ -35,8 +36,15 @@ namespace BRIVEVEL.Utility.WinForm.Library
             {
                 timer = new Timer(state =>
                 {
-                    var tick = Tick;
-                    if (tick != null) tick(this, EventArgs.Empty);
+                    try
+                    {
+                        var tick = Tick;
+                        if (tick != null) tick(this, EventArgs.Empty);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.WriteLog("计时器执行异常:" + ex.Message);
+                    }
                 });
             }
             IsRunning = true;
