@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,6 +27,14 @@ namespace BackEnd.Tests
             Drive = NewFolder();
             BELRETIA.DB.Library.LiteDBHelper.BELRETIAPath = Drive;
             BELRETIA.USBPlus.Library.BELRETIAPlusHandler.DeviceFolder = null;
+        }
+
+        /// <summary>
+        /// What the program's log files of that kind ("Log-", "RunLog-") hold so far.
+        /// </summary>
+        protected static string LogText(string prefix)
+        {
+            return !Directory.Exists(Base + "Logs") ? "" : string.Concat(Directory.GetFiles(Base + "Logs", prefix + "*").Select(File.ReadAllText));
         }
 
         protected static string NewFolder()

@@ -441,6 +441,7 @@ namespace BELRETIA.WinService
                                     Log.WriteLog("收到备份请求",false);
                                     AutoBackConfig.UpdateAutoBackConfig("M1_1", DateTime.Now.Hour);
                                     AutoBackConfig.UpdateAutoBackConfig("M1_2", DateTime.Now.Minute);
+                                    BELRETIABackTaskRunBackConfig = AutoBackConfig.GetAutoBackConfig();
                                     BackUpTimer_Tick(null, null);
                                     return_result = "ok";
                                 }

@@ -1,0 +1,200 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.ServiceModel;
+using System.ServiceProcess;
+using System.Threading;
+using BELRETIA.Config.Library;
+using BELRETIA.DB.Library;
+using BELRETIA.WinService;
+using BRIVEVEL.Utility.Library;
+using VendorServices;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    /// <summary>
+    /// The vendor services' stand-in and a listener at the client's address, on the addresses the
+    /// shipped App.config names.
+    /// </summary>
+    public class Stands : IDisposable
+    {
+        public readonly VendorServer Vendor = new VendorServer("http://127.0.0.1:8740/");
+
+        public readonly VendorServer Client = new VendorServer("http://127.0.0.1:8736/BELRETIAClient/");
+
+        public Stands()
+        {
+            Client.Answers["BELRETIAClient"] = c => "ok";
+        }
+
+        internal static void Call(WinService service, string method, params object[] args)
+        {
+            typeof(ServiceBase).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args);
+        }
+
+        public static bool Until(Func<bool> ok, int ms = 20000)
+        {
+            var end = DateTime.Now.AddMilliseconds(ms);
+            while (!ok() && DateTime.Now < end) Thread.Sleep(100);
+            return ok();
+        }
+
+        public virtual void Dispose()
+        {
+            Vendor.Dispose();
+            Client.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// One service started as mono-service starts it, for the class.
+    /// </summary>
+    public class RunningService : Stands
+    {
+        internal readonly WinService Service = new WinService();
+
+        public RunningService()
+        {
+            Call(Service, "OnStart", new object[] { new string[0] });
+            Until(() => Sign("GetTime").StartsWith("服务当前时间"));
+        }
+
+        public string Sign(string sign)
+        {
+            return HttpHelper.HttpGet("http://127.0.0.1:8735/BELRETIAService/?sign=" + sign, 60000);
+        }
+
+        public override void Dispose()
+        {
+            Call(Service, "OnStop");
+            base.Dispose();
+        }
+    }
+
+    public class ServiceTests : CleanBase, IClassFixture<RunningService>
+    {
+        readonly RunningService run;
+
+        public ServiceTests(RunningService run)
+        {
+            this.run = run;
+            run.Vendor.Calls.Clear();
+            run.Client.Calls.Clear();
+        }
+
+        static IWCFService Wcf()
+        {
+            return new ChannelFactory<IWCFService>(new BasicHttpBinding(), "http://127.0.0.1:8733/BELRETIAService/WCF").CreateChannel();
+        }
+
+        [Fact]
+        public void AnswersStateOverHttpAndWcfWithoutTheKey()
+        {
+            Assert.StartsWith("服务当前时间:" + DateTime.Now.ToString("yyyy-MM-dd"), run.Sign("GetTime"));
+            var state = JsonHelper.JsonToObject<BELRETIA.WinService.Logics.BELRETIAConnectState>(run.Sign("GetBELRETIAState"));
+            Assert.False(state.BELRETIAState);
+            Assert.Equal("", state.BELRETIADriveName);
+            Assert.False(Wcf().GetBELRETIAState().BELRETIAState);
+        }
+
+        [Fact]
+        public void StartBackUpTaskForEachRule()
+        {
+            AutoBackConfig.UpdateAutoBackConfig("M1_1", 23);
+            AutoBackConfig.UpdateAutoBackConfig("M1_2", 59);
+            Assert.Equal("ok", run.Sign("StartBackUpTask"));
+            var next = LiteDBHelper.GetNextBackUpTimeLastOne();
+            Assert.Equal((int)BackUpRule.按时间备份, next.BackUpRule);
+            Assert.Equal(new[] { 23, 59 }, new[] { next.NextBackUpdateTime.Hour, next.NextBackUpdateTime.Minute });
+            Assert.True(Stands.Until(() => run.Vendor.CallsTo("SaveNextBackUpTime").Any(c => c.Form["code"] == next.Code.ToString())));
+
+            AutoBackConfig.UpdateAutoBackConfig("M1", false);
+            AutoBackConfig.UpdateAutoBackConfig("M2", true);
+            Assert.Equal("请选择星期", run.Sign("StartBackUpTask"));
+            AutoBackConfig.UpdateAutoBackConfig("M2_3", true);
+            Assert.Equal("ok", Wcf().StartBackUpTask());
+            Assert.Equal(DayOfWeek.Wednesday, LiteDBHelper.GetNextBackUpTimeLastOne().NextBackUpdateTime.DayOfWeek);
+
+            AutoBackConfig.UpdateAutoBackConfig("M2", false);
+            AutoBackConfig.UpdateAutoBackConfig("M3", true);
+            AutoBackConfig.UpdateAutoBackConfig("M3_1", 32);
+            Assert.Equal("日期选择不正确,建议选择的日期不超过28日", run.Sign("StartBackUpTask"));
+
+            AutoBackConfig.UpdateAutoBackConfig("M3", false);
+            AutoBackConfig.UpdateAutoBackConfig("M4_1", 2);
+            AutoBackConfig.UpdateAutoBackConfig("M4_2", 30);
+            var before = DateTime.Now;
+            Assert.Equal("ok", run.Sign("StartBackUpTask"));
+            var interval = LiteDBHelper.GetNextBackUpTimeLastOne();
+            Assert.Equal((int)BackUpRule.间隔时间备份, interval.BackUpRule);
+            Assert.InRange(interval.NextBackUpdateTime, before.AddMinutes(150), DateTime.Now.AddMinutes(150));
+            Assert.Equal(BackUpRule.间隔时间备份, LiteDBHelper.GetLastBackUpTime().BackUpRule);
+        }
+
+        [Fact]
+        public void StopBackUpTaskWithoutTheKeyWritesRunState()
+        {
+            Assert.Equal("ok", run.Sign("StartBackUpTask"));
+            Assert.Equal("True", run.Sign("StopBackUpTask"));
+            Assert.Equal("False", File.ReadAllText(Base + "RunState.txt"));
+            Assert.True(Wcf().StopBackUpTask());
+        }
+
+        [Fact]
+        public void RunWithoutTheKeyEndsWithKeyNotConnected()
+        {
+            AutoBackConfig.UpdateAutoBackConfig("P7", true);
+            AutoBackConfig.UpdateAutoBackConfig("M1", false);
+            Assert.Equal("ok", run.Sign("StartBackUpTask"));
+            Assert.Equal("ok", run.Sign("RunStartBackUpMethod"));
+            Assert.True(Stands.Until(() => run.Vendor.CallsTo("SendBELRETIABackUpFailMessage").Any(c => c.Form["failcause"] == "账友通未连接")));
+            Assert.True(Stands.Until(() => run.Client.Calls.Any(c => c.Url.Contains("sign=PlayBackUpFailSound"))));
+            Assert.True(Stands.Until(() => LogText("RunLog-").Contains("账友通未连接,结束本次备份")));
+        }
+
+        [Fact]
+        public void UpdateConnStringAndClientWatchdog()
+        {
+            AutoBackConfig.SaveConnstring("Data Source=127.0.0.1,1;");
+            Assert.Equal("ok", run.Sign("UpdateConnString"));
+            Wcf().UpdateConnString("Data Source=127.0.0.1,1;");
+            Assert.Equal("ok", run.Sign("StartCheckClientState&category=1"));
+            Assert.True(Stands.Until(() => run.Client.Calls.Any(c => c.Url.Contains("sign=CheckClientState"))));
+            Wcf().StartCheckClientState(0);
+            Thread.Sleep(500);
+            run.Client.Calls.Clear();
+            Thread.Sleep(3500);
+            Assert.Empty(run.Client.Calls);
+        }
+
+        [Fact]
+        public void UploadLogFilesNeedsTheKeysSerial()
+        {
+            Log.WriteLog("a log line");
+            Wcf().UploadLogFiles();
+            Assert.True(Stands.Until(() => LogText("RunLog-").Contains("RunLog文件上传出错")));
+            Assert.Empty(run.Vendor.CallsTo("UploadLogFileState"));
+        }
+    }
+
+    public class ServiceStopTests : CleanBase, IClassFixture<Stands>
+    {
+        readonly Stands stands;
+
+        public ServiceStopTests(Stands stands)
+        {
+            this.stands = stands;
+        }
+
+        [Fact]
+        public void StopPostsOfflineStateAndLogs()
+        {
+            var service = new WinService();
+            Stands.Call(service, "OnStop");
+            Assert.True(Stands.Until(() => stands.Vendor.CallsTo("SendBELRETIAOnlineState").Any(c => c.Form["category"] == "2")));
+            Assert.Contains("服务停止", LogText("RunLog-"));
+        }
+    }
+}
