@@ -155,6 +155,27 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void UnansweredMessageIsSentAgain()
+        {
+            AutoBackConfig.UpdateAutoBackConfig("P7", true);
+            AutoBackConfig.UpdateAutoBackConfig("M1", false);
+            run.Vendor.Answers["SendBELRETIABackUpFailMessage"] = c => "busy";
+            try
+            {
+                Assert.Equal("ok", run.Sign("StartBackUpTask"));
+                Assert.Equal("ok", run.Sign("RunStartBackUpMethod"));
+                Assert.True(Stands.Until(() => run.Vendor.CallsTo("SendBELRETIABackUpFailMessage").Count >= 1));
+            }
+            finally
+            {
+                run.Vendor.Answers["SendBELRETIABackUpFailMessage"] = c => "true";
+            }
+            Assert.True(Stands.Until(() => run.Vendor.CallsTo("SendBELRETIABackUpFailMessage").Count >= 2));
+            var calls = run.Vendor.CallsTo("SendBELRETIABackUpFailMessage");
+            Assert.Equal(calls[0].Form["nextbackupcode"], calls[1].Form["nextbackupcode"]);
+        }
+
+        [Fact]
         public void UpdateConnStringAndClientWatchdog()
         {
             AutoBackConfig.SaveConnstring("Data Source=127.0.0.1,1;");
