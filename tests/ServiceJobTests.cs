@@ -84,6 +84,119 @@ namespace BackEnd.Tests
             Assert.True(File.Exists(dir + "other.txt"));
         }
 
+        /// <summary>
+        /// Queues one backup file for the Plus key's hidden area (drive E of the device stand-in)
+        /// and runs the service's write task to its end.
+        /// </summary>
+        static BELRETIA.DB.Library.BackUpRecord WritePlus(string area, string folder, bool fileExists)
+        {
+            var record = new BELRETIA.DB.Library.BackUpRecord { Id = Guid.NewGuid(), DbName = "A", DbBackUpName = "", BackUpTimer = DateTime.Now };
+            BELRETIA.DB.Library.LiteDBHelper.InsertRecord(record);
+            if (fileExists) File.WriteAllText(folder + "a.bak", "backup");
+            BELRETIA.DB.Library.LiteDBHelper.InsertPlusData(new BELRETIA.DB.Library.PlusWriteFileRecord { Id = Guid.NewGuid(), RecordId = record.Id, FileName = "a.bak", DbName = "A", Path = folder, CreateTime = DateTime.Now });
+            AutoBackConfig.UpdateAutoBackConfig("P9", (bool?)false);
+            var service = new WinService();
+            typeof(WinService).GetField("_BELRETIADriveName", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(service, "E");
+            typeof(WinService).GetMethod("WriteFileToBELRETIAPlus", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(service, null);
+            Assert.True(Stands.Until(() => WinService.PlusWriteThread.IsCompleted));
+            Assert.False(AutoBackConfig.GetPlusWriteStatus());
+            Assert.Equal(0, BELRETIA.DB.Library.LiteDBHelper.GetPlusNoWritedCount());
+            return BELRETIA.DB.Library.LiteDBHelper.GetRecordById(record.Id);
+        }
+
+        [Fact]
+        public void PlusWriteQueueWritesLosesAndRunsShortOfSpace()
+        {
+            BELRETIA.USBPlus.Library.BELRETIAPlusHandler.DeviceFolder = NewFolder();
+            var area = Path.Combine(BELRETIA.USBPlus.Library.BELRETIAPlusHandler.DeviceFolder, "E");
+            Directory.CreateDirectory(area);
+            using (new Stands())
+            {
+                AutoBackConfig.UpdateAutoBackConfig("P5_2", (bool?)false);
+                var written = WritePlus(area, NewFolder(), true);
+                Assert.True(written.IsWrited);
+                Assert.Equal("a.bak", written.DbBackUpName);
+                Assert.Equal("backup", File.ReadAllText(Path.Combine(area, "a.bak")));
+
+                File.Delete(Path.Combine(area, "a.bak"));
+                Assert.Equal("备份文件丢失", WritePlus(area, NewFolder(), false).Remark);
+
+                AutoBackConfig.UpdateAutoBackConfig("P5_2", (bool?)true);
+                var full = WritePlus(area, NewFolder(), true);
+                Assert.Equal("空间不足", full.Remark);
+                Assert.False(File.Exists(Path.Combine(area, "a.bak")));
+            }
+        }
+
+        [Fact]
+        public void BackUpRunsOnlyWhenItsRuleIsDue()
+        {
+            var service = new WinService();
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            Action<string, object> set = (name, value) => typeof(WinService).GetProperty(name, flags).SetValue(service, value);
+            Func<bool> running = () => (bool)typeof(WinService).GetProperty("BELRETIABackTaskRunState", flags).GetValue(service);
+            Action tick = () => typeof(WinService).GetMethod("BackUpTimer_Tick", flags).Invoke(service, new object[] { null, null });
+            var later = DateTime.Now.AddMinutes(5);
+            var notDue = new[]
+            {
+                Tuple.Create(BELRETIA.DB.Library.BackUpRule.按时间备份, new AutoBackConfig { M1_1 = later.Hour, M1_2 = later.Minute }),
+                Tuple.Create(BELRETIA.DB.Library.BackUpRule.按周备份, new AutoBackConfig { M2_1 = true, M2_2 = true, M2_3 = true, M2_4 = true, M2_5 = true, M2_6 = true, M2_7 = true, M2_8 = later.Hour, M2_9 = later.Minute }),
+                Tuple.Create(BELRETIA.DB.Library.BackUpRule.按周备份, new AutoBackConfig { M2_8 = DateTime.Now.Hour, M2_9 = DateTime.Now.Minute }),
+                Tuple.Create(BELRETIA.DB.Library.BackUpRule.按月备份, new AutoBackConfig { M3_1 = later.Day, M3_2 = later.Hour, M3_3 = later.Minute }),
+            };
+            foreach (var rule in notDue)
+            {
+                set("BELRETIABackUpRule", rule.Item1);
+                set("BELRETIABackTaskRunBackConfig", rule.Item2);
+                tick();
+                Assert.False(running());
+            }
+            set("BELRETIABackTaskRunState", true);
+            set("BELRETIABackUpRule", BELRETIA.DB.Library.BackUpRule.按时间备份);
+            set("BELRETIABackTaskRunBackConfig", new AutoBackConfig { M1_1 = DateTime.Now.Hour, M1_2 = DateTime.Now.Minute });
+            tick();
+            Assert.True(running());
+            Assert.DoesNotContain("本次执行备份任务时间", LogText("RunLog-"));
+
+            using (new Stands())
+            {
+                set("BackUpTimer", new System.Timers.Timer());
+                set("BELRETIABackUpRule", BELRETIA.DB.Library.BackUpRule.间隔时间备份);
+                set("BELRETIABackTaskRunBackConfig", new AutoBackConfig { M4_1 = 1 });
+                tick();
+                Assert.Contains("本次执行备份任务时间", LogText("RunLog-"));
+            }
+        }
+
+        [Fact]
+        public void StartUpKeepsTheTenNewestLogFiles()
+        {
+            Directory.CreateDirectory(Base + "Logs");
+            for (var i = 0; i < 12; i++)
+            {
+                File.WriteAllText(Base + "Logs/Log-" + i + ".txt", "x");
+                System.Threading.Thread.Sleep(20);
+            }
+            typeof(WinService).GetMethod("ClearBELRETIALogs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(new WinService(), null);
+            Assert.Equal(10, Directory.GetFiles(Base + "Logs").Length);
+        }
+
+        [Fact]
+        public void CloudRecordsAreZippedForUpload()
+        {
+            var from = NewFolder();
+            var to = NewFolder() + "zips/";
+            File.WriteAllText(from + "a.bak", "backup");
+            var ready = new BELRETIA.DB.Library.CloudFileInfo { id = Guid.NewGuid(), IsPlus = true, State = -2, BackupRecordId = Guid.NewGuid(), FromPath = from, BackupName = "a.bak", FileDirectory = to, FilePath = to + "a.zip", CreateTime = DateTime.Now };
+            var lost = new BELRETIA.DB.Library.CloudFileInfo { id = Guid.NewGuid(), IsPlus = true, State = -2, BackupRecordId = Guid.NewGuid(), FromPath = from, BackupName = "gone.bak", FileDirectory = to, FilePath = to + "gone.zip", CreateTime = DateTime.Now };
+            BELRETIA.DB.Library.LiteDBHelper.InsertCloudFileInfo(new System.Collections.Generic.List<BELRETIA.DB.Library.CloudFileInfo> { ready, lost });
+
+            typeof(WinService).GetMethod("ZipBackupFile", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(new WinService(), null);
+
+            Assert.True(Stands.Until(() => BELRETIA.DB.Library.LiteDBHelper.GetCloudInfo(lost.id).State == -1 && BELRETIA.DB.Library.LiteDBHelper.GetCloudInfo(ready.id).State == 0));
+            using (var zip = ZipFile.Read(to + "a.zip")) Assert.NotNull(zip["a.bak"]);
+        }
+
         [Fact]
         public void GJPCloudHandlerCallsTheCloudHost()
         {
