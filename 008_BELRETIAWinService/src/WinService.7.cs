@@ -637,16 +637,19 @@ namespace BELRETIA.WinService
                                 else
                                 {
                                     Log.WriteLog($"拉取远程备份文件{_fullName}第{i}片文件md5验证失败");
+                                    break;
                                 }
                             }
                             else
                             {
                                 Log.WriteLog($"拉取远程备份文件{_fullName}第{i}片文件时间戳验证失败");
+                                break;
                             }
                         }
                         else
                         {
                             Log.WriteLog($"拉取远程备份文件{_fullName}第{i}片文件验签失败");
+                            break;
                         }
                     }
                     else if (state == "-1")
