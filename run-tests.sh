@@ -11,4 +11,21 @@ out=tests/bin/Debug/net48
 cp "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/* "$out/"
 # The service's shipped settings are the runner's (the process's) configuration.
 cp 008_BELRETIAWinService/App.config "$out/xunit.console.exe.config"
-mono "$out/xunit.console.exe" "$out/BackEnd.Tests.dll" -noappdomain -parallel none "$@"
+log="$out/xunit.log"
+mono "$out/xunit.console.exe" "$out/BackEnd.Tests.dll" -noappdomain -parallel none "$@" > "$log" 2>&1 &
+pid=$!
+tail -n +1 -f --pid=$pid "$log" &
+# Mono can hang at exit on a thread left waiting inside HttpWebRequest: once the summary is out,
+# the runner gets a minute to end, then its result is taken from the summary.
+while kill -0 $pid 2>/dev/null; do
+  if grep -q 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*' "$log"; then
+    for _ in $(seq 60); do kill -0 $pid 2>/dev/null || break; sleep 1; done
+    kill -9 $pid 2>/dev/null && echo "(the runner did not exit after its summary and was stopped)"
+    break
+  fi
+  sleep 1
+done
+rc=0; wait $pid || rc=$?
+if [ $rc -gt 128 ]; then grep -q 'Errors: 0, Failed: 0' "$log" && rc=0 || rc=1; fi
+sleep 1
+exit $rc

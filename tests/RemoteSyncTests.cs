@@ -89,9 +89,11 @@ namespace BackEnd.Tests
             Assert.Equal(4, record.RemoteFileState);
             Assert.True(record.IsWrited);
             Assert.NotNull(LiteDBHelper.GetCloudInfoByRecordId(info.RecordId));
-            Assert.True(Stands.Until(() => !File.Exists(serverFolder + "b.bak")));
+            Assert.False(File.Exists(serverFolder + "b.bak"), LogText("Log-"));
             Assert.Null(LiteDBHelper.GetServerFileInfoById(info.id));
             Assert.Contains("DeleteFileInfo", server.Signs);
+            // The cloud records' zip and upload steps go on in the background; they end here.
+            Assert.True(Stands.Until(() => !AutoBackConfig.GetBackUpOSSStatus() && !AutoBackConfig.GetZipBackUpFileStatus(), 60000));
         }
 
         [Fact]
