@@ -8,9 +8,16 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build BackEnd.sln -nologo -v:q
 out=tests/bin/Debug/net48
+# The client's window needs a display: a virtual one when there is none.
+if [ -z "${DISPLAY:-}" ] && command -v Xvfb >/dev/null; then
+  Xvfb :97 -screen 0 1024x768x24 >/dev/null 2>&1 &
+  xvfb=$!
+  trap 'kill $xvfb 2>/dev/null' EXIT
+  export DISPLAY=:97
+fi
 cp "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/* "$out/"
-# The service's shipped settings are the runner's (the process's) configuration.
-cp 008_BELRETIAWinService/App.config "$out/xunit.console.exe.config"
+# The tests' settings (the service's and the client's) are the runner's, the process's, configuration.
+cp tests/App.config "$out/xunit.console.exe.config"
 log="$out/xunit.log"
 mono "$out/xunit.console.exe" "$out/BackEnd.Tests.dll" -noappdomain -parallel none "$@" > "$log" 2>&1 &
 pid=$!

@@ -22,7 +22,12 @@ namespace BackEnd.Tests
         protected CleanBase()
         {
             foreach (var d in new[] { "data", "Logs" })
-                if (Directory.Exists(Path.Combine(Base, d))) Directory.Delete(Path.Combine(Base, d), true);
+                for (var i = 0; i < 5 && Directory.Exists(Path.Combine(Base, d)); i++)
+                {
+                    // a background step of an earlier test may still be writing there
+                    try { Directory.Delete(Path.Combine(Base, d), true); }
+                    catch (IOException) { System.Threading.Thread.Sleep(200); }
+                }
             BELRETIA.Config.Library.AutoBackConfig.BELRETIAPath = Base;
             Drive = NewFolder();
             BELRETIA.DB.Library.LiteDBHelper.BELRETIAPath = Drive;

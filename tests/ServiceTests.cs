@@ -41,7 +41,7 @@ namespace BackEnd.Tests
             return ok();
         }
 
-        public virtual void Dispose()
+        public void Dispose()
         {
             Vendor.Dispose();
             Client.Dispose();
@@ -49,16 +49,19 @@ namespace BackEnd.Tests
     }
 
     /// <summary>
-    /// One service started as mono-service starts it, for the class.
+    /// One service started as mono-service starts it (a process hosts one), with the vendor
+    /// stand-in, for the tests of the service and of the client.
     /// </summary>
-    public class RunningService : Stands
+    public class RunningService : IDisposable
     {
+        public readonly VendorServer Vendor = new VendorServer("http://127.0.0.1:8740/");
+
         internal readonly WinService Service = new WinService();
 
         public RunningService()
         {
-            Call(Service, "OnStart", new object[] { new string[0] });
-            Until(() => Sign("GetTime").StartsWith("服务当前时间"));
+            Stands.Call(Service, "OnStart", new object[] { new string[0] });
+            Stands.Until(() => Sign("GetTime").StartsWith("服务当前时间"));
         }
 
         public string Sign(string sign)
@@ -66,22 +69,49 @@ namespace BackEnd.Tests
             return HttpHelper.HttpGet("http://127.0.0.1:8735/BELRETIAService/?sign=" + sign, 60000);
         }
 
-        public override void Dispose()
+        public void Dispose()
         {
-            Call(Service, "OnStop");
-            base.Dispose();
+            Stands.Call(Service, "OnStop");
+            Vendor.Dispose();
         }
     }
 
-    public class ServiceTests : CleanBase, IClassFixture<RunningService>
+    [CollectionDefinition("running service")]
+    public class RunningServiceCollection : ICollectionFixture<RunningService>
+    {
+    }
+
+    /// <summary>
+    /// A listener at the client's address in place of the client.
+    /// </summary>
+    public class ClientStandIn : IDisposable
+    {
+        public readonly VendorServer Client = new VendorServer("http://127.0.0.1:8736/BELRETIAClient/");
+
+        public ClientStandIn()
+        {
+            Client.Answers["BELRETIAClient"] = c => "ok";
+        }
+
+        public void Dispose()
+        {
+            Client.Dispose();
+        }
+    }
+
+    [Collection("running service")]
+    public class ServiceTests : CleanBase, IClassFixture<ClientStandIn>
     {
         readonly RunningService run;
 
-        public ServiceTests(RunningService run)
+        readonly VendorServer client;
+
+        public ServiceTests(RunningService run, ClientStandIn client)
         {
             this.run = run;
+            this.client = client.Client;
             run.Vendor.Calls.Clear();
-            run.Client.Calls.Clear();
+            this.client.Calls.Clear();
         }
 
         static IWCFService Wcf()
@@ -150,7 +180,7 @@ namespace BackEnd.Tests
             Assert.Equal("ok", run.Sign("StartBackUpTask"));
             Assert.Equal("ok", run.Sign("RunStartBackUpMethod"));
             Assert.True(Stands.Until(() => run.Vendor.CallsTo("SendBELRETIABackUpFailMessage").Any(c => c.Form["failcause"] == "账友通未连接")));
-            Assert.True(Stands.Until(() => run.Client.Calls.Any(c => c.Url.Contains("sign=PlayBackUpFailSound"))));
+            Assert.True(Stands.Until(() => client.Calls.Any(c => c.Url.Contains("sign=PlayBackUpFailSound"))));
             Assert.True(Stands.Until(() => LogText("RunLog-").Contains("账友通未连接,结束本次备份")));
         }
 
@@ -182,12 +212,12 @@ namespace BackEnd.Tests
             Assert.Equal("ok", run.Sign("UpdateConnString"));
             Wcf().UpdateConnString("Data Source=127.0.0.1,1;");
             Assert.Equal("ok", run.Sign("StartCheckClientState&category=1"));
-            Assert.True(Stands.Until(() => run.Client.Calls.Any(c => c.Url.Contains("sign=CheckClientState"))));
+            Assert.True(Stands.Until(() => client.Calls.Any(c => c.Url.Contains("sign=CheckClientState"))));
             Wcf().StartCheckClientState(0);
             Thread.Sleep(500);
-            run.Client.Calls.Clear();
+            client.Calls.Clear();
             Thread.Sleep(3500);
-            Assert.Empty(run.Client.Calls);
+            Assert.Empty(client.Calls);
         }
 
         [Fact]

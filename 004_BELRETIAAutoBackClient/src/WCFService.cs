@@ -1,6 +1,7 @@
 using System.Media;
 using BELRETIA.AutoBack.Client.Properties;
 using BELRETIA.Config.Library;
+using BELRETIA.WinService.AutoBackUpService;
 
 namespace BELRETIA.AutoBack.Client
 {
