@@ -24,7 +24,14 @@ pid=$!
 tail -n +1 -f --pid=$pid "$log" &
 # Mono can hang at exit on a thread left waiting inside HttpWebRequest: once the summary is out,
 # the runner gets a minute to end, then its result is taken from the summary.
+# A run still going after 20 minutes is stuck: its threads are dumped to the log and it fails.
+deadline=$((SECONDS + 1200))
 while kill -0 $pid 2>/dev/null; do
+  if [ $SECONDS -gt $deadline ]; then
+    kill -QUIT $pid; sleep 2; kill -9 $pid
+    echo "(the runner was stopped after 20 minutes)"
+    break
+  fi
   if grep -q 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*' "$log"; then
     for _ in $(seq 60); do kill -0 $pid 2>/dev/null || break; sleep 1; done
     kill -9 $pid 2>/dev/null && echo "(the runner did not exit after its summary and was stopped)"

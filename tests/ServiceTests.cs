@@ -114,6 +114,29 @@ namespace BackEnd.Tests
             this.client.Calls.Clear();
         }
 
+        /// <summary>
+        /// Sets a setting and waits until it reads back: the running service's timers use the
+        /// same settings file while each test starts from none.
+        /// </summary>
+        static void Set(string key, object value)
+        {
+            Assert.True(Stands.Until(() =>
+            {
+                AutoBackConfig.UpdateAutoBackConfig(key, value);
+                return Equals(typeof(AutoBackConfig).GetProperty(key).GetValue(AutoBackConfig.GetAutoBackConfig()), value);
+            }, 5000), key);
+        }
+
+        /// <summary>
+        /// Starts the interval rule's task, whose run begins at once when asked.
+        /// </summary>
+        void StartIntervalTask()
+        {
+            Set("M1", false);
+            Assert.Equal("ok", run.Sign("StartBackUpTask"));
+            Assert.Equal((int)BackUpRule.间隔时间备份, LiteDBHelper.GetNextBackUpTimeLastOne().BackUpRule);
+        }
+
         static IWCFService Wcf()
         {
             return new ChannelFactory<IWCFService>(new BasicHttpBinding(), "http://127.0.0.1:8733/BELRETIAService/WCF").CreateChannel();
@@ -132,29 +155,29 @@ namespace BackEnd.Tests
         [Fact]
         public void StartBackUpTaskForEachRule()
         {
-            AutoBackConfig.UpdateAutoBackConfig("M1_1", 23);
-            AutoBackConfig.UpdateAutoBackConfig("M1_2", 59);
+            Set("M1_1", 23);
+            Set("M1_2", 59);
             Assert.Equal("ok", run.Sign("StartBackUpTask"));
             var next = LiteDBHelper.GetNextBackUpTimeLastOne();
             Assert.Equal((int)BackUpRule.按时间备份, next.BackUpRule);
             Assert.Equal(new[] { 23, 59 }, new[] { next.NextBackUpdateTime.Hour, next.NextBackUpdateTime.Minute });
             Assert.True(Stands.Until(() => run.Vendor.CallsTo("SaveNextBackUpTime").Any(c => c.Form["code"] == next.Code.ToString())));
 
-            AutoBackConfig.UpdateAutoBackConfig("M1", false);
-            AutoBackConfig.UpdateAutoBackConfig("M2", true);
+            Set("M1", false);
+            Set("M2", true);
             Assert.Equal("请选择星期", run.Sign("StartBackUpTask"));
-            AutoBackConfig.UpdateAutoBackConfig("M2_3", true);
+            Set("M2_3", true);
             Assert.Equal("ok", Wcf().StartBackUpTask());
             Assert.Equal(DayOfWeek.Wednesday, LiteDBHelper.GetNextBackUpTimeLastOne().NextBackUpdateTime.DayOfWeek);
 
-            AutoBackConfig.UpdateAutoBackConfig("M2", false);
-            AutoBackConfig.UpdateAutoBackConfig("M3", true);
-            AutoBackConfig.UpdateAutoBackConfig("M3_1", 32);
+            Set("M2", false);
+            Set("M3", true);
+            Set("M3_1", 32);
             Assert.Equal("日期选择不正确,建议选择的日期不超过28日", run.Sign("StartBackUpTask"));
 
-            AutoBackConfig.UpdateAutoBackConfig("M3", false);
-            AutoBackConfig.UpdateAutoBackConfig("M4_1", 2);
-            AutoBackConfig.UpdateAutoBackConfig("M4_2", 30);
+            Set("M3", false);
+            Set("M4_1", 2);
+            Set("M4_2", 30);
             var before = DateTime.Now;
             Assert.Equal("ok", run.Sign("StartBackUpTask"));
             var interval = LiteDBHelper.GetNextBackUpTimeLastOne();
@@ -175,9 +198,8 @@ namespace BackEnd.Tests
         [Fact]
         public void RunWithoutTheKeyEndsWithKeyNotConnected()
         {
-            AutoBackConfig.UpdateAutoBackConfig("P7", true);
-            AutoBackConfig.UpdateAutoBackConfig("M1", false);
-            Assert.Equal("ok", run.Sign("StartBackUpTask"));
+            Set("P7", true);
+            StartIntervalTask();
             Assert.Equal("ok", run.Sign("RunStartBackUpMethod"));
             Assert.True(Stands.Until(() => run.Vendor.CallsTo("SendBELRETIABackUpFailMessage").Any(c => c.Form["failcause"] == "账友通未连接")));
             Assert.True(Stands.Until(() => client.Calls.Any(c => c.Url.Contains("sign=PlayBackUpFailSound"))));
@@ -187,12 +209,11 @@ namespace BackEnd.Tests
         [Fact]
         public void UnansweredMessageIsSentAgain()
         {
-            AutoBackConfig.UpdateAutoBackConfig("P7", true);
-            AutoBackConfig.UpdateAutoBackConfig("M1", false);
+            Set("P7", true);
             run.Vendor.Answers["SendBELRETIABackUpFailMessage"] = c => "busy";
             try
             {
-                Assert.Equal("ok", run.Sign("StartBackUpTask"));
+                StartIntervalTask();
                 Assert.Equal("ok", run.Sign("RunStartBackUpMethod"));
                 Assert.True(Stands.Until(() => run.Vendor.CallsTo("SendBELRETIABackUpFailMessage").Count >= 1));
             }
