@@ -19,6 +19,13 @@ namespace BackEnd.Tests
         /// </summary>
         protected readonly string Drive;
 
+        static CleanBase()
+        {
+            // The service's own tasks and timers block pool threads (sleeps, HTTP waits) and go on
+            // after a test: enough threads are kept ready that they do not starve later tests.
+            System.Threading.ThreadPool.SetMinThreads(64, 64);
+        }
+
         protected CleanBase()
         {
             foreach (var d in new[] { "data", "Logs" })

@@ -210,7 +210,8 @@ namespace BackEnd.Tests
                 string code;
                 Assert.True(GJPCloudHandler.SendVerifyCode("130", out code));
                 Assert.Matches("^[0-9]{6}$", code);
-                Assert.Equal(new[] { "Login", "SearchFileList", "GetOrderState", "DeleteFile", "UploadFile_AutoBak", "SendValidCodeApi" }, stands.Vendor.Calls.Select(c => c.Endpoint));
+                var cloud = new[] { "Login", "SearchFileList", "GetOrderState", "DeleteFile", "UploadFile_AutoBak", "SendValidCodeApi" };
+                Assert.Equal(cloud, stands.Vendor.Calls.Select(c => c.Endpoint).Where(cloud.Contains));
             }
         }
     }

@@ -24,6 +24,9 @@ namespace BackEnd.Tests
         public SqlStandIn()
         {
             Server = new SqlServerStandIn(Databases, 14330, "sa", "StandIn#1");
+            // A service test before may have found no server at this address, and SqlClient's
+            // pool then refuses new tries for a while.
+            SqlConnection.ClearAllPools();
         }
 
         static string CleanBaseFolder()
