@@ -58,10 +58,16 @@ namespace BackEnd.Tests
 
         internal readonly WinService Service = new WinService();
 
+        /// <summary>
+        /// The server time and the cloud id and key were asked for at start.
+        /// </summary>
+        public readonly bool FetchedAtStart;
+
         public RunningService()
         {
             Stands.Call(Service, "OnStart", new object[] { new string[0] });
             Stands.Until(() => Sign("GetTime").StartsWith("服务当前时间"));
+            FetchedAtStart = Stands.Until(() => Vendor.CallsTo("GetServerTime").Count > 0 && Vendor.CallsTo("GetBELRETIACloudIdInfo").Count > 0);
         }
 
         public string Sign(string sign)
@@ -150,6 +156,7 @@ namespace BackEnd.Tests
             Assert.False(state.BELRETIAState);
             Assert.Equal("", state.BELRETIADriveName);
             Assert.False(Wcf().GetBELRETIAState().BELRETIAState);
+            Assert.True(run.FetchedAtStart);
         }
 
         [Fact]
