@@ -49,7 +49,7 @@ namespace BackEnd.Tests
             return !Directory.Exists(Base + "Logs") ? "" : string.Concat(Directory.GetFiles(Base + "Logs", prefix + "*").Select(File.ReadAllText));
         }
 
-        protected static string NewFolder()
+        internal static string NewFolder()
         {
             var p = Path.Combine(Path.GetTempPath(), "backend-" + Guid.NewGuid().ToString("N")) + "/";
             Directory.CreateDirectory(p);

@@ -17,7 +17,7 @@ namespace BackEnd.Tests
     /// </summary>
     public class SqlStandIn : IDisposable
     {
-        public readonly string Databases = CleanBaseFolder();
+        public readonly string Databases = CleanBase.NewFolder();
 
         public readonly SqlServerStandIn Server;
 
@@ -27,13 +27,6 @@ namespace BackEnd.Tests
             // A service test before may have found no server at this address, and SqlClient's
             // pool then refuses new tries for a while.
             SqlConnection.ClearAllPools();
-        }
-
-        static string CleanBaseFolder()
-        {
-            var p = Path.Combine(Path.GetTempPath(), "backend-sql-" + Guid.NewGuid().ToString("N")) + "/";
-            Directory.CreateDirectory(p);
-            return p;
         }
 
         public void Dispose()
