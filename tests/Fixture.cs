@@ -1,12 +1,30 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
+using Xunit.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("BackEnd.Tests.LibrariesFirst", "BackEnd.Tests")]
 
 namespace BackEnd.Tests
 {
+    /// <summary>
+    /// The libraries' tests run first: the service's work goes on in the background after a test
+    /// (timers, tasks) and writes the same settings and logs. The order does not hang on the
+    /// checkout's path, as xunit's own does.
+    /// </summary>
+    public class LibrariesFirst : ITestCollectionOrderer
+    {
+        static readonly string[] Libraries = { "ConfigTests", "DbTests", "SqlTests", "UtilityTests" };
+
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections)
+        {
+            return collections.OrderBy(c => Libraries.Any(c.DisplayName.EndsWith) ? 0 : 1).ThenBy(c => c.DisplayName, StringComparer.Ordinal);
+        }
+    }
+
     /// <summary>
     /// The libraries keep their data under the program folder (data\, Logs\): each test starts from none.
     /// </summary>

@@ -13,6 +13,8 @@ namespace BRIVEVEL.Utility.WinForm.Library
 
         private int interval = 1000;
 
+        private bool disposed;
+
         public event EventHandler Tick;
 
         public bool IsRunning { get; private set; }
@@ -32,6 +34,8 @@ namespace BRIVEVEL.Utility.WinForm.Library
 
         public void Start()
         {
+            // a disposed timer stays stopped, also when a tick still running calls Start
+            if (disposed) return;
             if (timer == null)
             {
                 timer = new Timer(state =>
@@ -62,6 +66,7 @@ namespace BRIVEVEL.Utility.WinForm.Library
 
         public void Dispose()
         {
+            disposed = true;
             Stop();
             if (timer != null)
             {
