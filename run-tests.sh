@@ -8,12 +8,15 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build BackEnd.sln -nologo -v:q
 out=tests/bin/Debug/net48
-# The client's window needs a display: a virtual one when there is none.
+# The client's window needs a display: a virtual one when there is none, on a free display
+# number that Xvfb writes out once it accepts connections.
 if [ -z "${DISPLAY:-}" ] && command -v Xvfb >/dev/null; then
-  Xvfb :97 -screen 0 1024x768x24 >/dev/null 2>&1 &
+  rm -f "$out/display"
+  Xvfb -displayfd 3 -screen 0 1024x768x24 3>"$out/display" >/dev/null 2>&1 &
   xvfb=$!
   trap 'kill $xvfb 2>/dev/null' EXIT
-  export DISPLAY=:97
+  for _ in $(seq 100); do [ -s "$out/display" ] && break; sleep 0.1; done
+  export DISPLAY=":$(cat "$out/display")"
 fi
 cp "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/* "$out/"
 # The tests' settings (the service's and the client's) are the runner's, the process's, configuration.

@@ -214,7 +214,7 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void UnansweredMessageIsSentAgain()
+        public void UnansweredMessageIsSentAgainUntilLost()
         {
             Set("P7", true);
             run.Vendor.Answers["SendBELRETIABackUpFailMessage"] = c => "busy";
@@ -222,15 +222,19 @@ namespace BackEnd.Tests
             {
                 StartIntervalTask();
                 Assert.Equal("ok", run.Sign("RunStartBackUpMethod"));
-                Assert.True(Stands.Until(() => run.Vendor.CallsTo("SendBELRETIABackUpFailMessage").Count >= 1));
+                Assert.True(Stands.Until(() => run.Vendor.CallsTo("SendBELRETIABackUpFailMessage").Count >= 2));
+                var calls = run.Vendor.CallsTo("SendBELRETIABackUpFailMessage");
+                Assert.Equal(calls[0].Form["nextbackupcode"], calls[1].Form["nextbackupcode"]);
+
+                // the twentieth send without a final answer loses the message, and the client is told
+                foreach (var message in run.Service.SendMessageList.ToArray().Where(m => m.Method == "SendBELRETIABackUpFailMessage"))
+                    message.Count = 19;
+                Assert.True(Stands.Until(() => client.Calls.Any(c => c.Url.Contains("sign=ServerLinkFail"))));
             }
             finally
             {
                 run.Vendor.Answers["SendBELRETIABackUpFailMessage"] = c => "true";
             }
-            Assert.True(Stands.Until(() => run.Vendor.CallsTo("SendBELRETIABackUpFailMessage").Count >= 2));
-            var calls = run.Vendor.CallsTo("SendBELRETIABackUpFailMessage");
-            Assert.Equal(calls[0].Form["nextbackupcode"], calls[1].Form["nextbackupcode"]);
         }
 
         [Fact]
