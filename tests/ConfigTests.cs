@@ -29,6 +29,8 @@ namespace BackEnd.Tests
             Assert.True(AutoBackConfig.InserSelectDB("a", 2));
             var list = AutoBackConfig.GetSelectDB();
             Assert.Equal(2, list.Count);
+            // what the backup run takes as the list to back up as it stands
+            Assert.All(list, x => Assert.True(x.IsChecked && x.IsMakeOnline));
             var a = list.Single(x => x.DbName == "a");
             Assert.Equal(2, a.Category);
             a.Size = 7;

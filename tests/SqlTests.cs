@@ -104,12 +104,12 @@ namespace BackEnd.Tests
             Assert.Equal("账友通未连接", MSSQLHelper.BackUpDB(drive + "missing/", "Acc1", "b.bak"));
             Assert.Equal("账套不存在", MSSQLHelper.BackUpDB(drive, "None", "c.bak"));
 
-            // The Plus backups go to C:\BELRETIATemps\NewBackUp\; MONO_IOMAP keeps a drive letter
-            // as part of a name, so the folder the stand-in writes in is made here.
-            Directory.CreateDirectory("C:/BELRETIATemps/NewBackUp");
+            // The Plus backups go to C:\BELRETIATemps\NewBackUp\, which the helper makes: the file
+            // lands where the program's file streams open that path (its folders made by no run before).
+            if (Directory.Exists("C:/BELRETIATemps")) Directory.Delete("C:/BELRETIATemps", true);
             Assert.Equal("ok", MSSQLHelper.BackUpDBOfPlus("Acc2", "Acc2_1.bak"));
             Assert.True(File.Exists("C:/BELRETIATemps/NewBackUp/Acc2_1.bak"));
-            File.Delete("C:/BELRETIATemps/NewBackUp/Acc2_1.bak");
+            Assert.Equal("账套不存在", MSSQLHelper.BackUpDBOfPlus("None", "None_1.bak"));
         }
 
         [Fact]

@@ -1277,14 +1277,14 @@ namespace BELRETIA.Config.Library
         public int? Category { get; set; }
 
         /// <summary>
-        /// 是否勾选备份
+        /// 是否勾选备份：备份任务只备份勾选的账套，已经选择（InserSelectDB）的账套即为勾选
         /// </summary>
-        public bool IsChecked { get; set; }
+        public bool IsChecked { get; set; } = true;
 
         /// <summary>
-        /// 是否代表服务器上的全部数据库
+        /// 是否按所选账套备份：勾选的账套全为true时按所选列表备份；有为false的，只要有一个为true，改为备份服务器上的全部数据库
         /// </summary>
-        public bool IsMakeOnline { get; set; }
+        public bool IsMakeOnline { get; set; } = true;
     }
 
     /// <summary>

@@ -480,7 +480,13 @@ namespace SqlServer
                 t.Error(3013, 16, "BACKUP DATABASE 正在异常终止。");
                 return;
             }
-            if (!Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(path))))
+            // Under Mono a program's CreateDirectory of a Windows path makes one folder of that
+            // literal name, while its file calls open the path with these separators: where the
+            // program made the folder, the backup goes where its file calls then look.
+            var directory = Path.GetDirectoryName(Path.GetFullPath(path));
+            if (!Directory.Exists(directory) && Directory.Exists(disk.Substring(0, disk.LastIndexOf('\\') + 1)))
+                Directory.CreateDirectory(directory);
+            if (!Directory.Exists(directory))
             {
                 t.Error(3201, 16, "无法打开备份设备 '" + disk + "'。出现操作系统错误 3(系统找不到指定的路径。)。");
                 t.Error(3013, 16, "BACKUP DATABASE 正在异常终止。");
