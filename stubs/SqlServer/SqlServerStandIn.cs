@@ -481,8 +481,8 @@ namespace SqlServer
                 return;
             }
             // Under Mono a program's CreateDirectory of a Windows path makes one folder of that
-            // literal name, while its file calls open the path with these separators: where the
-            // program made the folder, the backup goes where its file calls then look.
+            // literal name, while its file streams open the path with these separators: where the
+            // program made the folder, the backup goes where its file streams then open it.
             var directory = Path.GetDirectoryName(Path.GetFullPath(path));
             if (!Directory.Exists(directory) && Directory.Exists(disk.Substring(0, disk.LastIndexOf('\\') + 1)))
                 Directory.CreateDirectory(directory);
