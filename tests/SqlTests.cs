@@ -86,6 +86,13 @@ namespace BackEnd.Tests
             Assert.False(MSSQLHandler.SqlExcute("DROP DATABASE [Acc2]", Conn));
             Assert.True(MSSQLHandler.ExitsTable("T1", Conn));
             Assert.False(MSSQLHandler.ExitsTable("T2", Conn));
+            // a closed reader gives its connection back: one pooled connection serves them all
+            const string one = Conn + "Max Pool Size=1;Connect Timeout=5;";
+            for (var i = 0; i < 2; i++)
+            {
+                using (var r = MSSQLHandler.GetDataReader("select @@version", one)) Assert.True(r.Read());
+                using (var r = MSSQLHandler.GetDataReader("select @@version", null, one)) Assert.True(r.Read());
+            }
         }
 
         [Fact]

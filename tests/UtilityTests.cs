@@ -78,6 +78,7 @@ namespace BackEnd.Tests
             {
                 Assert.Equal("GET:GetTime:", HttpHelper.HttpGet("http://127.0.0.1:" + port + "/?sign=GetTime"));
                 Assert.Equal("POST::a=1&b=2", HttpHelper.HttpPost("http://127.0.0.1:" + port + "/", new NameValueCollection { { "a", "1" }, { "b", "2" } }));
+                Assert.Equal("POST::a=" + Uri.EscapeDataString("x&y=+中"), HttpHelper.HttpPost("http://127.0.0.1:" + port + "/", new NameValueCollection { { "a", "x&y=+中" } }));
             }
             finally { server.Close(); }
             Assert.NotEqual("GET:GetTime:", HttpHelper.HttpGet("http://127.0.0.1:" + port + "/?sign=GetTime", 2000));
@@ -141,13 +142,41 @@ namespace BackEnd.Tests
                 using (var round = ImageUtil.CreateRoundedCorner(bmp, ImagePosition.Default))
                     Assert.Equal(Color.White.ToArgb(), ((Bitmap)round).GetPixel(0, 0).ToArgb());
             }
+            // a top watermark sits 70 px in from its corner, inside the picture
+            using (var mark = new Bitmap(20, 20))
+            {
+                using (var g = Graphics.FromImage(mark)) g.Clear(Color.Black);
+                mark.Save(dir + "mark.png", System.Drawing.Imaging.ImageFormat.Png);
+            }
+            ImageUtil.MakeThumbnail(new Bitmap(200, 200), dir + "w.jpg", 200, 200, "HW", true, ImagePosition.RightTop, dir + "mark.png");
+            using (var img = new Bitmap(dir + "w.jpg")) Assert.True(img.GetPixel(120, 80).R < 60);
         }
 
         [Fact]
         public void DosCommandReturnsOutputLines()
         {
             var lines = DOS执行.DosDB.执行Dos命令("/bin/sh", "-c \"echo a; echo hello\"");
-            Assert.Contains("hello", lines);
+            Assert.Equal(new[] { "a", "hello" }, lines);
+        }
+
+        [Fact]
+        public void DosCommandsRunTheirProgramAndReadErrors()
+        {
+            // chkdsk and cmd.exe as shell scripts on PATH
+            var bin = NewFolder();
+            File.WriteAllText(bin + "chkdsk", "#!/bin/sh\necho '  2048 KB 可用。'\n");
+            File.WriteAllText(bin + "cmd.exe", "#!/bin/sh\nexec sh\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + bin + "chkdsk " + bin + "cmd.exe").WaitForExit();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            try
+            {
+                Assert.Equal(2m, DOS执行.MyU盘.得到U盘容量("F:"));
+                var cmd = System.Threading.Tasks.Task.Run(() => DOS执行.CommandDo.Cmd("head -c 200000 /dev/zero >&2; echo done"));
+                Assert.True(cmd.Wait(30000));
+                Assert.Equal("done\n", cmd.Result);
+            }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
         }
 
         [Fact]

@@ -30,6 +30,7 @@ namespace DOS执行
            myProcess.StartInfo.RedirectStandardError = true;
            myProcess.StartInfo.CreateNoWindow = true;                                 //无显示窗口                           
            myProcess.Start();
+           myProcess.BeginErrorReadLine();                                            //读走错误输出，免得写满后进程卡住
            myProcess.StandardInput.AutoFlush = true;
            for (int i = 0; i < cmd.Length; i++ )
            {
@@ -67,10 +68,14 @@ namespace DOS执行
                 //判断是否相同的进程名
                 if (str == ProcName) 
                 { 
-                    //关闭进程
-                    if (!P.CloseMainWindow()) 
-                        P.Kill();
-                    tempBtnCloseFlag = true;
+                    //关闭进程（没有权限结束的跳过）
+                    try
+                    {
+                        if (!P.CloseMainWindow()) 
+                            P.Kill();
+                        tempBtnCloseFlag = true;
+                    }
+                    catch { }
                 } 
              } 
              return tempBtnCloseFlag;

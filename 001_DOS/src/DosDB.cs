@@ -25,7 +25,7 @@ namespace DOS执行
                 Process processOutputConert = System.Diagnostics.Process.Start(processStartInfo);
                 StreamReader srOut = processOutputConert.StandardOutput;
 
-                string strContent = srOut.ReadLine ();
+                string strContent;
                 List<String> returnStr = new List<String>();
 
                 while (!srOut.EndOfStream)

@@ -18,7 +18,7 @@ namespace DOS执行
        public static decimal 得到U盘容量(string 盘符)
        {
            string  str = "";
-           foreach (string item in DosDB.执行Dos命令("",盘符))
+           foreach (string item in DosDB.执行Dos命令("chkdsk",盘符))
 	        {
                 bool B = item.Contains("可用");
                 if (B)

@@ -651,8 +651,8 @@ namespace BRIVEVEL.MSSQL.Library
 
         #region Dataset相关
         /// <summary>
-        /// The connection is still open when this returns because the reader needs it. The caller
-        /// owns both the reader and its connection.
+        /// The connection is still open when this returns because the reader needs it. Closing the
+        /// reader closes the connection too.
         /// </summary>
         public static SqlDataReader GetDataReader(string sql, string connstring = "")
         {
@@ -661,9 +661,7 @@ namespace BRIVEVEL.MSSQL.Library
             {
                 SqlCommand cmd = new SqlCommand(sql, conn);
                 conn.Open();
-                // Closing the reader with the default command behaviour does not close the
-                // connection as well.
-                return cmd.ExecuteReader();
+                return cmd.ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch (Exception e)
             {
@@ -688,7 +686,7 @@ namespace BRIVEVEL.MSSQL.Library
                     cmd.Parameters.AddRange(param.ToArray());
                 }
                 conn.Open();
-                return cmd.ExecuteReader();
+                return cmd.ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch (Exception e)
             {

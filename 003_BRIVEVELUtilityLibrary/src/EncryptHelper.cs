@@ -177,9 +177,9 @@ namespace BRIVEVEL.Utility.Library
         public static string DecodeBase64(Encoding encode, string result)
         {
             string decode = "";
-            byte[] bytes = Convert.FromBase64String(result);
             try
             {
+                byte[] bytes = Convert.FromBase64String(result);
                 decode = encode.GetString(bytes);
             }
             catch

@@ -57,8 +57,10 @@ namespace BRIVEVEL.Utility.Library
         {
             try
             {
-                var webClient = new WebClient();
-                return webClient.DownloadString(url); //必须用此方法,不然会乱码
+                using (var webClient = new WebClient())
+                {
+                    return webClient.DownloadString(url); //必须用此方法,不然会乱码
+                }
             }
             catch (Exception ex)
             {
@@ -145,7 +147,7 @@ namespace BRIVEVEL.Utility.Library
                 string str = "";
                 foreach (string key in data.AllKeys)
                 {
-                    str = str + key + "=" + data.Get(key) + "&";
+                    str = str + key + "=" + Uri.EscapeDataString(data.Get(key) ?? "") + "&";
 
                 }
                 if (!string.IsNullOrEmpty(str))
@@ -195,7 +197,7 @@ namespace BRIVEVEL.Utility.Library
                 string json = JsonHelper.ObjectToJson(data);
                 byte[] bytes = Encoding.UTF8.GetBytes(json);
                 httpWebRequest.Method = "POST";
-                httpWebRequest.ContentType = "application/x-www-form-urlencoded;charset=utf-8";
+                httpWebRequest.ContentType = "application/json;charset=utf-8";
                 httpWebRequest.ContentLength = bytes.Length;
 
                 using (var requestStream = httpWebRequest.GetRequestStream())
@@ -240,7 +242,7 @@ namespace BRIVEVEL.Utility.Library
                 string json = JsonHelper.ObjectToJson(data);
                 byte[] bytes = Encoding.UTF8.GetBytes(json);
                 httpWebRequest.Method = "POST";
-                httpWebRequest.ContentType = "application/x-www-form-urlencoded;charset=utf-8";
+                httpWebRequest.ContentType = "application/json;charset=utf-8";
                 httpWebRequest.ContentLength = bytes.Length;
 
                 if (headers != null)
@@ -304,7 +306,7 @@ namespace BRIVEVEL.Utility.Library
         {
             try
             {
-                string urlString = HttpGet("https://apis.eps.gs/urldwz.php?api=epsgs&longurl=" + url);
+                string urlString = HttpGet("https://apis.eps.gs/urldwz.php?api=epsgs&longurl=" + Uri.EscapeDataString(url));
                 var urlresult =
                     JsonHelper.JsonToObject<Dictionary<string, string>>(urlString);
                 if (urlresult["msg"] == "success")

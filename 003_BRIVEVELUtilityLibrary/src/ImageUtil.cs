@@ -242,17 +242,17 @@ namespace BRIVEVEL.Utility.Library
                 switch (imagePosition)
                 {
                     case ImagePosition.LeftBottom:
-                        // The side positions keep the mark 70 px in from the left or right edge.
+                        // The corner positions keep the mark 70 px in from both edges of their corner.
                         xpos = 70;
                         ypos = rha - ha - 70;
                         break;
                     case ImagePosition.LeftTop:
                         xpos = 70;
-                        ypos = 0 - 70;
+                        ypos = 70;
                         break;
                     case ImagePosition.RightTop:
                         xpos = rwa - wa - 70;
-                        ypos = 0 - 70;
+                        ypos = 70;
                         break;
                     case ImagePosition.RigthBottom:
                         xpos = rwa - wa - 70;
@@ -265,6 +265,7 @@ namespace BRIVEVEL.Utility.Library
                         break;
                 }
                 newCtx.DrawImage(wateimg, new Rectangle(xpos, ypos, wateimg.Width, wateimg.Height), 0, 0, wateimg.Width, wateimg.Height, GraphicsUnit.Pixel);
+                wateimg.Dispose();
             }
             try
             {
@@ -619,7 +620,7 @@ namespace BRIVEVEL.Utility.Library
 
             Brush brush = new SolidBrush(Color.White);
 
-            g.DrawPath(new Pen(brush), gp);
+            using (var pen = new Pen(brush)) g.DrawPath(pen, gp);
 
             // Corners are painted over in white, not made transparent.
             g.FillPath(brush, gp);
