@@ -116,11 +116,14 @@ namespace BackEnd.Tests
         public void DalsaVexKeepsDownloadRecords()
         {
             var id = Guid.NewGuid();
-            DalsaVex.LiteHelper.SaveDownCloudFileInfo(new DalsaVex.DownBELRETIACloudFile { Id = id, ObjectName = "o1", Size = 5 });
-            DalsaVex.LiteHelper.SaveDownCloudFileInfo(new DalsaVex.DownBELRETIACloudFile { Id = id, ObjectName = "o2", Size = 5 });
+            Assert.True(DalsaVex.LiteHelper.SaveDownCloudFileInfo(new DalsaVex.DownBELRETIACloudFile { Id = id, ObjectName = "o1", Size = 5 }));
+            Assert.True(DalsaVex.LiteHelper.SaveDownCloudFileInfo(new DalsaVex.DownBELRETIACloudFile { Id = id, ObjectName = "o2", Size = 5 }));
             Assert.Equal("o2", DalsaVex.LiteHelper.GetDownCloudFileInfo(id).ObjectName);
-            DalsaVex.LiteHelper.DelDownCloudFileInfo(id);
+            Assert.True(DalsaVex.LiteHelper.DelDownCloudFileInfo(id));
             Assert.Null(DalsaVex.LiteHelper.GetDownCloudFileInfo(id));
+            // a save it cannot make (the database file locked) is told
+            using (File.Open(Base + "data/ConfigDB.db", FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.False(DalsaVex.LiteHelper.SaveDownCloudFileInfo(new DalsaVex.DownBELRETIACloudFile { Id = id }));
         }
     }
 }

@@ -885,8 +885,7 @@ namespace BELRETIA.Config.Library
         public static ServerConnConfig GetServerConnConfig()
         {
             // There is no null check here. If GetDB fails, GetCollection throws inside the try,
-            // and the call returns null through the catch. The finally block then disposes a null
-            // reference.
+            // and the call returns null through the catch.
             var db = GetDB();
 
             try
@@ -913,7 +912,7 @@ namespace BELRETIA.Config.Library
             }
             finally
             {
-                db.Dispose();
+                db?.Dispose();
             }
         }
 
@@ -942,7 +941,7 @@ namespace BELRETIA.Config.Library
             }
             finally
             {
-                db.Dispose();
+                db?.Dispose();
             }
         }
 
@@ -1020,7 +1019,7 @@ namespace BELRETIA.Config.Library
         public static bool GetServerFileSynchStatus()
         {
             // Unlike the other status readers, there is no null check. A failed open reaches the
-            // catch, returns false, and the finally block disposes a null reference.
+            // catch and returns false.
             var db = GetDB();
             try
             {
@@ -1037,7 +1036,7 @@ namespace BELRETIA.Config.Library
             }
             finally
             {
-                db.Dispose();
+                db?.Dispose();
             }
         }
 
@@ -1159,18 +1158,20 @@ namespace BELRETIA.Config.Library
         {
             try
             {
-                // The LiteDatabase opened here is never disposed. If GetDB returned null, the
-                // NullReferenceException is swallowed by the catch and nothing is saved.
-                var db = GetDB();
-                var col = db.GetCollection<BELRETIACloudInfo>();
-                // This is an upsert by Id. A new record needs its Id set, because a default Guid
-                // would make all such records share one key.
-                var oldData = col.FindById(data.Id);
+                // If GetDB returned null, the NullReferenceException is swallowed by the catch and
+                // nothing is saved.
+                using (var db = GetDB())
                 {
-                    if (oldData != null)
-                        col.Update(data.Id, data);
-                    else
-                        col.Insert(data.Id, data);
+                    var col = db.GetCollection<BELRETIACloudInfo>();
+                    // This is an upsert by Id. A new record needs its Id set, because a default Guid
+                    // would make all such records share one key.
+                    var oldData = col.FindById(data.Id);
+                    {
+                        if (oldData != null)
+                            col.Update(data.Id, data);
+                        else
+                            col.Insert(data.Id, data);
+                    }
                 }
             }
             catch (Exception ex)
@@ -1179,18 +1180,18 @@ namespace BELRETIA.Config.Library
         }
 
         /// <summary>
-        /// The LiteDatabase opened here is never disposed, so the data file stays open after the
-        /// call returns. Returns null when the lookup throws. Also returns null when no record has
-        /// this UserId.
+        /// Returns null when the lookup throws. Also returns null when no record has this UserId.
         /// </summary>
         public static BELRETIACloudInfo GetBELRETIACloudInfo(string sn)
         {
             try
             {
-                var db = GetDB();
-                var col = db.GetCollection<BELRETIACloudInfo>();
-                var data = col.FindOne(c => c.UserId == sn);
-                return data;
+                using (var db = GetDB())
+                {
+                    var col = db.GetCollection<BELRETIACloudInfo>();
+                    var data = col.FindOne(c => c.UserId == sn);
+                    return data;
+                }
             }
             catch (Exception ex)
             {
@@ -1205,18 +1206,20 @@ namespace BELRETIA.Config.Library
         {
             try
             {
-                // The LiteDatabase opened here is never disposed. Any failure, including a null
-                // database, is swallowed and the record is silently not stored.
-                var db = GetDB();
-                var col = db.GetCollection<DownBELRETIACloudFile>();
-                // This is an upsert keyed by Id, with the same rule that the caller must set the
-                // Id.
-                var oldData = col.FindById(data.Id);
+                // Any failure, including a null database, is swallowed and the record is silently
+                // not stored.
+                using (var db = GetDB())
                 {
-                    if (oldData != null)
-                        col.Update(data.Id, data);
-                    else
-                        col.Insert(data.Id, data);
+                    var col = db.GetCollection<DownBELRETIACloudFile>();
+                    // This is an upsert keyed by Id, with the same rule that the caller must set the
+                    // Id.
+                    var oldData = col.FindById(data.Id);
+                    {
+                        if (oldData != null)
+                            col.Update(data.Id, data);
+                        else
+                            col.Insert(data.Id, data);
+                    }
                 }
             }
             catch (Exception ex)
@@ -1228,12 +1231,13 @@ namespace BELRETIA.Config.Library
         {
             try
             {
-                // The database handle is not disposed after the lookup. A missing id or any
-                // failure yields null.
-                var db = GetDB();
-                var col = db.GetCollection<DownBELRETIACloudFile>();
-                var data = col.FindById(id);
-                return data;
+                // A missing id or any failure yields null.
+                using (var db = GetDB())
+                {
+                    var col = db.GetCollection<DownBELRETIACloudFile>();
+                    var data = col.FindById(id);
+                    return data;
+                }
             }
             catch (Exception ex)
             {
@@ -1245,11 +1249,12 @@ namespace BELRETIA.Config.Library
         {
             try
             {
-                // The database handle is not disposed. Deleting an id that is not stored is
-                // swallowed the same way as any other failure.
-                var db = GetDB();
-                var col = db.GetCollection<DownBELRETIACloudFile>();
-                col.Delete(id);
+                // Deleting an id that is not stored is swallowed the same way as any other failure.
+                using (var db = GetDB())
+                {
+                    var col = db.GetCollection<DownBELRETIACloudFile>();
+                    col.Delete(id);
+                }
             }
             catch (Exception ex)
             {

@@ -23,8 +23,7 @@ namespace DalsaVex
             catch (Exception)
             {
                 // Returning null makes the callers' GetCollection call throw, and their catch
-                // blocks absorb it, so saving or deleting silently does nothing and lookup returns
-                // null.
+                // blocks absorb it, so saving or deleting returns false and lookup returns null.
                 return null;
             }
         }
@@ -34,25 +33,30 @@ namespace DalsaVex
         /// 存储已下载文件的相关信息
         /// </summary>
         /// <param name="data"></param>
-        public static void SaveDownCloudFileInfo(DownBELRETIACloudFile data)
+        /// <returns>是否已存储</returns>
+        public static bool SaveDownCloudFileInfo(DownBELRETIACloudFile data)
         {
             try
             {
-                var col = GetDB().GetCollection<DownBELRETIACloudFile>();
-                // Saving an Id that is already stored replaces that record, so calling this twice
-                // with the same Id leaves one entry.
-                if (col.FindById(data.Id) != null)
+                using (var db = GetDB())
                 {
-                    col.Update(data.Id, data);
+                    var col = db.GetCollection<DownBELRETIACloudFile>();
+                    // Saving an Id that is already stored replaces that record, so calling this twice
+                    // with the same Id leaves one entry.
+                    if (col.FindById(data.Id) != null)
+                    {
+                        col.Update(data.Id, data);
+                    }
+                    else
+                    {
+                        col.Insert(data.Id, data);
+                    }
                 }
-                else
-                {
-                    col.Insert(data.Id, data);
-                }
+                return true;
             }
             catch (Exception exp)
             {
-
+                return false;
             }
         }
 
@@ -65,9 +69,12 @@ namespace DalsaVex
         {
             try
             {
-                var col = GetDB().GetCollection<DownBELRETIACloudFile>();
-                // Gives null when no record has this Id.
-                return col.FindById(id);
+                using (var db = GetDB())
+                {
+                    var col = db.GetCollection<DownBELRETIACloudFile>();
+                    // Gives null when no record has this Id.
+                    return col.FindById(id);
+                }
             }
             catch (Exception exp)
             {
@@ -82,17 +89,21 @@ namespace DalsaVex
         /// 删除
         /// </summary>
         /// <param name="id"></param>
-        /// <returns></returns>
-        public static void DelDownCloudFileInfo(Guid id)
+        /// <returns>是否已删除（没有这条记录也算）</returns>
+        public static bool DelDownCloudFileInfo(Guid id)
         {
             try
             {
-                var col = GetDB().GetCollection<DownBELRETIACloudFile>();
-                col.Delete(id);
+                using (var db = GetDB())
+                {
+                    var col = db.GetCollection<DownBELRETIACloudFile>();
+                    col.Delete(id);
+                }
+                return true;
             }
             catch (Exception exp)
             {
-
+                return false;
             }
         }
         
