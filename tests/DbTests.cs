@@ -25,6 +25,12 @@ namespace BackEnd.Tests
             var c = Record("C", "", t.AddDays(3));
             Assert.Equal(2, LiteDBHelper.InsertRecord(new List<BackUpRecord> { b, c }));
             Assert.Equal(3, LiteDBHelper.GetRecords().Count);
+            // failed backups without a file name are each their own record
+            var d = Record("D", null, t.AddDays(4));
+            Assert.True(LiteDBHelper.InsertRecord(Record("C", null, t.AddDays(5))));
+            Assert.True(LiteDBHelper.InsertRecord(d));
+            Assert.Equal(5, LiteDBHelper.GetRecords().Count);
+            Assert.Equal(1, LiteDBHelper.DeleteRecord(new List<Guid> { d.Id }));
 
             a.YunBackUpName = "y.zip";
             Assert.True(LiteDBHelper.UpdateRecord(a));
@@ -35,7 +41,7 @@ namespace BackEnd.Tests
             Assert.Equal(2, LiteDBHelper.GetRecordById(new List<Guid> { a.Id, b.Id }).Count);
             Assert.True(LiteDBHelper.DeleteRecord(a.Id));
             Assert.Equal(2, LiteDBHelper.DeleteRecord(new List<Guid> { b.Id, c.Id }));
-            Assert.Empty(LiteDBHelper.GetRecords());
+            Assert.Single(LiteDBHelper.GetRecords());
         }
 
         [Fact]
@@ -120,6 +126,13 @@ namespace BackEnd.Tests
             Assert.Null(LiteDBHelper.GetNextBackUpTimeByCode(old.Code));
             Assert.NotNull(LiteDBHelper.GetNextBackUpTimeByCode(first.Code));
             Assert.True(LiteDBHelper.UpdateNextBackUpTimeCreateTime());
+
+            // a schedule table that no longer reads is dropped and the schedule stored anew
+            using (var db = new LiteDB.LiteDatabase(new LiteDB.ConnectionString { Filename = Base + "data/BackupDB.db", Password = "YOUR_LOCAL_DB_PASSWORD", Connection = LiteDB.ConnectionType.Shared }))
+                db.GetCollection("NextBackUpTime").Insert(new LiteDB.BsonDocument { ["_id"] = Guid.NewGuid(), ["State"] = "bad" });
+            var next = new NextBackUpTime { Id = Guid.NewGuid(), Code = Guid.NewGuid(), NextBackUpdateTime = t };
+            Assert.True(LiteDBHelper.SaveNextBackUpTime(next));
+            Assert.Equal(next.Id, LiteDBHelper.GetNextBackUpTimeLastOne().Id);
         }
 
         [Fact]

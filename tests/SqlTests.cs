@@ -102,6 +102,9 @@ namespace BackEnd.Tests
             Assert.Equal(new List<string> { "Acc1", "Acc2" }, MSSQLHelper.GetMSDBList());
             Assert.Equal("MicrosoftSQLServer2019", MSSQLHelper.GetSqlServerVersion());
             Assert.Equal(3.0, MSSQLHelper.GetDBSize("Acc1"), 3);
+            AutoBackConfig.SaveConnstring(Conn + "Max Pool Size=1;Connect Timeout=5;");
+            for (var i = 0; i < 2; i++) Assert.Equal(3.0, MSSQLHelper.GetDBSize("Acc1"), 3); // one pooled connection serves both
+            AutoBackConfig.SaveConnstring(Conn);
 
             var drive = NewFolder();
             Assert.Equal("ok", MSSQLHelper.BackUpDB(drive, "Acc1", "Acc1_1.bak"));

@@ -17,6 +17,11 @@ namespace BELRETIA.DB.Library
 	{
 		public static string BELRETIAPath { get; set; }
 
+		/// <summary>
+		/// The record operations each start a SaveDataToJson task: one writes the JSON mirrors at a time.
+		/// </summary>
+		private static readonly object SaveJsonLock = new object();
+
 		private static LiteDatabase GetDB()
 		{
 			try
@@ -118,7 +123,7 @@ namespace BELRETIA.DB.Library
 									// name plus the shifted timer, or on backup file name. An
 									// empty backup file name is excluded from the name match so
 									// that failed backups do not all match each other.
-									var lmodel = localBackCollention.FindAll().FirstOrDefault(c => (c.DbName == item.DbName && c.BackUpTimer == item.BackUpTimer) || (item.DbBackUpName != "" && c.DbBackUpName == item.DbBackUpName));
+									var lmodel = localBackCollention.FindAll().FirstOrDefault(c => (c.DbName == item.DbName && c.BackUpTimer == item.BackUpTimer) || (!String.IsNullOrEmpty(item.DbBackUpName) && c.DbBackUpName == item.DbBackUpName));
 									if (lmodel == null)
 									{
 										// Upsert with a fresh Guid stores the item under a new key
@@ -163,7 +168,7 @@ namespace BELRETIA.DB.Library
 								var model = localBackCollention.FindById(item.Id);
 								if (model == null)
 								{
-									var lmodel = localBackCollention.FindAll().FirstOrDefault(c => (c.DbName == item.DbName && c.BackUpTimer == item.BackUpTimer) || (item.DbBackUpName != "" && c.DbBackUpName == item.DbBackUpName));
+									var lmodel = localBackCollention.FindAll().FirstOrDefault(c => (c.DbName == item.DbName && c.BackUpTimer == item.BackUpTimer) || (!String.IsNullOrEmpty(item.DbBackUpName) && c.DbBackUpName == item.DbBackUpName));
 									if (lmodel == null)
 									{
 										var state = localBackCollention.Upsert(Guid.NewGuid(), item);
@@ -179,6 +184,7 @@ namespace BELRETIA.DB.Library
 			}
 			finally
 			{
+				belretiaBackupDB.Dispose();
 			}
 		}
 
@@ -197,6 +203,7 @@ namespace BELRETIA.DB.Library
 			}
 			finally
 			{
+				belretiaBackupDB?.Dispose();
 			}
 		}
 
@@ -220,6 +227,7 @@ namespace BELRETIA.DB.Library
 			{
 				return;
 			}
+			System.Threading.Monitor.Enter(SaveJsonLock);
 			try
 			{
 				var jsonPath = BELRETIAPath + "BELRETIAFiles\\Data\\AutoBackUpDB.json";
@@ -291,6 +299,8 @@ namespace BELRETIA.DB.Library
 			}
 			finally
 			{
+				belretiaBackupDB.Dispose();
+				System.Threading.Monitor.Exit(SaveJsonLock);
 			}
 		}
 
@@ -315,6 +325,7 @@ namespace BELRETIA.DB.Library
 				Tess();
 				var belretiaBackupDB = GetDB();
 				var list = belretiaBackupDB.GetCollection<BackUpRecord>().FindAll().ToList();
+				belretiaBackupDB.Dispose();
 				var failedList = list.Where(c => String.IsNullOrEmpty(c.DbBackUpName)).ToList();
 				foreach (var item in failedList)
 				{
@@ -411,6 +422,7 @@ namespace BELRETIA.DB.Library
 			}
 			finally
 			{
+				db.Dispose();
 			}
 
 		}
@@ -431,6 +443,7 @@ namespace BELRETIA.DB.Library
 			{
 				retutnResult = new List<BackUpRecord>();
 			}
+			belretiaBackupDB?.Dispose();
 
 			return retutnResult;
 		}
@@ -454,6 +467,7 @@ namespace BELRETIA.DB.Library
 			}
 			finally
 			{
+				db.Dispose();
 			}
 		}
 
@@ -480,6 +494,7 @@ namespace BELRETIA.DB.Library
 			}
 			finally
 			{
+				db.Dispose();
 			}
 		}
 
@@ -501,6 +516,7 @@ namespace BELRETIA.DB.Library
 			}
 			finally
 			{
+				db.Dispose();
 				// Runs in finally, so the JSON mirror is refreshed on a background task whether
 				// the delete succeeds or fails. The refresh is not awaited.
 				Task.Factory.StartNew(() =>
@@ -526,6 +542,7 @@ namespace BELRETIA.DB.Library
 			}
 			finally
 			{
+				db.Dispose();
 				Task.Factory.StartNew(() =>
 				{
 					SaveDataToJson();
@@ -576,6 +593,7 @@ namespace BELRETIA.DB.Library
 			}
 			finally
 			{
+				db.Dispose();
 				Task.Factory.StartNew(() =>
 				{
 					SaveDataToJson();
@@ -607,11 +625,11 @@ namespace BELRETIA.DB.Library
 					}
 					return true;
 				}
-				var localItem = localCollention.FindAll().FirstOrDefault(c => (c.DbName == item.DbName && c.BackUpTimer == item.BackUpTimer) || (item.DbBackUpName != "" && c.DbBackUpName == item.DbBackUpName));
+				var localItem = localCollention.FindAll().FirstOrDefault(c => (c.DbName == item.DbName && c.BackUpTimer == item.BackUpTimer) || (!String.IsNullOrEmpty(item.DbBackUpName) && c.DbBackUpName == item.DbBackUpName));
 				if (localItem == null)
 				{
-					var state = localCollention.Insert(item);
-					return state;
+					localCollention.Insert(item);
+					return true;
 				}
 				return true;
 			}
@@ -621,6 +639,7 @@ namespace BELRETIA.DB.Library
 			}
 			finally
 			{
+				db.Dispose();
 				Task.Factory.StartNew(() =>
 				{
 					SaveDataToJson();
@@ -644,6 +663,7 @@ namespace BELRETIA.DB.Library
 			}
 			finally
 			{
+				db.Dispose();
 				Task.Factory.StartNew(() =>
 				{
 					SaveDataToJson();
@@ -681,6 +701,7 @@ namespace BELRETIA.DB.Library
 			}
 			finally
 			{
+				db.Dispose();
 				Task.Factory.StartNew(() =>
 				{
 					SaveDataToJson();
@@ -719,6 +740,7 @@ namespace BELRETIA.DB.Library
 			}
 			finally
 			{
+				db.Dispose();
 				Task.Factory.StartNew(() =>
 				{
 					SaveDataToJson();
@@ -763,6 +785,7 @@ namespace BELRETIA.DB.Library
 			}
 			finally
 			{
+				db.Dispose();
 				Task.Factory.StartNew(() =>
 				{
 					SaveDataToJson();
@@ -792,6 +815,7 @@ namespace BELRETIA.DB.Library
 			}
 			finally
 			{
+				db.Dispose();
 				Task.Factory.StartNew(() =>
 				{
 					SaveDataToJson();
@@ -816,7 +840,7 @@ namespace BELRETIA.DB.Library
 			{
 				return new List<PlusWriteFileRecord>();
 			}
-			finally { }
+			finally { db.Dispose(); }
 		}
 		/// <summary>
 		/// 添加日志数据
@@ -844,7 +868,7 @@ namespace BELRETIA.DB.Library
 				return false;
 			}
 			finally
-			{ }
+			{ db.Dispose(); }
 		}
 
 		/// <summary>
@@ -874,7 +898,7 @@ namespace BELRETIA.DB.Library
 				return false;
 			}
 			finally
-			{ }
+			{ db.Dispose(); }
 		}
 
 		public static bool UpdatePlusData(PlusWriteFileRecord data)
@@ -898,7 +922,7 @@ namespace BELRETIA.DB.Library
 				return false;
 			}
 			finally
-			{ }
+			{ db?.Dispose(); }
 		}
 
 		/// <summary>
@@ -930,7 +954,7 @@ namespace BELRETIA.DB.Library
 				return false;
 			}
 			finally
-			{ }
+			{ db?.Dispose(); }
 		}
 
 		public static bool RemovePlusData(string fileName)
@@ -952,7 +976,7 @@ namespace BELRETIA.DB.Library
 				return false;
 			}
 			finally
-			{ }
+			{ db.Dispose(); }
 		}
 		public static bool RemovePlusData(Guid id)
 		{
@@ -973,7 +997,7 @@ namespace BELRETIA.DB.Library
 				return false;
 			}
 			finally
-			{ }
+			{ db.Dispose(); }
 		}
 
 		public static int GetPlusDataCount()
@@ -991,7 +1015,7 @@ namespace BELRETIA.DB.Library
 				return 0;
 			}
 			finally
-			{ }
+			{ db.Dispose(); }
 		}
 
 		public static int GetPlusNoWritedCount()
@@ -1010,7 +1034,7 @@ namespace BELRETIA.DB.Library
 				return 0;
 			}
 			finally
-			{ }
+			{ db.Dispose(); }
 		}
 
 		public static LastBackUpTime GetLastBackUpTime()
@@ -1027,7 +1051,7 @@ namespace BELRETIA.DB.Library
 			{
 				return null;
 			}
-			finally { }
+			finally { db.Dispose(); }
 		}
 
 		/// <summary>
@@ -1062,7 +1086,7 @@ namespace BELRETIA.DB.Library
 				return false;
 			}
 			finally
-			{ }
+			{ db.Dispose(); }
 		}
 
 		public static bool DeleteLastBackTime()
@@ -1084,7 +1108,7 @@ namespace BELRETIA.DB.Library
 				return false;
 			}
 			finally
-			{ }
+			{ db.Dispose(); }
 		}
 
 
@@ -1107,7 +1131,7 @@ namespace BELRETIA.DB.Library
 			{
 				return null;
 			}
-			finally { }
+			finally { db.Dispose(); }
 		}
 
 		/// <summary>
@@ -1128,7 +1152,7 @@ namespace BELRETIA.DB.Library
 			{
 				return null;
 			}
-			finally { }
+			finally { db.Dispose(); }
 		}
 
 		/// <summary>
@@ -1141,7 +1165,10 @@ namespace BELRETIA.DB.Library
 			if (db == null) return false;
 			try
 			{
-				SaveNextBackUpTime(db, data);
+				if (!SaveNextBackUpTime(db, data))
+				{
+					throw new Exception("保存NextBackUpTime失败");
+				}
 				return true;
 			}
 			catch (Exception ex)
@@ -1150,8 +1177,7 @@ namespace BELRETIA.DB.Library
 				try
 				{
 					db.DropCollection("NextBackUpTime");
-					SaveNextBackUpTime(db, data);
-					return true;
+					return SaveNextBackUpTime(db, data);
 				}
 				catch (Exception e) {
 					Log.WriteLog("保存NextBackUpTime出错:" + ex.Message + ",StackTrace" + ex.StackTrace);
@@ -1159,7 +1185,7 @@ namespace BELRETIA.DB.Library
                 }
               
 			}
-			finally { } 
+			finally { db.Dispose(); }
 		}
 
 		/// <summary>
@@ -1207,7 +1233,7 @@ namespace BELRETIA.DB.Library
 				return false;
 			}
 			finally
-			{ }
+			{ db.Dispose(); }
 		}
 		/// <summary>
 		/// 更新之前版本中缺少的创建时间（低于5.5.8.4版）
@@ -1241,7 +1267,7 @@ namespace BELRETIA.DB.Library
 				return false;
 			}
 			finally
-			{ }
+			{ db.Dispose(); }
 		}
 
 		public static bool DeleteNextBackTime()
@@ -1267,7 +1293,7 @@ namespace BELRETIA.DB.Library
 				return false;
 			}
 			finally
-			{ }
+			{ db.Dispose(); }
 		}
 
 		public static void DeleteNextBackupTimeOverDate()
@@ -1286,6 +1312,7 @@ namespace BELRETIA.DB.Library
 			catch (Exception ex)
 			{
 			}
+			finally { db.Dispose(); }
 		}
 
 		/// <summary>
@@ -1333,8 +1360,7 @@ namespace BELRETIA.DB.Library
 			{ }
 			finally
 			{
-				// Only the account database is disposed here. The local one is opened separately
-				// and is not disposed.
+				localdb.Dispose();
 				accoundb.Dispose();
 			}
 		}
@@ -1772,7 +1798,7 @@ namespace BELRETIA.DB.Library
 			{
 				return null;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 		public static ServerFileInfo GetServerFileInfoByRecordId(Guid reacodid)
 		{
@@ -1787,7 +1813,7 @@ namespace BELRETIA.DB.Library
 			{
 				return null;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		public static List<ServerFileInfo> GetServerFileInfoList()
@@ -1803,7 +1829,7 @@ namespace BELRETIA.DB.Library
 			{
 				return null;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		public static int GetServerFileInfoCount()
@@ -1819,7 +1845,7 @@ namespace BELRETIA.DB.Library
 			{
 				return 0;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		public static bool AddServerFileInfo(ServerFileInfo data)
@@ -1835,7 +1861,7 @@ namespace BELRETIA.DB.Library
 			{
 				return false;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		public static bool AddServerFileInfo(List<ServerFileInfo> data)
@@ -1851,7 +1877,7 @@ namespace BELRETIA.DB.Library
 			{
 				return false;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		public static bool UpdateServerFileInfo(ServerFileInfo data)
@@ -1866,7 +1892,7 @@ namespace BELRETIA.DB.Library
 			{
 				return false;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		public static bool DeleteServerFileInfo(Guid id)
@@ -1882,7 +1908,7 @@ namespace BELRETIA.DB.Library
 			{
 				return false;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		public static bool DeleteServerFileInfoByRecordId(Guid recordid)
@@ -1907,7 +1933,7 @@ namespace BELRETIA.DB.Library
 			{
 				return false;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 		#endregion
 
@@ -1926,7 +1952,7 @@ namespace BELRETIA.DB.Library
 			{
 				return null;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		public static ServerFileInfoPartInfo GetServerFileInfoPartInfo(Guid serverfileid)
@@ -1942,7 +1968,7 @@ namespace BELRETIA.DB.Library
 			{
 				return null;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 		public static bool AddServerFileInfoPartInfo(ServerFileInfoPartInfo data)
 		{
@@ -1957,7 +1983,7 @@ namespace BELRETIA.DB.Library
 			{
 				return false;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		public static bool AddServerFileInfoPartInfo(List<ServerFileInfoPartInfo> data)
@@ -1973,7 +1999,7 @@ namespace BELRETIA.DB.Library
 			{
 				return false;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		public static bool DeleteServerFileInfoPartInfo(Guid id)
@@ -1989,7 +2015,7 @@ namespace BELRETIA.DB.Library
 			{
 				return false;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		public static bool DeleteServerFileInfoAllPartInfo(Guid serverFileId)
@@ -2005,7 +2031,7 @@ namespace BELRETIA.DB.Library
 			{
 				return false;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 		#endregion
 
@@ -2014,13 +2040,15 @@ namespace BELRETIA.DB.Library
 		{
 			try
 			{
-				var db = GetLocalhostDB();
-				var localCollent = db.GetCollection<BackUpConvention>();
-				// BackUpCode acts as a unique key. A second save with the same code is ignored,
-				// not updated.
-				if (localCollent.Count(c => c.BackUpCode == data.BackUpCode) == 0)
+				using (var db = GetLocalhostDB())
 				{
-					localCollent.Insert(data);
+					var localCollent = db.GetCollection<BackUpConvention>();
+					// BackUpCode acts as a unique key. A second save with the same code is ignored,
+					// not updated.
+					if (localCollent.Count(c => c.BackUpCode == data.BackUpCode) == 0)
+					{
+						localCollent.Insert(data);
+					}
 				}
 			}
 			catch (Exception)
@@ -2034,9 +2062,11 @@ namespace BELRETIA.DB.Library
 			
 			try
 			{
-				var db = GetLocalhostDB();
-				var localCollent = db.GetCollection<BackUpConvention>();
-				result = localCollent.FindOne(c => c.BackUpCode == BackUpCode);
+				using (var db = GetLocalhostDB())
+				{
+					var localCollent = db.GetCollection<BackUpConvention>();
+					result = localCollent.FindOne(c => c.BackUpCode == BackUpCode);
+				}
 			}
 			catch (Exception)
 			{
@@ -2049,9 +2079,11 @@ namespace BELRETIA.DB.Library
 		{
 			try
 			{
-				var db = GetLocalhostDB();
-				var localCollent = db.GetCollection<BackUpConvention>();
-				localCollent.Update(data);
+				using (var db = GetLocalhostDB())
+				{
+					var localCollent = db.GetCollection<BackUpConvention>();
+					localCollent.Update(data);
+				}
 			}
 			catch (Exception)
 			{
@@ -2062,10 +2094,12 @@ namespace BELRETIA.DB.Library
 		{
 			try
 			{
-				var db = GetLocalhostDB();
-				var localCollent = db.GetCollection<BackUpConvention>();
-				// Conventions created before the given date are removed.
-				localCollent.DeleteMany(c => c.CreateTime<over_date);
+				using (var db = GetLocalhostDB())
+				{
+					var localCollent = db.GetCollection<BackUpConvention>();
+					// Conventions created before the given date are removed.
+					localCollent.DeleteMany(c => c.CreateTime<over_date);
+				}
 			}
 			catch (Exception)
 			{

@@ -369,8 +369,7 @@ namespace BELRETIA.DB.Library
         public static double GetDBSize(string db_name)
         {
             // Returns megabytes. A failure of any kind, including a missing database, yields 0,
-            // which is indistinguishable from an empty result. The connection is not closed on
-            // success.
+            // which is indistinguishable from an empty result.
             var conn = new SqlConnection(AutoBackConfig.Connstring);
             try
             {
@@ -382,6 +381,7 @@ namespace BELRETIA.DB.Library
                 SqlCommand sqlCommand = new SqlCommand(QueryStr, conn);
                 conn.Open();
                 double size = Convert.ToDouble(sqlCommand.ExecuteScalar());
+                conn.Close();
                 return size;
             }
             catch (Exception)
@@ -484,9 +484,9 @@ namespace BELRETIA.DB.Library
                 else
                 {
                     // The log is truncated under SIMPLE recovery to a target of 11 MB, then the
-                    // database is switched to FULL, even if it was not FULL before. This breaks
-                    // the log backup chain.
-                    QueryStr = "USE  @p1\r\ndeclare  @DB_LOG nvarchar(300)   \r\nselect @DB_LOG=name from SYS.database_files where type_desc='LOG'  \r\nUSE [master] \r\nALTER DATABASE @p1 SET RECOVERY SIMPLE WITH NO_WAIT \r\nALTER DATABASE @p1 SET RECOVERY SIMPLE \r\nUSE @p1 \r\nDBCC SHRINKFILE (@DB_LOG , 11, TRUNCATEONLY) \r\nALTER DATABASE @p1 SET RECOVERY FULL WITH NO_WAIT \r\nALTER DATABASE @p1 SET RECOVERY FULL";
+                    // database goes back to the recovery model it had before (a SIMPLE one stays
+                    // SIMPLE).
+                    QueryStr = "USE  @p1\r\ndeclare  @DB_LOG nvarchar(300)   \r\ndeclare  @RECOVERY nvarchar(60)   \r\nselect @DB_LOG=name from SYS.database_files where type_desc='LOG'  \r\nselect @RECOVERY=recovery_model_desc from sys.databases where database_id=DB_ID()  \r\nUSE [master] \r\nALTER DATABASE @p1 SET RECOVERY SIMPLE WITH NO_WAIT \r\nALTER DATABASE @p1 SET RECOVERY SIMPLE \r\nUSE @p1 \r\nDBCC SHRINKFILE (@DB_LOG , 11, TRUNCATEONLY) \r\nIF @RECOVERY='FULL' ALTER DATABASE @p1 SET RECOVERY FULL WITH NO_WAIT \r\nIF @RECOVERY='BULK_LOGGED' ALTER DATABASE @p1 SET RECOVERY BULK_LOGGED WITH NO_WAIT";
 
                     QueryStr = QueryStr.Replace("@p1", QuoteName(dbname));
                 }

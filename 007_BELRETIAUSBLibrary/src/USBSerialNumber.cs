@@ -86,23 +86,26 @@ namespace BELRETIA.USB.Library
         }
 
         /// <summary>
-        /// The partition identifier is computed and then discarded. The value returned comes from
-        /// the first Win32_DiskDrive enumerated once diskName matches a logical disk.
+        /// The value returned comes from the Win32_DiskDrive whose Name is the physical drive of the
+        /// partition that holds diskName.
         /// </summary>
         public string GetDiskSN(string diskName)
         {
-            ManagementObjectSearcher mos = new ManagementObjectSearcher("SELECT * FROM Win32_LogicalDiskToPartition");
+            using (ManagementObjectSearcher mos = new ManagementObjectSearcher("SELECT * FROM Win32_LogicalDiskToPartition"))
             foreach (ManagementObject mo in mos.Get())
             {
                 var dependent = getValueInQuotes(mo["Dependent"].ToString());
-                getValueInQuotes(mo["Antecedent"].ToString()).Split(',')[0].Remove(0, 6).Trim();
+                var partitionIdentifier = getValueInQuotes(mo["Antecedent"].ToString()).Split(',')[0].Remove(0, 6).Trim();
 
                 if (dependent == diskName)
                 {
-                    ManagementObjectSearcher mos2 = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
+                    using (ManagementObjectSearcher mos2 = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive"))
                     foreach (ManagementObject mo2 in mos2.Get())
                     {
-                        return parseSerialFromDeviceID2(mo2["PNPDeviceID"].ToString());
+                        if (mo2["Name"].ToString() == @"\\.\PHYSICALDRIVE" + partitionIdentifier)
+                        {
+                            return parseSerialFromDeviceID2(mo2["PNPDeviceID"].ToString());
+                        }
                     }
                 }
             }
@@ -222,8 +225,12 @@ namespace BELRETIA.USB.Library
                 if (drive.DriveType.ToString() == "Removable")
                 {
                     // The serial lookup runs before the free-space read, so a drive whose lookup
-                    // throws makes this method throw, not return 0.
-                    var 序列号 = getSerialNumberFromDriveLetter(drive.ToString().Substring(0, 2)).Trim();
+                    // throws makes this method throw, not return 0. Only the key's drive counts.
+                    var 序列号 = (getSerialNumberFromDriveLetter(drive.ToString().Substring(0, 2)) ?? "").Trim();
+                    if (!是否账友宝(序列号))
+                    {
+                        continue;
+                    }
                     try
                     {
                         return drive.AvailableFreeSpace;
