@@ -76,6 +76,14 @@ namespace BackEnd.Tests
             Assert.Equal(-3, record.RemoteFileState);
             Assert.Equal("备份文件已删除", record.Remark);
             Assert.Null(LiteDBHelper.GetServerFileInfoById(gone.id));
+
+            // a server that does not answer: given up after twenty failed asks
+            var unanswered = Queue("e.bak", 1, "x");
+            unanswered.ServerHost = "127.0.0.2";
+            LiteDBHelper.UpdateServerFileInfo(unanswered);
+            for (var i = 0; i <= 20; i++) Assert.False((bool)Run("GetBackUpServerFileInfo", unanswered.id));
+            Assert.Equal(-6, LiteDBHelper.GetRecordById(unanswered.RecordId).RemoteFileState);
+            Assert.Null(LiteDBHelper.GetServerFileInfoById(unanswered.id));
         }
 
         [Fact]
@@ -106,6 +114,10 @@ namespace BackEnd.Tests
             Assert.Equal("0123", File.ReadAllText(local + "c.bak"));
             Assert.Equal(1, LiteDBHelper.GetServerFileInfoById(info.id).PartNumber);
             server.BadParts.Clear();
+            server.RefusedParts.Add(2);
+            Run("GetServerFilePart", info.id);
+            Assert.Equal("0123", File.ReadAllText(local + "c.bak"));
+            server.RefusedParts.Clear();
             Run("GetServerFilePart", info.id);
             Assert.Equal("0123456789", File.ReadAllText(local + "c.bak"));
         }

@@ -169,6 +169,35 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void MonthlyNextTimeAndIntervalStartOfNoLength()
+        {
+            var service = new WinService();
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            Func<DateTime, DateTime> next = now =>
+            {
+                typeof(WinService).GetMethod("GetNextBackUpTime", flags).Invoke(service, new object[] { true, now, false });
+                return BELRETIA.DB.Library.LiteDBHelper.GetNextBackUpTimeLastOne().NextBackUpdateTime;
+            };
+            // the 31st runs in the months that have it
+            AutoBackConfig.UpdateAutoBackConfig("M1", false);
+            AutoBackConfig.UpdateAutoBackConfig("M3", true);
+            AutoBackConfig.UpdateAutoBackConfig("M3_1", 31);
+            AutoBackConfig.UpdateAutoBackConfig("M3_2", 8);
+            AutoBackConfig.UpdateAutoBackConfig("M3_3", 0);
+            Assert.Equal(new DateTime(2026, 5, 31, 8, 0, 0), next(new DateTime(2026, 4, 10, 9, 0, 0)));
+            Assert.Equal(new DateTime(2026, 7, 31, 8, 0, 0), next(new DateTime(2026, 5, 31, 9, 0, 0)));
+
+            // an interval of no length fails to start, also after an interval run
+            AutoBackConfig.UpdateAutoBackConfig("M3", false);
+            AutoBackConfig.UpdateAutoBackConfig("M4_1", 0);
+            AutoBackConfig.UpdateAutoBackConfig("M4_2", 0);
+            BELRETIA.DB.Library.LiteDBHelper.SaveLastBackUpTime(BELRETIA.DB.Library.BackUpRule.间隔时间备份, DateTime.Now.AddHours(-1));
+            var start = System.Threading.Tasks.Task.Run(() => (string)typeof(WinService).GetMethod("LoopBackUpDataBase", flags).Invoke(service, new object[] { false }));
+            Assert.True(start.Wait(10000));
+            Assert.StartsWith("启动失败", start.Result);
+        }
+
+        [Fact]
         public void StartUpKeepsTheTenNewestLogFiles()
         {
             Directory.CreateDirectory(Base + "Logs");
@@ -189,11 +218,15 @@ namespace BackEnd.Tests
             File.WriteAllText(from + "a.bak", "backup");
             var ready = new BELRETIA.DB.Library.CloudFileInfo { id = Guid.NewGuid(), IsPlus = true, State = -2, BackupRecordId = Guid.NewGuid(), FromPath = from, BackupName = "a.bak", FileDirectory = to, FilePath = to + "a.zip", CreateTime = DateTime.Now };
             var lost = new BELRETIA.DB.Library.CloudFileInfo { id = Guid.NewGuid(), IsPlus = true, State = -2, BackupRecordId = Guid.NewGuid(), FromPath = from, BackupName = "gone.bak", FileDirectory = to, FilePath = to + "gone.zip", CreateTime = DateTime.Now };
-            BELRETIA.DB.Library.LiteDBHelper.InsertCloudFileInfo(new System.Collections.Generic.List<BELRETIA.DB.Library.CloudFileInfo> { ready, lost });
+            // the newest first: an entry without a backup record
+            File.WriteAllText(from + "b.bak", "backup");
+            var unlinked = new BELRETIA.DB.Library.CloudFileInfo { id = Guid.NewGuid(), IsPlus = true, State = -2, FromPath = from, BackupName = "b.bak", FileDirectory = to, FilePath = to + "b.zip", CreateTime = DateTime.Now.AddMinutes(1) };
+            BELRETIA.DB.Library.LiteDBHelper.InsertCloudFileInfo(new System.Collections.Generic.List<BELRETIA.DB.Library.CloudFileInfo> { ready, lost, unlinked });
 
             typeof(WinService).GetMethod("ZipBackupFile", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(new WinService(), null);
 
             Assert.True(Stands.Until(() => BELRETIA.DB.Library.LiteDBHelper.GetCloudInfo(lost.id).State == -1 && BELRETIA.DB.Library.LiteDBHelper.GetCloudInfo(ready.id).State == 0));
+            Assert.Equal(0, BELRETIA.DB.Library.LiteDBHelper.GetCloudInfo(unlinked.id).State);
             using (var zip = ZipFile.Read(to + "a.zip")) Assert.NotNull(zip["a.bak"]);
         }
 

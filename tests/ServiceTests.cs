@@ -157,6 +157,10 @@ namespace BackEnd.Tests
             Assert.Equal("", state.BELRETIADriveName);
             Assert.False(Wcf().GetBELRETIAState().BELRETIAState);
             Assert.True(run.FetchedAtStart);
+            // a page of another origin in a browser does not get to read the answer
+            var request = System.Net.WebRequest.Create("http://127.0.0.1:8735/BELRETIAService/?sign=GetBELRETIAState");
+            request.Headers["Origin"] = "http://localhost:9";
+            using (var response = request.GetResponse()) Assert.Null(response.Headers["Access-Control-Allow-Origin"]);
         }
 
         [Fact]
@@ -207,6 +211,12 @@ namespace BackEnd.Tests
         {
             Set("P7", true);
             StartIntervalTask();
+            // a run with no pending schedule record still ends as the code says
+            for (NextBackUpTime pending; (pending = LiteDBHelper.GetNextBackUpTimeLastOne()) != null; LiteDBHelper.DeleteNextBackupTimeOverDate())
+            {
+                pending.CreateTime = DateTime.Today.AddDays(-40);
+                LiteDBHelper.UpdateNextBackUpTime(pending);
+            }
             Assert.Equal("ok", run.Sign("RunStartBackUpMethod"));
             Assert.True(Stands.Until(() => run.Vendor.CallsTo("SendBELRETIABackUpFailMessage").Any(c => c.Form["failcause"] == "账友通未连接")));
             Assert.True(Stands.Until(() => client.Calls.Any(c => c.Url.Contains("sign=PlayBackUpFailSound"))));

@@ -1427,7 +1427,7 @@ namespace BELRETIA.DB.Library
 			{
 				return false;
 			}
-			finally { }
+			finally { db.Dispose(); }
 		}
 
 		/// <summary>
@@ -1453,7 +1453,7 @@ namespace BELRETIA.DB.Library
 			{
 				return false;
 			}
-			finally { }
+			finally { db.Dispose(); }
 		}
 
 		/// <summary>
@@ -1481,7 +1481,7 @@ namespace BELRETIA.DB.Library
 			{
 				return new List<CloudFileInfo>();
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		/// <summary>
@@ -1509,7 +1509,7 @@ namespace BELRETIA.DB.Library
 			{
 				return new List<CloudFileInfo>();
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		/// <summary>
@@ -1538,7 +1538,7 @@ namespace BELRETIA.DB.Library
 			{
 				return new List<CloudFileInfo>();
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		/// <summary>
@@ -1559,7 +1559,7 @@ namespace BELRETIA.DB.Library
 			{
 				return null;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		/// <summary>
@@ -1580,7 +1580,7 @@ namespace BELRETIA.DB.Library
 			{
 				return null;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 		/// <summary>
 		/// 获取指定记录ID的文件详情（云端上传记录ID）
@@ -1600,7 +1600,7 @@ namespace BELRETIA.DB.Library
 			{
 				return null;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		/// <summary>
@@ -1621,7 +1621,7 @@ namespace BELRETIA.DB.Library
 			{
 				return new List<CloudFileInfo>();
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		/// <summary>
@@ -1651,7 +1651,7 @@ namespace BELRETIA.DB.Library
 			{
 				return 0;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		/// <summary>
@@ -1704,7 +1704,7 @@ namespace BELRETIA.DB.Library
 			{
 				return 0;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		/// <summary>
@@ -1729,7 +1729,7 @@ namespace BELRETIA.DB.Library
 			{
 				return false;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		/// <summary>
@@ -1757,7 +1757,7 @@ namespace BELRETIA.DB.Library
 			{
 				return false;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 
 		/// <summary>
@@ -1780,7 +1780,7 @@ namespace BELRETIA.DB.Library
 			{
 				return false;
 			}
-			finally { }
+			finally { db?.Dispose(); }
 		}
 		#endregion
 

@@ -231,13 +231,16 @@ namespace BELRETIA.WinService
                 {
                     UpdateBackUpRecordTaskState(ZYTSN_Temp, uLastBackUpRecord.Code, 1);
                 }
+                else
+                {
+                    // No pending record: this run's messages carry an empty Code.
+                    uLastBackUpRecord = new NextBackUpTime();
+                }
 
                 // This five-second pause comes between the server status update and the local
                 // convention lookup.
                 Thread.Sleep(5000);
 
-                // uLastBackUpRecord is dereferenced here without a null check. If it is null, the
-                // outer catch handles this run.
                 var backUpConvention = LiteDBHelper.GetBackUpConvention(uLastBackUpRecord.Code);
                 if (backUpConvention != null)
                 {
@@ -849,9 +852,9 @@ namespace BELRETIA.WinService
         /// </summary>
         private void LoopResendMessage()
         {
-            // The list is replaced each time this method runs. Queued messages are read and
-            // changed both by the timer thread and by the send tasks, with no lock.
-            SendMessageList = new List<SendServerMessage>();
+            // The list is replaced each time this method runs. Queued messages are added by the
+            // send tasks and read by the timer thread; the collection locks each of its calls.
+            SendMessageList = new SynchronizedCollection<SendServerMessage>();
 
             ReSendMsgTimer = new System.Timers.Timer();
             // The timer is stopped while each pass runs and restarted in finally, so passes never

@@ -360,19 +360,22 @@ namespace BELRETIA.WinService
                     {
                         try
                         {
-                            // The constructor throws when M3_1 is past the end of this month, for
-                            // example 31 in April. The catch swallows that and leaves the time
-                            // unset.
-                            DateTime dt1 = new DateTime(now.Value.Year, now.Value.Month, acfg.M3_1, acfg.M3_2, acfg.M3_3, now.Value.Second);
-                            if (dt1 > now)
+                            // The run takes place only on day M3_1, so a month without that day,
+                            // such as April for the 31st, is skipped: the next time is the first
+                            // month from this one on that has the day, at a time still ahead.
+                            for (int i = 0; i <= 12; i++)
                             {
-                                nexttime.NextBackUpdateTime = dt1;
-                            }
-                            else
-                            {
-                                // AddMonths clamps to the last day of the target month, so the
-                                // 31st in January becomes the 28th or 29th in February.
-                                nexttime.NextBackUpdateTime = dt1.AddMonths(1);
+                                DateTime month = new DateTime(now.Value.Year, now.Value.Month, 1).AddMonths(i);
+                                if (acfg.M3_1 > DateTime.DaysInMonth(month.Year, month.Month))
+                                {
+                                    continue;
+                                }
+                                DateTime dt1 = new DateTime(month.Year, month.Month, acfg.M3_1, acfg.M3_2, acfg.M3_3, now.Value.Second);
+                                if (dt1 > now)
+                                {
+                                    nexttime.NextBackUpdateTime = dt1;
+                                    break;
+                                }
                             }
                         }
                         catch (Exception)
@@ -392,7 +395,7 @@ namespace BELRETIA.WinService
                     if (isStartTask == true)
                     {
                         //当客户端启动时，并且最后备份时间的备份规则为按间隔备份，同时备份时间后面加上间隔时间大于备份开始时间
-                        if (isFromClient == false && lastbackuptime != null && lastbackuptime.BackUpRule == BackUpRule.间隔时间备份)
+                        if (isFromClient == false && timespan > 0 && lastbackuptime != null && lastbackuptime.BackUpRule == BackUpRule.间隔时间备份)
                         {
                             // Step forward from the last backup in whole intervals until one is
                             // past now. For example, with last 08:00, a 90-minute interval and now
@@ -401,8 +404,6 @@ namespace BELRETIA.WinService
                             int n = 1;
                             while (true)
                             {
-                                // If timespan is 0 the condition never changes, and the loop never
-                                // ends.
                                 if (lastbackuptime.LastBackUpdateTime.AddMinutes(n * timespan) > now)
                                 {
                                     // Convert.ToInt32 on the millisecond gap limits it to about
@@ -823,9 +824,8 @@ namespace BELRETIA.WinService
                         }
                     }
                 }
-                // This is three months after today, so the date test below covers all records up
-                // to that point.
-                DateTime overdate = DateTime.Today.AddMonths(3);
+                // Three months before today: only records older than that are deleted.
+                DateTime overdate = DateTime.Today.AddMonths(-3);
                 // The 100 newest records by BackUpTimer are kept. All others that pass the date
                 // test have their records deleted.
                 var t1 = records.Take(100).Select(c => c.Id).ToList();

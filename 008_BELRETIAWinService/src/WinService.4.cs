@@ -281,17 +281,16 @@ namespace BELRETIA.WinService
                                         // so it is recorded even if the task has not begun yet.
                                         LiteDBHelper.UpdateCloudFile(cloud);
 
+                                        // The id is added before StartNew, so a second loop pass
+                                        // cannot pick the same record before the task starts.
+                                        UploadBackupCloudId.Add(cloud.id); //这里用一个列表来控制同时刻一个文件的异步上传
+
                                         //开始上传文件
                                         System.Threading.Tasks.Task.Factory.StartNew((obj) =>
                                         {
                                             CloudFileInfo cfi = (CloudFileInfo)obj;
                                             try
                                             {
-                                                // The id is added inside the task, not before
-                                                // StartNew. A second loop pass that runs before the
-                                                // task starts could therefore still pick the same
-                                                // record.
-                                                UploadBackupCloudId.Add(cfi.id); //这里用一个列表来控制同时刻一个文件的异步上传
 
                                                 //这里获取最新的机型对应账号信息(记录已创建状态但不出现确切的账号信息，则采用公网账号上传)
                                                 string bucketName = "";
@@ -312,7 +311,7 @@ namespace BELRETIA.WinService
                                                     publicID = RsaHelper.RSADecrypt(Properties.Resources.RSAPrivateKey, BELRETIACloudId);
                                                     publicKey = RsaHelper.RSADecrypt(Properties.Resources.RSAPrivateKey, BELRETIACloudKey);
                                                     if (cfi.ObjectName.EndsWith(".zip"))
-                                                        fileName = ZYTSN_Temp + "/" + cfi.BackupName.Replace(ZYTSN_Temp, "").Replace("_" + cfi.DbName + "_", "").Substring(0, cfi.BackupName.Length - 4) + ".zip";
+                                                        fileName = ZYTSN_Temp + "/" + cfi.BackupName.Substring(0, cfi.BackupName.Length - 4).Replace(ZYTSN_Temp, "").Replace("_" + cfi.DbName + "_", "") + ".zip";
                                                     else
                                                         fileName = ZYTSN_Temp + "/" + cfi.BackupName;
 
@@ -354,21 +353,21 @@ namespace BELRETIA.WinService
                                                                     break;
                                                                 }
                                                             }
-                                                            // This whole branch already runs only when Category
-                                                            // is not 1, so this check is satisfied whenever
-                                                            // Category is 2.
-                                                            if (cfi.Category == 2)//zyt账号
+                                                        }
+                                                        // This whole branch already runs only when Category
+                                                        // is not 1, so this check is satisfied whenever
+                                                        // Category is 2.
+                                                        if (cfi.Category == 2)//zyt账号
+                                                        {
+                                                            if (cfi.BackupRecordId.HasValue)
                                                             {
-                                                                if (cfi.BackupRecordId.HasValue)
-                                                                {
-                                                                    BackUpRecord br = LiteDBHelper.GetRecordById(cfi.BackupRecordId.Value);
+                                                                BackUpRecord br = LiteDBHelper.GetRecordById(cfi.BackupRecordId.Value);
 
-                                                                    if (br != null && br.IsUploadCloud)
-                                                                    {
-                                                                        br.YunBackUpName = fileName;
-                                                                        br.YunCreateTime = DateTime.Now;
-                                                                        LiteDBHelper.UpdateRecord(br);
-                                                                    }
+                                                                if (br != null && br.IsUploadCloud)
+                                                                {
+                                                                    br.YunBackUpName = fileName;
+                                                                    br.YunCreateTime = DateTime.Now;
+                                                                    LiteDBHelper.UpdateRecord(br);
                                                                 }
                                                             }
                                                         }
@@ -467,10 +466,14 @@ namespace BELRETIA.WinService
 
                                                         cfi.State = (int)CloudFileInfoState.YunPanUploadMsgFailedAndDeleteBackUp;//30;
                                                         cfi.ComplateTime = DateTime.Now;
-                                                        // This delete is not wrapped in try/catch. If it
-                                                        // throws, the outer catch releases the id but never
-                                                        // saves state 30.
-                                                        File.Delete(cfi.FilePath);
+                                                        try
+                                                        {
+                                                            File.Delete(cfi.FilePath);
+                                                        }
+                                                        catch (Exception err)
+                                                        {
+                                                            Log.WriteLog("OSS失败后删除压缩文件失败:" + cfi.ObjectName + "," + err.Message, false);
+                                                        }
                                                         LiteDBHelper.UpdateCloudFile(cfi);
                                                     }
                                                     else
@@ -478,10 +481,14 @@ namespace BELRETIA.WinService
                                                         LiteDBHelper.UpdateCloudFile(cfi);
                                                     }
                                                 }
-                                                // The final state is pushed to the server in a
-                                                // separate task. It only posts while ServerState is
-                                                // not 3.
-                                                UpdateBackUpOSSServerStatus(cfi.id);
+                                                // The final state (20 or 30) is pushed to the server
+                                                // in a separate task. It only posts while ServerState
+                                                // is not 3. A failed attempt that is retried keeps
+                                                // its zip and pushes nothing.
+                                                if (cfi.State != (int)CloudFileInfoState.YunPanStartUploadMsg)
+                                                {
+                                                    UpdateBackUpOSSServerStatus(cfi.id);
+                                                }
                                                 // The id is released only after the record has been
                                                 // saved, so the next loop pass cannot start a second
                                                 // upload of the same file.
@@ -542,6 +549,8 @@ namespace BELRETIA.WinService
 
                             }
 
+                            // Each pass waits before the next, so uploads still running are not polled without pause.
+                            System.Threading.Thread.Sleep(5000);
                         }
                         return;
                     }

@@ -38,9 +38,8 @@ namespace BELRETIA.WinService
                         // the future is skipped this round.
                         if (item.AgeinZipDate != null && item.AgeinZipDate > DateTime.Now) continue;
 
-                        // BackupRecordId is read with .Value, so an entry without a record id
-                        // throws here and ends the whole loop through the outer catch.
-                        var record = LiteDBHelper.GetRecordById(item.BackupRecordId.Value);
+                        // An entry without a record id has no linked record.
+                        var record = item.BackupRecordId.HasValue ? LiteDBHelper.GetRecordById(item.BackupRecordId.Value) : null;
 
                         if (item.IsPlus)
                         {
@@ -190,19 +189,19 @@ namespace BELRETIA.WinService
                                             //标准版记录存在
                                             if (record.IsCompressBackUpFile != null && record.IsCompressBackUpFile.Value && record.DbBackUpName != "" && !record.DbBackUpName.ToLower().EndsWith(".zip"))
                                             {
-                                                // 先删备份文件
-                                                if (File.Exists(BELRETIADrivePath + "data\\" + item.BackupName))
-                                                {
-                                                    try { File.Delete(BELRETIADrivePath + "data\\" + item.BackupName); } catch (Exception ex) { Log.WriteLog("标准版删除备份文件异常:" + ex.Message); }
-                                                }
-
-                                                //再移动压缩文件到账友通
+                                                //移动压缩文件到账友通
                                                 try
                                                 {
                                                     // Copy overwrites, so a repeated run after a partial
                                                     // copy still ends with the full archive under
                                                     // ObjectName.
                                                     File.Copy(item.FilePath, BELRETIADrivePath + "data\\" + item.ObjectName, true);
+
+                                                    // 复制成功后再删备份文件：复制失败时账友通上仍保留备份文件
+                                                    if (File.Exists(BELRETIADrivePath + "data\\" + item.BackupName))
+                                                    {
+                                                        try { File.Delete(BELRETIADrivePath + "data\\" + item.BackupName); } catch (Exception ex) { Log.WriteLog("标准版删除备份文件异常:" + ex.Message); }
+                                                    }
 
                                                     record.DbBackUpName = item.ObjectName;
                                                     // The record is renamed only after the copy
@@ -219,8 +218,7 @@ namespace BELRETIA.WinService
                                                 finally
                                                 {
                                                     // The size is refreshed in finally as well, so
-                                                    // device usage is re-read even when the copy failed
-                                                    // after the raw file was deleted.
+                                                    // device usage is re-read even when the copy failed.
                                                     RefereshBELRETIASize();
                                                 }
 

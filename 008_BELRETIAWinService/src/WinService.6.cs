@@ -150,7 +150,7 @@ namespace BELRETIA.WinService
                                     {
                                         try
                                         {
-                                            File.Delete(tempZipFullName + cloudInfo.BackupName);
+                                            File.Delete(tempZipFullName + item.FileName);
                                         }
                                         catch (Exception ex)
                                         {
@@ -280,7 +280,7 @@ namespace BELRETIA.WinService
                                             {
                                                 try
                                                 {
-                                                    File.Delete(tempZipFullName + cloudInfo.BackupName);
+                                                    File.Delete(tempZipFullName + item.FileName);
                                                 }
                                                 catch (Exception ex)
                                                 {
@@ -350,7 +350,7 @@ namespace BELRETIA.WinService
                                     {
                                         try
                                         {
-                                            File.Delete(tempZipFullName + cloudInfo.BackupName);
+                                            File.Delete(tempZipFullName + item.FileName);
                                         }
                                         catch (Exception ex)
                                         {
@@ -415,7 +415,7 @@ namespace BELRETIA.WinService
                                     {
                                         try
                                         {
-                                            File.Delete(tempZipFullName + cloudInfo.BackupName);
+                                            File.Delete(tempZipFullName + item.FileName);
                                         }
                                         catch (Exception ex)
                                         {

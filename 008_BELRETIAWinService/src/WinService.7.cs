@@ -473,14 +473,11 @@ namespace BELRETIA.WinService
                         LiteDBHelper.UpdateRecord(info.RecordId, "IsWrited", true);
                         LiteDBHelper.DeleteServerFileInfo(info.id);
                     }
-                    else if (msg.StartsWith("分割文件异常"))
+                    else if (msg.StartsWith("分割文件异常") && info.GetFileInfoTime < 150)
                     {
-                        //此时有记录,则查看记录错误次数,若小于150则重试
-                        if (info.GetFileInfoTime < 150)
-                        {
-                            info.GetFileInfoTime++;
-                            LiteDBHelper.UpdateServerFileInfo(info);
-                        }
+                        //此时有记录,则查看记录错误次数,若小于150则重试（到150次后按下面的同步失败处理）
+                        info.GetFileInfoTime++;
+                        LiteDBHelper.UpdateServerFileInfo(info);
                     }
                     else if (info.GetFileInfoTime >= 150 || (info.CreateTime.HasValue && info.CreateTime.Value.AddDays(7) < DateTime.Now))
                     {
@@ -513,6 +510,11 @@ namespace BELRETIA.WinService
                     LiteDBHelper.UpdateRecord(info.RecordId, "Remark", "同步备份文件失败");
                     LiteDBHelper.UpdateRecord(info.RecordId, "IsWrited", true);
                     LiteDBHelper.DeleteServerFileInfo(info.id);
+                }
+                else
+                {
+                    info.GetFileInfoTime++;
+                    LiteDBHelper.UpdateServerFileInfo(info);
                 }
                 return false;
             }
@@ -632,6 +634,7 @@ namespace BELRETIA.WinService
                                                 Log.WriteLog("删除不完整文件异常:" + ex2.Message);
                                             }
                                         }
+                                        break;
                                     }
                                 }
                                 else
@@ -666,15 +669,19 @@ namespace BELRETIA.WinService
                         {
                             Log.WriteLog("远程文件不存在:" + ex.Message);
                         }
+                        break;
                     }
                     else
                     {
                         Log.WriteLog($"拉取远程备份文件{_fullName}第{i}片文件返回信息:{wc.ResponseHeaders["msg"]}");
+                        break;
                     }
                 }
                 catch (Exception ex)
                 {
+                    // A part that is not had stops the pull, so no later part is appended before it.
                     Log.WriteLog($"拉取远程备份文件{_fullName}第{i}片文件异常:{ex.Message}");
+                    break;
                 }
             }
             if (isiscompleted)

@@ -451,7 +451,6 @@ namespace BELRETIA.WinService
                         }
 
                         context.Response.StatusCode = 200;
-                        context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
                         context.Response.ContentType = return_contenttype;
                         context.Response.ContentEncoding = System.Text.Encoding.UTF8;
                         var responseData = System.Text.Encoding.UTF8.GetBytes(return_result);

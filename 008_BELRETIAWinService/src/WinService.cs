@@ -218,7 +218,7 @@ bool DBState { get; set; }
         /// </summary>
         string DBConnString { get; set; }
 
-        public List<SendServerMessage> SendMessageList { get; set; }
+        public SynchronizedCollection<SendServerMessage> SendMessageList { get; set; }
 
         
 
@@ -250,7 +250,7 @@ bool DBState { get; set; }
 
         System.Timers.Timer ReSendMsgTimer = new System.Timers.Timer();
 
-        List<Guid> UploadBackupCloudId = new List<Guid>();
+        SynchronizedCollection<Guid> UploadBackupCloudId = new SynchronizedCollection<Guid>();
 
         private System.Timers.Timer UploadBackupCloudSyncTimer;
 
@@ -318,6 +318,10 @@ bool DBState { get; set; }
             {
                 ClientStateTimer.Stop();
                 ClientStateTimer.Dispose();
+            }
+            if (WCFServiceHost != null)
+            {
+                WCFServiceHost.Close();
             }
             // The stop state is sent after the timers are stopped.
             SendBELRETIAOnlineState(OnlineStatus.服务停止);
@@ -390,12 +394,17 @@ bool DBState { get; set; }
             DeleteCloudZipFile();
         }
 
+        /// <summary>
+        /// The WCF host that StartWCFService opens; OnStop closes it.
+        /// </summary>
+        ServiceHost WCFServiceHost;
+
         private void StartWCFService()
         {
             //创建将服务寄宿到 Windows 服务中所需的 ServiceHost 
-            ServiceHost host = new ServiceHost(typeof(WCFService));
+            WCFServiceHost = new ServiceHost(typeof(WCFService));
             //填充目录，并打开宿主
-            host.Open();
+            WCFServiceHost.Open();
         }
 
 
@@ -600,7 +609,7 @@ bool DBState { get; set; }
                                 + ",微信提醒:" + (localConfigAuto.P7 == true ? "启用" : "未启用")
                                 + "语音提醒:" + ((localConfigAuto.P9 == null ? false : (bool)localConfigAuto.P9) ? "启用" : "未启用")
                                 + ", 同步至云盘:" + (localConfigAuto.P6 == true ? "启用" : "未启用")
-                                + ", 云盘清理:" + ((localConfigAuto.P8 == null ? false : (bool)localConfigAuto.P8) ? "启用" : "清理");
+                                + ", 云盘清理:" + ((localConfigAuto.P8 == null ? false : (bool)localConfigAuto.P8) ? "启用" : "未启用");
 
                             var tempdata = BELRETIA.Config.Library.AutoBackConfig.GetSelectDB();
                             if (tempdata != null)
@@ -1000,13 +1009,13 @@ bool DBState { get; set; }
                     LastBackUpTime lastBackupTime = LiteDBHelper.GetLastBackUpTime();
                     int minuts = config.M4_1 * 60 + config.M4_2;
 
-                    if (!isFromClient && lastBackupTime != null && lastBackupTime.BackUpRule == BackUpRule.间隔时间备份)
+                    if (!isFromClient && minuts > 0 && lastBackupTime != null && lastBackupTime.BackUpRule == BackUpRule.间隔时间备份)
                     {
                         // Step forward from the last interval backup in whole periods until the
                         // first time still in the future, so a restart keeps the original
                         // schedule. Example: last run 08:00, 90 minute period, now 10:10 gives
-                        // 08:00 + 180 min = 11:00, an interval of 50 minutes. If M4_1 and M4_2 are
-                        // both zero, no step ever passes now and this loop never ends.
+                        // 08:00 + 180 min = 11:00, an interval of 50 minutes. A period of zero takes
+                        // the branch below, whose interval of 0 fails the start.
                         for (int i = 1; ; i++)
                         {
                             if (lastBackupTime.LastBackUpdateTime.AddMinutes(i * minuts) > now)

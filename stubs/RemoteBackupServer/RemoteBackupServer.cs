@@ -28,6 +28,11 @@ namespace RemoteBackupServer
         /// </summary>
         public HashSet<int> BadParts { get; } = new HashSet<int>();
 
+        /// <summary>
+        /// Part numbers answered with a state other than 1 and no bytes; a test may add one.
+        /// </summary>
+        public HashSet<int> RefusedParts { get; } = new HashSet<int>();
+
         public List<string> Signs { get; } = new List<string>();
 
         public RemoteBackupServer(string folder, int port, string desKey = "DES_KEY3", int partSize = 1024 * 1024)
@@ -115,6 +120,12 @@ namespace RemoteBackupServer
             if (file == null)
             {
                 response.Headers["state"] = Enc("-1");
+                return new byte[0];
+            }
+            if (RefusedParts.Contains(number))
+            {
+                response.Headers["state"] = Enc("0");
+                response.Headers["msg"] = "part refused";
                 return new byte[0];
             }
             var all = File.ReadAllBytes(file);
