@@ -291,7 +291,6 @@ namespace BELRETIA.WinService
                                             CloudFileInfo cfi = (CloudFileInfo)obj;
                                             try
                                             {
-
                                                 //这里获取最新的机型对应账号信息(记录已创建状态但不出现确切的账号信息，则采用公网账号上传)
                                                 string bucketName = "";
                                                 string publicID = "";
