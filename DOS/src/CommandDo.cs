@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Collections;
 
 namespace DOS执行
 {
@@ -34,7 +33,7 @@ namespace DOS执行
            myProcess.StandardInput.AutoFlush = true;
            for (int i = 0; i < cmd.Length; i++ )
            {
-               myProcess.StandardInput.WriteLine(cmd[i].ToString());                  //使用myProcess.StandardInput写入命令
+               myProcess.StandardInput.WriteLine(cmd[i]);                  //使用myProcess.StandardInput写入命令
            }
        
            myProcess.StandardInput.WriteLine("exit");
@@ -53,8 +52,7 @@ namespace DOS执行
        /// <returns>true：表示关闭成功（但有的没有权限结束是关闭不成功的）；</returns>
        public static bool  CloseProcess(string ProcName) { 
              string str = ""; 
-             bool tempBtnCloseFlag = false;
-             ArrayList arr = new ArrayList(); 
+             bool isClosed = false;
              //枚举进程数组
              Process[] proc  = Process.GetProcesses(); 
              foreach (Process P in proc) 
@@ -63,8 +61,6 @@ namespace DOS执行
                 int start = str.IndexOf("(") + 1; 
                 int end = str.IndexOf(")"); 
                 str = str.Substring(start, end - start); 
-                //存储进程名到数组arr
-                arr.Add(str); 
                 //判断是否相同的进程名
                 if (str == ProcName) 
                 { 
@@ -73,12 +69,12 @@ namespace DOS执行
                     {
                         if (!P.CloseMainWindow()) 
                             P.Kill();
-                        tempBtnCloseFlag = true;
+                        isClosed = true;
                     }
                     catch { }
                 } 
              } 
-             return tempBtnCloseFlag;
+             return isClosed;
         }
     }
 }

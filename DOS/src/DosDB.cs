@@ -22,8 +22,8 @@ namespace DOS执行
                 processStartInfo.RedirectStandardInput = true;
                 processStartInfo.UseShellExecute = false;
 
-                Process processOutputConert = System.Diagnostics.Process.Start(processStartInfo);
-                StreamReader srOut = processOutputConert.StandardOutput;
+                Process process = Process.Start(processStartInfo);
+                StreamReader srOut = process.StandardOutput;
 
                 string strContent;
                 List<String> returnStr = new List<String>();
@@ -37,8 +37,8 @@ namespace DOS执行
                 }
 
 
-                processOutputConert.WaitForExit();
-                processOutputConert.Close();
+                process.WaitForExit();
+                process.Close();
                 srOut.Close();
                 return returnStr;
        
@@ -54,7 +54,7 @@ namespace DOS执行
 
             try 
 	        {	        
-		        System.Diagnostics.Process myprocess = new System.Diagnostics.Process();
+		        Process myprocess = new Process();
                 myprocess.StartInfo.FileName = "cmd.exe";
                 myprocess.StartInfo.UseShellExecute = false;
                 myprocess.StartInfo.RedirectStandardInput = true;

@@ -20,8 +20,7 @@ namespace DOS执行
            string  str = "";
            foreach (string item in DosDB.执行Dos命令("chkdsk",盘符))
 	        {
-                bool B = item.Contains("可用");
-                if (B)
+                if (item.Contains("可用"))
                 { 
                     str = item;
                     break;
@@ -53,8 +52,7 @@ namespace DOS执行
           
            if (File.Exists (旧地址) && 路径字符有效(旧地址) && 路径字符有效(新地址))
            {
-               string cmd;
-               cmd = "\"" + 旧地址 + "\"      \"" + 新地址 + "\"";
+               string cmd = "\"" + 旧地址 + "\"      \"" + 新地址 + "\"";
 
                return DosDB.执行不返回("move  " + cmd);
 
