@@ -118,14 +118,12 @@ namespace BRIVEVEL.MSSQL.Library
                 conn.Close();
                 return true;
             }
-            catch (SqlException e)
+            catch (SqlException)
             {
                 if (conn.State != ConnectionState.Closed)
                 {
                     conn.Close();
                 }
-
-                string err = e.Message;
 
                 return false;
             }
@@ -164,8 +162,6 @@ namespace BRIVEVEL.MSSQL.Library
                 {
                     conn.Close();
                 }
-
-                string err = e.Message;
 
                 if (throwException)
                 {
@@ -213,9 +209,8 @@ namespace BRIVEVEL.MSSQL.Library
                 cmd.ExecuteNonQuery();
                 return true;
             }
-            catch (SqlException e)
+            catch (SqlException)
             {
-                string err = e.Message;
                 return false;
             }
         }
@@ -248,13 +243,12 @@ namespace BRIVEVEL.MSSQL.Library
                 conn.Close();
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 if (conn.State != ConnectionState.Closed)
                 {
                     conn.Close();
                 }
-                string err = e.Message;
                 return false;
             }
         }
@@ -276,13 +270,12 @@ namespace BRIVEVEL.MSSQL.Library
                 conn.Close();
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 if (conn.State != ConnectionState.Closed)
                 {
                     conn.Close();
                 }
-                string err = e.Message;
                 return false;
             }
         }
@@ -300,13 +293,12 @@ namespace BRIVEVEL.MSSQL.Library
                 conn.Close();
                 return true;
             }
-            catch (SqlException e)
+            catch (SqlException)
             {
                 if (conn.State != ConnectionState.Closed)
                 {
                     conn.Close();
                 }
-                string err = e.Message;
                 return false;
             }
             catch (Exception)
@@ -345,7 +337,6 @@ namespace BRIVEVEL.MSSQL.Library
                 {
                     conn.Close();
                 }
-                string err = e.Message;
                 if (throwException)
                 {
                     throw e;
@@ -541,13 +532,12 @@ namespace BRIVEVEL.MSSQL.Library
                 conn.Close();
                 return ds.Tables[0];
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 if (conn.State != ConnectionState.Closed)
                 {
                     conn.Close();
                 }
-                string err = e.Message;
                 return new DataTable();
             }
         }
@@ -1134,14 +1124,14 @@ namespace BRIVEVEL.MSSQL.Library
             List<T> tResult = new List<T>();
             try
             {
-                Type T1 = typeof(T);
+                Type type = typeof(T);
                 // This GetTable overload returns an empty table on failure when throwExcption is
                 // false, and that gives an empty list.
                 DataTable dt = GetTable(sql, connString, throwExcption);
                 foreach (DataRow dr in dt.Rows)
                 {
-                    object obj = Activator.CreateInstance(T1);
-                    PropertyInfo[] ps = T1.GetProperties();
+                    object obj = Activator.CreateInstance(type);
+                    PropertyInfo[] ps = type.GetProperties();
                     foreach (PropertyInfo p in ps)
                     {
                         if (p.CanWrite)
@@ -1191,12 +1181,12 @@ namespace BRIVEVEL.MSSQL.Library
             List<T> tResult = new List<T>();
             try
             {
-                Type T1 = typeof(T);
+                Type type = typeof(T);
                 DataTable dt = GetTable(sql, param, connString, throwExcption);
                 foreach (DataRow dr in dt.Rows)
                 {
-                    object obj = Activator.CreateInstance(T1);
-                    PropertyInfo[] ps = T1.GetProperties();
+                    object obj = Activator.CreateInstance(type);
+                    PropertyInfo[] ps = type.GetProperties();
                     foreach (PropertyInfo p in ps)
                     {
                         if (p.CanWrite)
