@@ -97,11 +97,11 @@ namespace BackEnd.Tests
         public void CacheHelperSetGetRemove()
         {
             Assert.True(CacheHelper.SetMemoryCacheItem("k", "v"));
-            Assert.Equal("v", CacheHelper.GetMemoryCacheItme<string>("k"));
+            Assert.Equal("v", CacheHelper.GetMemoryCacheItem<string>("k"));
             Assert.True(CacheHelper.SetMemoryCacheItem("e", "v", DateTime.Now.AddSeconds(-1)));
-            Assert.Null(CacheHelper.GetMemoryCacheItme<string>("e"));
+            Assert.Null(CacheHelper.GetMemoryCacheItem<string>("e"));
             Assert.True(CacheHelper.RemoveMemoryCacheItem("k"));
-            Assert.Null(CacheHelper.GetMemoryCacheItme<string>("k"));
+            Assert.Null(CacheHelper.GetMemoryCacheItem<string>("k"));
         }
 
         [Fact]

@@ -13,7 +13,7 @@ namespace BRIVEVEL.Utility.Library
         /// <typeparam name="T">类型</typeparam>
         /// <param name="key">缓存名称</param>
         /// <returns>缓存实体</returns>
-        public static T GetMemoryCacheItme<T>(string key)
+        public static T GetMemoryCacheItem<T>(string key)
         {
             try
             {

@@ -62,16 +62,15 @@ namespace BRIVEVEL.Utility.Library
         public static int GetNowQuarter(DateTime date)
         {
             int quater = 0;
-            DateTime today = date;
-            if (today.Month >= 1 && today.Month <= 3)
+            if (date.Month >= 1 && date.Month <= 3)
             {
                 quater = 1;
             }
-            else if (today.Month >= 4 && today.Month <= 6)
+            else if (date.Month >= 4 && date.Month <= 6)
             {
                 quater = 2;
             }
-            else if (today.Month >= 7 && today.Month <= 9)
+            else if (date.Month >= 7 && date.Month <= 9)
             {
                 quater = 3;
             }

@@ -19,7 +19,7 @@ namespace BRIVEVEL.Utility.Library
             return server;
         }
 
-        public static void GethttOtherRequest(IAsyncResult AsyncResult)
+        public static void GetHttpOtherRequest(IAsyncResult AsyncResult)
         {
         }
     }

@@ -280,10 +280,6 @@ namespace BRIVEVEL.Utility.Library
                     bitmap.Save(thumbnailPath, ImageFormat.Jpeg);
                 }
             }
-            catch
-            {
-                throw;
-            }
             finally
             {
                 // The source image is disposed here even when the caller passed it in, so callers
