@@ -21,10 +21,10 @@ namespace BELRETIA.AutoBack.Client {
       // minimum of 10, so the minimum never exceeds the maximum.
       ThreadPool.SetMaxThreads(30, 30);
       ThreadPool.SetMinThreads(10, 10);
-      Init1(args);
+      RunAsAdministrator(args);
     }
 
-    private static void Init2(string[] args) {
+    private static void RunClient(string[] args) {
       Application.EnableVisualStyles();
       Application.SetCompatibleTextRenderingDefault(false);
 
@@ -36,7 +36,7 @@ namespace BELRETIA.AutoBack.Client {
       Application.Run(Client);
     }
 
-    private static void Init1(string[] args) {
+    private static void RunAsAdministrator(string[] args) {
       var windowsIdentity = WindowsIdentity.GetCurrent();
       if (windowsIdentity != null && new WindowsPrincipal(windowsIdentity).IsInRole(WindowsBuiltInRole.Administrator)) {
         bool result;
