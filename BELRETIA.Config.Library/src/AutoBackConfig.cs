@@ -229,7 +229,7 @@ namespace BELRETIA.Config.Library
             }
         }
 
-        static LiteDatabase GetDB2()
+        static LiteDatabase GetBELRETIAPathDB()
         {
             try
             {
@@ -265,23 +265,21 @@ namespace BELRETIA.Config.Library
             {
                 return null;
             }
-            finally
-            { }
         }
 
         static LiteDatabase GetDB()
         {
             try
             {
-                var p1 = AppDomain.CurrentDomain.BaseDirectory + "data\\";
-                if (!System.IO.Directory.Exists(p1))
+                var dataPath = AppDomain.CurrentDomain.BaseDirectory + "data\\";
+                if (!System.IO.Directory.Exists(dataPath))
                 {
-                    System.IO.Directory.CreateDirectory(p1);
+                    System.IO.Directory.CreateDirectory(dataPath);
                 }
 
 
                 ConnectionString cs = new ConnectionString { Connection = ConnectionType.Shared };
-                cs.Filename = p1 + "ConfigDB.db";
+                cs.Filename = dataPath + "ConfigDB.db";
                 var dbObj = new LiteDatabase(cs);
 
                 return dbObj;
@@ -290,8 +288,6 @@ namespace BELRETIA.Config.Library
             {
                 return null;
             }
-            finally
-            { }
         }
 
         public static LiteDatabase GetDB(string filePath)
@@ -722,8 +718,7 @@ namespace BELRETIA.Config.Library
                     }
                     else
                     {
-                        var str = System.IO.File.ReadAllText(connstringPath, Encoding.UTF8);
-                        _Connstring = str;
+                        _Connstring = System.IO.File.ReadAllText(connstringPath, Encoding.UTF8);
                     }
                 }
             }
@@ -743,10 +738,9 @@ namespace BELRETIA.Config.Library
         {
             try
             {
-                var configstr = connstring;
                 // The file is written before the cache is updated. If the write fails, the cached
                 // value stays as it was.
-                System.IO.File.WriteAllText(BELRETIAPath + "data\\pz.txt", configstr, Encoding.UTF8);
+                System.IO.File.WriteAllText(BELRETIAPath + "data\\pz.txt", connstring, Encoding.UTF8);
                 _Connstring = connstring;
             }
             catch (Exception ex)
