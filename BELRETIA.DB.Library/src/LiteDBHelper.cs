@@ -40,7 +40,6 @@ namespace BELRETIA.DB.Library
 			{
 				return null;
 			}
-			finally { }
 		}
 
 		private static LiteDatabase GetLocalhostDB()
@@ -63,7 +62,6 @@ namespace BELRETIA.DB.Library
 			{
 				return null;
 			}
-			finally { }
 		}
 
 		/// <summary>
@@ -93,10 +91,10 @@ namespace BELRETIA.DB.Library
 						var content = new BackUpDB();
 						content.BackUpRecord = new List<BackUpRecord>();
 						var json = JsonHelper.ObjectToJson(content);
-						byte[] buffer4 = Encoding.UTF8.GetBytes(json);
-						FileStream fs2 = new FileStream(jsonPath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
-						fs2.Write(buffer4, 0, buffer4.Length);
-						fs2.Close();
+						byte[] bytes = Encoding.UTF8.GetBytes(json);
+						FileStream fs = new FileStream(jsonPath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
+						fs.Write(bytes, 0, bytes.Length);
+						fs.Close();
 					}
 					catch (Exception ex) { }
 				}
@@ -129,7 +127,7 @@ namespace BELRETIA.DB.Library
 										// Upsert with a fresh Guid stores the item under a new key
 										// rather than its JSON Id, because FindById above has
 										// already shown that Id is absent.
-										var state = localBackCollention.Upsert(Guid.NewGuid(), item);
+										localBackCollention.Upsert(Guid.NewGuid(), item);
 									}
 								}
 							}
@@ -147,10 +145,10 @@ namespace BELRETIA.DB.Library
 						var content = new BackUpDB();
 						content.BackUpRecord = new List<BackUpRecord>();
 						var json = JsonHelper.ObjectToJson(content);
-						byte[] buffer4 = Encoding.UTF8.GetBytes(json);
-						FileStream fs2 = new FileStream(tempdoumentPath + "\\BELRETIAFiles\\Data\\AutoBackUpDB.json", FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
-						fs2.Write(buffer4, 0, buffer4.Length);
-						fs2.Close();
+						byte[] bytes = Encoding.UTF8.GetBytes(json);
+						FileStream fs = new FileStream(tempdoumentPath + "\\BELRETIAFiles\\Data\\AutoBackUpDB.json", FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
+						fs.Write(bytes, 0, bytes.Length);
+						fs.Close();
 					}
 					catch (Exception ex) { }
 				}
@@ -171,7 +169,7 @@ namespace BELRETIA.DB.Library
 									var lmodel = localBackCollention.FindAll().FirstOrDefault(c => (c.DbName == item.DbName && c.BackUpTimer == item.BackUpTimer) || (!String.IsNullOrEmpty(item.DbBackUpName) && c.DbBackUpName == item.DbBackUpName));
 									if (lmodel == null)
 									{
-										var state = localBackCollention.Upsert(Guid.NewGuid(), item);
+										localBackCollention.Upsert(Guid.NewGuid(), item);
 									}
 								}
 							}	
@@ -188,7 +186,7 @@ namespace BELRETIA.DB.Library
 			}
 		}
 
-		public static void Tess()
+		public static void TestReadRecords()
 		{
 			var belretiaBackupDB = GetDB();
 			try
@@ -259,17 +257,13 @@ namespace BELRETIA.DB.Library
 				}
 				var data = new BackUpDB();
 				localAutoBackUpList = list.Where(c => !String.IsNullOrEmpty(c.DbBackUpName)).ToList();
-				foreach (var item in localAutoBackUpList)
-				{
-					item.BackUpTimer = item.BackUpTimer;
-				}
 				data.BackUpRecord = localAutoBackUpList;
 				var json = JsonHelper.ObjectToJson(data);
-				byte[] buffer2 = Encoding.UTF8.GetBytes(json);
+				byte[] recordBytes = Encoding.UTF8.GetBytes(json);
 				// FileMode.Create truncates any existing file, so each call replaces the whole
 				// mirror rather than appending to it.
 				var fs = new FileStream(jsonPath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
-				fs.Write(buffer2, 0, buffer2.Length);
+				fs.Write(recordBytes, 0, recordBytes.Length);
 				fs.Close();
 
 				var doumentPath = BELRETIA.Config.Library.AutoBackConfig.GetAutoBackConfig().MyDocumentsPath;
@@ -282,16 +276,16 @@ namespace BELRETIA.DB.Library
 				data = new BackUpDB();
 				data.FailBackUpRecord = FailBackUpRecordList;
 				var failedJson = JsonHelper.ObjectToJson(data);
-				byte[] buffer3 = Encoding.UTF8.GetBytes(failedJson);
-				FileStream fs3 = new FileStream(doumentTempPath+"FailBackUpRecord.json", FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
-				fs3.Write(buffer3, 0, buffer3.Length);
-				fs3.Close();
+				byte[] failedBytes = Encoding.UTF8.GetBytes(failedJson);
+				FileStream failedFs = new FileStream(doumentTempPath+"FailBackUpRecord.json", FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
+				failedFs.Write(failedBytes, 0, failedBytes.Length);
+				failedFs.Close();
 
 				// The same UTF-8 bytes written to the install-path file are reused here, so both
 				// AutoBackUpDB.json copies hold identical content.
-				FileStream fs2 = new FileStream(doumentTempPath+"AutoBackUpDB.json", FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
-				fs2.Write(buffer2, 0, buffer2.Length);
-				fs2.Close();
+				FileStream documentFs = new FileStream(doumentTempPath+"AutoBackUpDB.json", FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
+				documentFs.Write(recordBytes, 0, recordBytes.Length);
+				documentFs.Close();
 			}
 			catch (Exception ex)
 			{
@@ -309,7 +303,7 @@ namespace BELRETIA.DB.Library
 		/// no directory creation for the install path. The install-path file is opened and
 		/// truncated before any data is read.
 		/// </summary>
-		public static void SaveOldData2()
+		public static void SaveDataToOldVersion()
 		{
 			var jsonPath = BELRETIAPath + "BELRETIAFiles\\Data\\AutoBackUpDB.json";
 			// The stream is opened before the try block, so a failure to open it propagates to the
@@ -322,7 +316,7 @@ namespace BELRETIA.DB.Library
 
 				// Reads the whole record collection once and rethrows on failure, so a database
 				// that cannot be read aborts this save before anything is written.
-				Tess();
+				TestReadRecords();
 				var belretiaBackupDB = GetDB();
 				var list = belretiaBackupDB.GetCollection<BackUpRecord>().FindAll().ToList();
 				belretiaBackupDB.Dispose();
@@ -341,14 +335,10 @@ namespace BELRETIA.DB.Library
 				}
 				var data = new BackUpDB();
 				localAutoBackUpList = list.Where(c => !String.IsNullOrEmpty(c.DbBackUpName)).ToList();
-				foreach (var item in localAutoBackUpList)
-				{
-					item.BackUpTimer = item.BackUpTimer;
-				}
 				data.BackUpRecord = localAutoBackUpList;
 				var json = JsonHelper.ObjectToJson(data);
-				byte[] buffer2 = Encoding.UTF8.GetBytes(json);
-				fs.Write(buffer2, 0, buffer2.Length);
+				byte[] recordBytes = Encoding.UTF8.GetBytes(json);
+				fs.Write(recordBytes, 0, recordBytes.Length);
 				fs.Close();
 
 				var doumentPath = BELRETIA.Config.Library.AutoBackConfig.GetAutoBackConfig().MyDocumentsPath;
@@ -432,20 +422,20 @@ namespace BELRETIA.DB.Library
 			var belretiaBackupDB = GetDB();
 
 			ILiteCollection<BackUpRecord> localBackCollention;
-			List<BackUpRecord> retutnResult;
+			List<BackUpRecord> records;
 			try
 			{
 				localBackCollention = belretiaBackupDB.GetCollection<BackUpRecord>();
 				// Skip 0 and limit int.MaxValue return every match, with no paging.
-				retutnResult = localBackCollention.Find(c => c.Remark == "已清理", 0, int.MaxValue).ToList();
+				records = localBackCollention.Find(c => c.Remark == "已清理", 0, int.MaxValue).ToList();
 			}
 			catch (Exception ex)
 			{
-				retutnResult = new List<BackUpRecord>();
+				records = new List<BackUpRecord>();
 			}
 			belretiaBackupDB?.Dispose();
 
-			return retutnResult;
+			return records;
 		}
 
 		public static BackUpRecord GetRecordById(Guid id)
@@ -765,7 +755,6 @@ namespace BELRETIA.DB.Library
 					if (model != null)
 					{
 						model.YunBackUpStatus = item.YunBackUpStatus;
-						model.UpdateTime = DateTime.Now;
 
 						model.YunFinishTime = DateTime.Now;
 						model.UpdateTime = DateTime.Now;
@@ -856,8 +845,8 @@ namespace BELRETIA.DB.Library
 				var localCollent = db.GetCollection<PlusWriteFileRecord>();
 				// Duplicates are judged by FileName, not by Id. A second record with the same file
 				// name is skipped and still reports true.
-				var item = localCollent.FindAll().Count(c => c.FileName == data.FileName);
-				if (item == 0)
+				var count = localCollent.FindAll().Count(c => c.FileName == data.FileName);
+				if (count == 0)
 				{
 					return localCollent.Insert(data);
 				}
@@ -887,7 +876,7 @@ namespace BELRETIA.DB.Library
 					var local_item = localCollent.FindAll().Count(c => c.FileName == item.FileName);
 					if (local_item == 0)
 					{
-						var reult=localCollent.Insert(item);
+						localCollent.Insert(item);
 					}
 				}
 				return true;
@@ -985,8 +974,8 @@ namespace BELRETIA.DB.Library
 			try
 			{
 				var localCollent = db.GetCollection<PlusWriteFileRecord>();
-				var list = localCollent.FindAll().Count(c => c.Id == id);
-				if (list > 0)
+				var count = localCollent.FindAll().Count(c => c.Id == id);
+				if (count > 0)
 				{
 					return localCollent.Delete(id);
 				}
@@ -1007,8 +996,8 @@ namespace BELRETIA.DB.Library
 			try
 			{
 				var localCollent = db.GetCollection<PlusWriteFileRecord>();
-				var list = localCollent.FindAll().Count();
-				return list;
+				var count = localCollent.FindAll().Count();
+				return count;
 			}
 			catch (Exception)
 			{
@@ -1145,8 +1134,8 @@ namespace BELRETIA.DB.Library
 			try
 			{
 				var localCollent = db.GetCollection<NextBackUpTime>();
-				var list = localCollent.FindAll().FirstOrDefault(c => c.Code == code);
-				return list;
+				var model = localCollent.FindAll().FirstOrDefault(c => c.Code == code);
+				return model;
 			}
 			catch (Exception)
 			{
@@ -1388,7 +1377,6 @@ namespace BELRETIA.DB.Library
 			{
 				return null;
 			}
-			finally { }
 		}
 
 
@@ -1573,8 +1561,8 @@ namespace BELRETIA.DB.Library
 			try
 			{
 				var localCollent = db.GetCollection<CloudFileInfo>();
-				var list = localCollent.FindAll().FirstOrDefault(c => c.BackupName == backupname);
-				return list;
+				var model = localCollent.FindAll().FirstOrDefault(c => c.BackupName == backupname);
+				return model;
 			}
 			catch (Exception)
 			{
@@ -1593,8 +1581,8 @@ namespace BELRETIA.DB.Library
 			try
 			{
 				var localCollent = db.GetCollection<CloudFileInfo>();
-				var list = localCollent.FindAll().FirstOrDefault(c => c.BackupRecordId.HasValue && c.BackupRecordId.Value == recordid);
-				return list;
+				var model = localCollent.FindAll().FirstOrDefault(c => c.BackupRecordId.HasValue && c.BackupRecordId.Value == recordid);
+				return model;
 			}
 			catch (Exception)
 			{
@@ -1773,7 +1761,7 @@ namespace BELRETIA.DB.Library
 				var localCollent = db.GetCollection<CloudFileInfo>();
 				// Only entries in State -1, 20 or 30 created before the date are removed. The
 				// result is true even when nothing matched.
-				var count = localCollent.DeleteMany(c => c.CreateTime < date && (c.State == -1 || c.State == 20 || c.State == 30));
+				localCollent.DeleteMany(c => c.CreateTime < date && (c.State == -1 || c.State == 20 || c.State == 30));
 				return true;
 			}
 			catch (Exception)
@@ -1822,8 +1810,8 @@ namespace BELRETIA.DB.Library
 			try
 			{
 				var localCollent = db.GetCollection<ServerFileInfo>();
-				var item = localCollent.FindAll().ToList();
-				return item;
+				var list = localCollent.FindAll().ToList();
+				return list;
 			}
 			catch (Exception)
 			{
@@ -1901,7 +1889,7 @@ namespace BELRETIA.DB.Library
 			try
 			{
 				var localCollent = db.GetCollection<ServerFileInfo>();
-				var result = localCollent.Delete(id);
+				localCollent.Delete(id);
 				return true;
 			}
 			catch (Exception)
@@ -1923,8 +1911,8 @@ namespace BELRETIA.DB.Library
 				{
 					localCollent.Delete(fileInfo.id);
 
-					var localCollent2 = db.GetCollection<ServerFileInfoPartInfo>();
-					localCollent2.DeleteMany(c => c.FileId == fileInfo.id);
+					var partCollection = db.GetCollection<ServerFileInfoPartInfo>();
+					partCollection.DeleteMany(c => c.FileId == fileInfo.id);
 				}
 
 				return true;

@@ -79,7 +79,7 @@ namespace BELRETIA.DB.Library
             return list;
         }
         /// <summary>
-        /// 【优化后】 备份指定的数据库到指定的目录下面
+        /// 备份指定的数据库到指定的目录下面
         /// </summary>
         /// <param name="basepath"></param>
         /// <param name="dbname"></param>
@@ -186,7 +186,7 @@ namespace BELRETIA.DB.Library
         }
 
         /// <summary>
-        /// 【优化后】 备份账套进行断网备份用备份指定的数据库到固定的目录
+        /// 备份账套进行断网备份用备份指定的数据库到固定的目录
         /// </summary>
         /// <returns></returns>
         public static string BackUpDBOfPlus(string dbname, string backupname)
@@ -287,7 +287,7 @@ namespace BELRETIA.DB.Library
         }
 
         /// <summary>
-        /// 【优化后】 备份指定的数据库到指定的目录下面,带校验
+        /// 备份指定的数据库到指定的目录下面,带校验
         /// </summary>
         /// <returns>示例：\\Sql  superviso\backup\1111.dat</returns>
         public static string BackUpServerDb(string zytsn, string dbname, string backupname, string serverpath)
@@ -295,8 +295,8 @@ namespace BELRETIA.DB.Library
             ServerConnConfig connconfig = AutoBackConfig.GetServerConnConfig();
             // Builds its own connection string from the server config and sends SQL authentication
             // credentials directly. No database is named, so the login's default database applies.
-            string dd = "Data Source=" + connconfig.ServerDbHost + ";User Id=" + connconfig.Uid + ";PassWord=" + connconfig.Password + ";";
-            var conn = new SqlConnection(dd);
+            string connstring = "Data Source=" + connconfig.ServerDbHost + ";User Id=" + connconfig.Uid + ";PassWord=" + connconfig.Password + ";";
+            var conn = new SqlConnection(connstring);
             try
             {
                 string SQLVERSION = "";
@@ -362,7 +362,7 @@ namespace BELRETIA.DB.Library
             }
         }
         /// <summary>
-        /// 【优化后】 获取账套大小
+        /// 获取账套大小
         /// </summary>
         /// <param name="db_name"></param>
         /// <returns></returns>
@@ -394,7 +394,7 @@ namespace BELRETIA.DB.Library
             }
         }
         /// <summary>
-        /// 【优化后】 获取SQL SERVER 数据库版本
+        /// 获取SQL SERVER 数据库版本
         /// </summary>
         /// <returns></returns>
         public static String GetSqlServerVersion()
@@ -496,7 +496,7 @@ namespace BELRETIA.DB.Library
                 myCommand.CommandTimeout = 0;
                 // The result is discarded. Success is reported whenever the batch runs without an
                 // exception.
-                object fileobj = myCommand.ExecuteScalar();
+                myCommand.ExecuteScalar();
                 conn.Close();
                 return "ok";
             }
