@@ -54,7 +54,7 @@ namespace DalsaVex
                 }
                 return true;
             }
-            catch (Exception exp)
+            catch (Exception)
             {
                 return false;
             }
@@ -76,7 +76,7 @@ namespace DalsaVex
                     return col.FindById(id);
                 }
             }
-            catch (Exception exp)
+            catch (Exception)
             {
                 // Any failure here looks the same to callers as a missing record.
                 return null;
@@ -101,7 +101,7 @@ namespace DalsaVex
                 }
                 return true;
             }
-            catch (Exception exp)
+            catch (Exception)
             {
                 return false;
             }
