@@ -61,7 +61,7 @@ namespace BELRETIA.WinService.Logics
 
                 NameValueCollection nv = new NameValueCollection();
                 nv.Add("Sig", Sig);
-                nv.Add("Time", timestamp.ToString());
+                nv.Add("Time", timestamp);
                 nv.Add("Random", randomvalue.ToString());
                 nv.Add("UserName", username);
                 nv.Add("code", code);
@@ -88,12 +88,11 @@ namespace BELRETIA.WinService.Logics
         #endregion
 
         #region 云服务登录接口
-        public static String CloudLogin(string name = "", string pwd = "", bool pwdismd5 = false)
+        public static String CloudLogin(string username = "", string pwd = "", bool pwdismd5 = false)
         {
             try
             {
                 String cloudhost = CloudServiceHostName + "/BelretiaOpen/Login";
-                String username = name;
                 Random rd = new Random();
                 Int32 randomvalue = rd.Next(1, 99999999);
 
@@ -113,7 +112,7 @@ namespace BELRETIA.WinService.Logics
                 NameValueCollection nv = new NameValueCollection();
 
                 nv.Add("Sig", Sig);
-                nv.Add("Time", timestamp.ToString());
+                nv.Add("Time", timestamp);
                 nv.Add("Random", randomvalue.ToString());
                 nv.Add("UserName", username);
 
@@ -131,12 +130,11 @@ namespace BELRETIA.WinService.Logics
         /// <summary>
         /// 获取用户信息
         /// </summary>
-        public static UserInfo GetUserInfo(string name, string pwd, bool pwdismd5 = false)
+        public static UserInfo GetUserInfo(string username, string pwd, bool pwdismd5 = false)
         {
             try
             {
                 String cloudhost = CloudServiceHostName + "/BelretiaOpen/Login";
-                String username = name;
                 Random rd = new Random();
                 Int32 randomvalue = rd.Next(1, 99999999);
 
@@ -156,7 +154,7 @@ namespace BELRETIA.WinService.Logics
                 NameValueCollection nv = new NameValueCollection();
 
                 nv.Add("Sig", Sig);
-                nv.Add("Time", timestamp.ToString());
+                nv.Add("Time", timestamp);
                 nv.Add("Random", randomvalue.ToString());
                 nv.Add("UserName", username);
                 var msg = JsonHelper.JsonToObject<UserInfoJson>(HttpHelper.HttpPost(cloudhost, nv, 120));
@@ -264,7 +262,7 @@ namespace BELRETIA.WinService.Logics
 
                 NameValueCollection nv = new NameValueCollection();
                 nv.Add("Sig", Sig);
-                nv.Add("Time", timestamp.ToString());
+                nv.Add("Time", timestamp);
                 nv.Add("Random", randomvalue.ToString());
                 nv.Add("UserName", username);
                 nv.Add("Password", EncryptHelper.MD5(pwd).Replace("-", "").ToLower());
@@ -303,7 +301,7 @@ namespace BELRETIA.WinService.Logics
 
                 NameValueCollection nv = new NameValueCollection();
                 nv.Add("Sig", Sig);
-                nv.Add("Time", timestamp.ToString());
+                nv.Add("Time", timestamp);
                 nv.Add("Random", randomvalue.ToString());
                 nv.Add("UserName", username);
 
@@ -429,7 +427,7 @@ namespace BELRETIA.WinService.Logics
 
             NameValueCollection nv = new NameValueCollection();
             nv.Add("Sig", Sig);
-            nv.Add("Time", timestamp.ToString());
+            nv.Add("Time", timestamp);
             nv.Add("Random", randomvalue.ToString());
             nv.Add("UserName", username);
             nv.Add("Address", address);
@@ -464,7 +462,7 @@ namespace BELRETIA.WinService.Logics
 
             NameValueCollection nv = new NameValueCollection();
             nv.Add("Sig", Sig);
-            nv.Add("Time", timestamp.ToString());
+            nv.Add("Time", timestamp);
             nv.Add("Random", randomvalue.ToString());
             nv.Add("UserName", username);
 
@@ -498,7 +496,7 @@ namespace BELRETIA.WinService.Logics
 
                 NameValueCollection nv = new NameValueCollection();
                 nv.Add("AppId", appid);
-                nv.Add("Time", timestamp.ToString());
+                nv.Add("Time", timestamp);
                 nv.Add("Random", ran);
                 nv.Add("Sig", Sig);
 
@@ -541,7 +539,7 @@ namespace BELRETIA.WinService.Logics
 
             NameValueCollection nv = new NameValueCollection();
             nv.Add("Sig", Sig);
-            nv.Add("Time", timestamp.ToString());
+            nv.Add("Time", timestamp);
             nv.Add("Random", randomvalue.ToString());
             nv.Add("UserName", username);
             nv.Add("FileId", fileid);
@@ -577,12 +575,12 @@ namespace BELRETIA.WinService.Logics
 
             NameValueCollection nv = new NameValueCollection();
             nv.Add("Sig", Sig);
-            nv.Add("Time", timestamp.ToString());
+            nv.Add("Time", timestamp);
             nv.Add("Random", randomvalue.ToString());
             nv.Add("UserName", username);
-            var msg1 = new List<String>() { fileid };
-            var msg2 = JsonHelper.ObjectToJson(msg1);
-            nv.Add("FilesId", msg2);
+            var fileids = new List<String>() { fileid };
+            var filesIdJson = JsonHelper.ObjectToJson(fileids);
+            nv.Add("FilesId", filesIdJson);
             nv.Add("ZSN", zty_sn);
 
             var msg = JsonHelper.JsonToObject<MsgJson>(HttpHelper.HttpPost(cloudhost, nv, 120));
@@ -605,11 +603,11 @@ namespace BELRETIA.WinService.Logics
 
             NameValueCollection nv = new NameValueCollection();
             nv.Add("Sig", Sig);
-            nv.Add("Time", timestamp.ToString());
+            nv.Add("Time", timestamp);
             nv.Add("Random", randomvalue.ToString());
             nv.Add("UserName", username);
-            var msg2 = JsonHelper.ObjectToJson(fileids);
-            nv.Add("FilesId", msg2);
+            var filesIdJson = JsonHelper.ObjectToJson(fileids);
+            nv.Add("FilesId", filesIdJson);
             nv.Add("ZSN", zty_sn);
 
             var msg = JsonHelper.JsonToObject<MsgJson>(HttpHelper.HttpPost(cloudhost, nv, 120));
