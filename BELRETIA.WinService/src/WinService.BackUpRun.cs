@@ -35,11 +35,11 @@ namespace BELRETIA.WinService
             // Holds the configuration that was active when this tick started. The schedule check
             // below compares against this copy, and it is replaced by a fresh read from disk only
             // once the backup actually runs.
-            AutoBackConfig AutoBackConfig = BELRETIABackTaskRunBackConfig;
+            AutoBackConfig config = BELRETIABackTaskRunBackConfig;
             // Set to true only after the next backup time has been computed and saved. The finally
             // block uses it to decide whether the timer still needs restarting, because the
             // restart inside the try is skipped when the code throws before reaching it.
-            var ZYTBACKRUN_TASKRESULT = false;
+            var isNextTimeSaved = false;
 
             DateTime now = DateTime.Now;
             try
@@ -62,7 +62,7 @@ namespace BELRETIA.WinService
                     // M1 is a daily rule. It runs only when both the hour and the minute match,
                     // for example M1_1 = 2 and M1_2 = 30 fires at 02:30. Every other tick clears
                     // the running flag and leaves.
-                    if (!(AutoBackConfig.M1_1 == now.Hour && AutoBackConfig.M1_2 == now.Minute))
+                    if (!(config.M1_1 == now.Hour && config.M1_2 == now.Minute))
                     {
                         BELRETIABackTaskRunState = false;
                         return;
@@ -84,43 +84,43 @@ namespace BELRETIA.WinService
                     {
                         case DayOfWeek.Monday:
 
-                            if (AutoBackConfig.M2_1)
+                            if (config.M2_1)
                             {
                                 isRuleInDate = true;
                             }
                             break;
                         case DayOfWeek.Tuesday:
-                            if (AutoBackConfig.M2_2)
+                            if (config.M2_2)
                             {
                                 isRuleInDate = true;
                             }
                             break;
                         case DayOfWeek.Wednesday:
-                            if (AutoBackConfig.M2_3)
+                            if (config.M2_3)
                             {
                                 isRuleInDate = true;
                             }
                             break;
                         case DayOfWeek.Thursday:
-                            if (AutoBackConfig.M2_4)
+                            if (config.M2_4)
                             {
                                 isRuleInDate = true;
                             }
                             break;
                         case DayOfWeek.Friday:
-                            if (AutoBackConfig.M2_5)
+                            if (config.M2_5)
                             {
                                 isRuleInDate = true;
                             }
                             break;
                         case DayOfWeek.Saturday:
-                            if (AutoBackConfig.M2_6)
+                            if (config.M2_6)
                             {
                                 isRuleInDate = true;
                             }
                             break;
                         case DayOfWeek.Sunday:
-                            if (AutoBackConfig.M2_7)
+                            if (config.M2_7)
                             {
                                 isRuleInDate = true;
                             }
@@ -129,7 +129,7 @@ namespace BELRETIA.WinService
 
                     // M2 is a weekly rule. The weekday must be enabled and the time must also
                     // equal M2_8:M2_9.
-                    if (!isRuleInDate || !(AutoBackConfig.M2_8 == now.Hour && AutoBackConfig.M2_9 == now.Minute))
+                    if (!isRuleInDate || !(config.M2_8 == now.Hour && config.M2_9 == now.Minute))
                     {
                         BELRETIABackTaskRunState = false;
                         return;
@@ -141,7 +141,7 @@ namespace BELRETIA.WinService
                 {
                     // M3 is a monthly rule. It needs the day, hour and minute to match. If M3_1 is
                     // a day the month does not have, such as 31 in April, nothing runs that month.
-                    if (!(AutoBackConfig.M3_1 == now.Day && AutoBackConfig.M3_2 == now.Hour && AutoBackConfig.M3_3 == now.Minute))
+                    if (!(config.M3_1 == now.Day && config.M3_2 == now.Hour && config.M3_3 == now.Minute))
                     {
                         BELRETIABackTaskRunState = false;
                         return;
@@ -191,7 +191,7 @@ namespace BELRETIA.WinService
                     // milliseconds. For example, 1 hour 30 minutes gives (60 + 30) × 60 × 1000 =
                     // 5,400,000 ms. If both values are zero, the interval is 0, and
                     // System.Timers.Timer rejects that when it is assigned.
-                    BackUpTimer.Interval = (AutoBackConfig.M4_1 * 60 + AutoBackConfig.M4_2) * 60 * 1000;
+                    BackUpTimer.Interval = (config.M4_1 * 60 + config.M4_2) * 60 * 1000;
                 }
 
                 BackUpTimer.Start();
@@ -202,8 +202,8 @@ namespace BELRETIA.WinService
                 #region 重新获取账友通备份配置文件
                 // The configuration is reloaded so that settings changed since the last tick apply
                 // to this run. The shared copy is updated for the next schedule check.
-                AutoBackConfig = AutoBackConfig.GetAutoBackConfig();
-                BELRETIABackTaskRunBackConfig = AutoBackConfig;
+                config = AutoBackConfig.GetAutoBackConfig();
+                BELRETIABackTaskRunBackConfig = config;
                 #endregion
 
                 #region 获取连接账友通的状态
@@ -265,7 +265,7 @@ namespace BELRETIA.WinService
                 }
                 // From this point the timer has been restarted inside the try, so the finally
                 // block must not start it again.
-                ZYTBACKRUN_TASKRESULT = true;
+                isNextTimeSaved = true;
                 #endregion
 
                 #region 检测账友通连接
@@ -309,7 +309,7 @@ namespace BELRETIA.WinService
                 // server. Otherwise the ticked list is used as it is.
                 if (bDbs.Count == 0 || bDbs.Count(r => r.IsMakeOnline == false) > 0)
                 {
-                    Boolean isAccout2 = true;
+                    Boolean hasAccounts = true;
                     if (bDbs.Count(r => r.IsMakeOnline == true) > 0)
                     {
                         // Each database reported by the server is added, and its size is rounded
@@ -322,7 +322,7 @@ namespace BELRETIA.WinService
                             SelectedDataBase selDb = new SelectedDataBase();
                             selDb.DbName = item;
                             selDb.ID = Guid.NewGuid();
-                            int dbSize = (int)Math.Round(MSSQLHandler.GetDBSize(item.ToString(), AutoBackConfig.Connstring, false) + 1, 0);
+                            int dbSize = (int)Math.Round(MSSQLHandler.GetDBSize(item, AutoBackConfig.Connstring, false) + 1, 0);
                             selDb.Size = dbSize;
                             dbs.Add(selDb);
                         }
@@ -335,11 +335,11 @@ namespace BELRETIA.WinService
                         // as having nothing to back up.
                         if (accounts.Count == 0)
                         {
-                            isAccout2 = false;
+                            hasAccounts = false;
                         }
                     }
 
-                    if (bDbs.Count == 0 || !isAccout2)
+                    if (bDbs.Count == 0 || !hasAccounts)
                     {
                         if (backUpConvention != null)
                         {
@@ -367,7 +367,7 @@ namespace BELRETIA.WinService
                 // ConnType 2 means backing up to a remote server. The remote backup folder is
                 // refreshed from the server's API before the loop uses Config.ServerBackUpPath. If
                 // the call fails, the folder path saved earlier stays in use.
-                if (AutoBackConfig.ConnType == 2)
+                if (config.ConnType == 2)
                 {
                     ServerConnConfig Config = AutoBackConfig.GetServerConnConfig();
 
@@ -419,13 +419,13 @@ namespace BELRETIA.WinService
                 // Expiry clean-up runs when P5 is on. Records older than P5_1 days are marked as
                 // cleared before the files are deleted. For example, with P5_1 = 7, a backup from
                 // eight days ago is marked.
-                if (AutoBackConfig.P5 == true)
+                if (config.P5 == true)
                 {
                     Log.WriteLog("删除过期记录", true);
 
                     try
                     {
-                        var dldatas = LiteDBHelper.GetRecords().Where(r => r.BackUpTimer.AddDays(AutoBackConfig.P5_1) < DateTime.Now).ToList();
+                        var dldatas = LiteDBHelper.GetRecords().Where(r => r.BackUpTimer.AddDays(config.P5_1) < DateTime.Now).ToList();
                         foreach (var item in dldatas)
                         {
                             LiteDBHelper.UpdateRecord(item.Id, "Remark", "已清理");
@@ -469,9 +469,9 @@ namespace BELRETIA.WinService
                         var OnLineMsg = "";
                         BackUpRecord record = new BackUpRecord();
                         record.Id = Guid.NewGuid();
-                        // Remote server backups are recorded as ICCard. All other backups are
-                        // recorded as USBDisk.
-                        record.BackUpCate = (AutoBackConfig.ConnType == 2 ? BackUpCate.远程备份 : BackUpCate.自动备份);
+                        // Remote server backups are recorded as 远程备份. All other backups are
+                        // recorded as 自动备份.
+                        record.BackUpCate = (config.ConnType == 2 ? BackUpCate.远程备份 : BackUpCate.自动备份);
                         record.BackUpTimer = DateTime.Now;
                         record.BackUpType = BackUpType.自动备份;
                         record.DbBackUpName = "";
@@ -485,14 +485,14 @@ namespace BELRETIA.WinService
                         record.IsWrited = true;
                         record.UpdateTime = DateTime.Now;
                         record.NextBackupCode = uLastBackUpRecord.Code;
-                        record.IsCompressBackUpFile = AutoBackConfig.IsCompressBackUpFile;
+                        record.IsCompressBackUpFile = config.IsCompressBackUpFile;
 
                         // Ordered clean-up runs only when P5_2 is explicitly true and the device
                         // is not the enhanced one. When there is too little free space, the oldest
                         // uncleared backups are deleted first.
-                        if (AutoBackConfig.P5_2.HasValue)
+                        if (config.P5_2.HasValue)
                         {
-                            if (AutoBackConfig.P5_2.Value)
+                            if (config.P5_2.Value)
                             {
                                 if (!IsPlus)
                                 {
@@ -569,7 +569,7 @@ namespace BELRETIA.WinService
                             // My_Db20240101083000.bak.
                             backName = newdbname + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak";
 
-                            if (AutoBackConfig.ConnType != 2)
+                            if (config.ConnType != 2)
                             {
                                 if (IsPlus)
                                 {
@@ -597,7 +597,7 @@ namespace BELRETIA.WinService
                         if (OnLineMsg == "ok")
                         {
                             record.DbBackUpName = backName;
-                            if (AutoBackConfig.ConnType == 2)
+                            if (config.ConnType == 2)
                             {
                                 record.RemoteFileState = 1;
                             }
@@ -605,7 +605,7 @@ namespace BELRETIA.WinService
                             // For the enhanced device and the remote server, the file has not yet
                             // been written to its final place. These records are marked unwritten
                             // so the write-record steps after the loop can handle them.
-                            if (IsPlus || AutoBackConfig.ConnType == 2)
+                            if (IsPlus || config.ConnType == 2)
                             { 
                                 record.IsWrited = false;
                             }
@@ -615,7 +615,7 @@ namespace BELRETIA.WinService
                             // overlaps the size check and the next database.
                             ShrinkageDbLog(item.DbName);
 
-                            if (AutoBackConfig.VerfyBackUpFileSize == true)
+                            if (config.VerfyBackUpFileSize == true)
                             {
                                 string tempPath = BELRETIADrivePath + @"data\" + record.DbBackUpName;
 
@@ -669,7 +669,7 @@ namespace BELRETIA.WinService
 
                             record.IsUploadCloud = false;
 
-                            if (AutoBackConfig.ConnType == 2)
+                            if (config.ConnType == 2)
                             {
                                 record.RemoteFileState = 1;
                             }
@@ -754,7 +754,7 @@ namespace BELRETIA.WinService
 
                     if (RecordIds.Count > 0)
                     {
-                        if (AutoBackConfig.ConnType == 2)
+                        if (config.ConnType == 2)
                         {
                             CreateServerBackUpRecords(RecordIds);
                         }
@@ -796,7 +796,7 @@ namespace BELRETIA.WinService
             finally
             {
                 //异常了,也要启动定时器
-                if (!ZYTBACKRUN_TASKRESULT)
+                if (!isNextTimeSaved)
                 {
                     // The timer is restarted only when the try did not get past the schedule
                     // update. Otherwise it was already started inside the try.

@@ -48,17 +48,17 @@ namespace BELRETIA.WinService
                 }
                 catch { }
 
-                List<String> move_list = WinServiceApiHelper.GetMoveDiskList();
+                List<String> removableDisks = WinServiceApiHelper.GetRemovableDiskList();
 
-                // Only fixed drives not listed by GetMoveDiskList are candidates. The one with the
+                // Only fixed drives not listed by GetRemovableDiskList are candidates. The one with the
                 // most free space holds the temporary zip folder.
-                IEnumerable<DriveInfo> USBs = DriveInfo.GetDrives().Where(c => c.DriveType == DriveType.Fixed);
+                IEnumerable<DriveInfo> fixedDrives = DriveInfo.GetDrives().Where(c => c.DriveType == DriveType.Fixed);
 
                 Int64 TempAvaliablefreeSpace = 0;
                 string TempDisk = "";
-                foreach (var item in USBs)
+                foreach (var item in fixedDrives)
                 {
-                    if (!move_list.Contains(item.Name))
+                    if (!removableDisks.Contains(item.Name))
                     {
                         try
                         {
@@ -96,14 +96,7 @@ namespace BELRETIA.WinService
                         cf.Category = isCreateCloud ? 2 : 1;
                         cf.CreateTime = DateTime.Now;
                         cf.DbName = item.DbName;
-                        if (IsPlus)
-                        {
-                            cf.IsPlus = true;
-                        }
-                        else
-                        {
-                            cf.IsPlus = false;
-                        }
+                        cf.IsPlus = IsPlus;
                         // The object name is the serial, the database and the backup name without
                         // its last four characters (its extension), joined by underscores and
                         // ending in ".zip". For example, "db1.bak" becomes "SN_DB_db1.zip".
@@ -321,33 +314,33 @@ namespace BELRETIA.WinService
                                                     // GetBELRETIACloudFreeSize. For example, a
                                                     // 5,242,880-byte file gives 5 + 1 = 6.
                                                     Int64 fileSize = fileinfo.Length / 1048576 + 1;
-                                                    Int64 getZszYTCloudFreeSize = GetBELRETIACloudFreeSize();
+                                                    Int64 cloudFreeSize = GetBELRETIACloudFreeSize();
                                                     // A negative value means the paid space cannot be
                                                     // used: -1 if the record is missing or its size does
                                                     // not match the serial, -2 if the serial's size is
                                                     // below 8, and -10 if the check threw. In that case
                                                     // the else branch switches this upload to the shared
                                                     // bucket.
-                                                    if (getZszYTCloudFreeSize >= 0)
+                                                    if (cloudFreeSize >= 0)
                                                     {
                                                         //存在云台容量不够的情况，应该删除云台上最早的几个备份文件
-                                                        if (getZszYTCloudFreeSize < fileSize)
+                                                        if (cloudFreeSize < fileSize)
                                                         {
                                                             // Oldest objects come first, so space is freed by
                                                             // deleting the earliest backups under this serial's
                                                             // prefix. Only up to 1000 listed objects are
                                                             // considered.
                                                             var allObjects = OSSHelper.GetOSSFiles("oss-cn-hangzhou.aliyuncs.com", bucketName, publicID, publicKey, ZYTSN_Temp + "/", "", 1000, true, true).OrderBy(c => c.UploadTime);//注意这是相对路径
-                                                            foreach (var item11 in allObjects)
+                                                            foreach (var ossObject in allObjects)
                                                             {
-                                                                bool isDel = DelBELRETIACloudFile(item11.ObjectKey, null);//有可能存在文件夹的情况，OSS不能处理文件夹
+                                                                bool isDel = DelBELRETIACloudFile(ossObject.ObjectKey, null);//有可能存在文件夹的情况，OSS不能处理文件夹
                                                                 Log.WriteLog("Delete Result:" + isDel.ToString(), false);
                                                                 // Free space is read again after every delete, and
                                                                 // deleting stops as soon as the file fits. If all
                                                                 // listed objects are deleted and it still does not
                                                                 // fit, the upload still goes ahead.
-                                                                getZszYTCloudFreeSize = GetBELRETIACloudFreeSize();
-                                                                if (getZszYTCloudFreeSize >= fileSize)
+                                                                cloudFreeSize = GetBELRETIACloudFreeSize();
+                                                                if (cloudFreeSize >= fileSize)
                                                                 {
                                                                     break;
                                                                 }
@@ -383,7 +376,7 @@ namespace BELRETIA.WinService
                                                                 {
                                                                     br.IsUploadCloud = false;
                                                                     LiteDBHelper.UpdateRecord(br);
-                                                                    Log.WriteLog("获取不到云盘信息或云盘信息与设备不符:代码" + getZszYTCloudFreeSize, false);
+                                                                    Log.WriteLog("获取不到云盘信息或云盘信息与设备不符:代码" + cloudFreeSize, false);
 
                                                                 }
                                                             }
@@ -616,8 +609,7 @@ namespace BELRETIA.WinService
                     {
                         string accessKeyId = RsaHelper.RSADecrypt(Properties.Resources.RSAPrivateKey, BELRETIACloudId);
                         string accessKeySecret = RsaHelper.RSADecrypt(Properties.Resources.RSAPrivateKey, BELRETIACloudKey);
-                        string build = ZYTSN_Temp;
-                        Int64 haveUsedSize = OSSHelper.GetOSSObjectsAllSize("oss-cn-hangzhou.aliyuncs.com", "zytyp", accessKeyId, accessKeySecret, build + "/", "", 1000, true);
+                        Int64 haveUsedSize = OSSHelper.GetOSSObjectsAllSize("oss-cn-hangzhou.aliyuncs.com", "zytyp", accessKeyId, accessKeySecret, ZYTSN_Temp + "/", "", 1000, true);
                         // The figure is in MB, minus a 1 MB margin. For example, size 8 with 3000
                         // MB used gives 8×1024 − 3000 − 1 = 5191.
                         Int64 fsize = size * 1024 - haveUsedSize - 1;

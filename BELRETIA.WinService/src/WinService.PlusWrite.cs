@@ -200,9 +200,9 @@ namespace BELRETIA.WinService
                                         var list = LiteDBHelper.GetRecords().Where(c => c.BackUpType == BackUpType.手动备份 && !string.IsNullOrEmpty(c.DbBackUpName)).OrderBy(c => c.BackUpTimer).ToList();
                                         var plusfiles = BELRETIAPlusHandler.获取隐藏区文件信息列表(BELRETIADriveName);
                                         double zipsize = 0;
-                                        foreach (var item2 in list)
+                                        foreach (var manualRecord in list)
                                         {
-                                            zipsize += plusfiles.Where(c => c.Name == item2.DbBackUpName).Sum(c => c.Size);
+                                            zipsize += plusfiles.Where(c => c.Name == manualRecord.DbBackUpName).Sum(c => c.Size);
                                         }
                                         // Files are deleted only when removing every candidate
                                         // would make enough room. Otherwise nothing is deleted and
@@ -211,9 +211,9 @@ namespace BELRETIA.WinService
                                         if (belretiaSpace + zipsize >= filesize)
                                         {
                                             zipsize = 0;
-                                            foreach (var item2 in list)
+                                            foreach (var manualRecord in list)
                                             {
-                                                var plusfile = plusfiles.FirstOrDefault(c => c.Name == item2.DbBackUpName);
+                                                var plusfile = plusfiles.FirstOrDefault(c => c.Name == manualRecord.DbBackUpName);
                                                 if (plusfile != null)
                                                 {
 
@@ -222,7 +222,7 @@ namespace BELRETIA.WinService
                                                     // Deleting stops as soon as the running total covers
                                                     // the file.
                                                     zipsize += plusfile.Size - 1;
-                                                    LiteDBHelper.UpdateRecord(item2.Id, "Remark", "已清理");
+                                                    LiteDBHelper.UpdateRecord(manualRecord.Id, "Remark", "已清理");
                                                     BELRETIAPlusHandler.DeleteFile(BELRETIADriveName, plusfile.Name);
 
                                                     if (belretiaSpace + zipsize >= filesize)
@@ -491,7 +491,7 @@ namespace BELRETIA.WinService
             {
                 // Drives on this list are skipped as temp targets, so the zip is not written onto
                 // the excluded drives.
-                var ignoredriveliat = WinServiceApiHelper.GetMoveDiskList();
+                var removableDisks = WinServiceApiHelper.GetRemovableDiskList();
                 // The fixed drive with the most free space is chosen. If none qualifies, drivename
                 // stays empty and tempdir becomes a path relative to the current directory.
                 var drives = DriveInfo.GetDrives().Where(c => c.DriveType == DriveType.Fixed);
@@ -500,7 +500,7 @@ namespace BELRETIA.WinService
                 string drivename = "";
                 foreach (var item in drives)
                 {
-                    if (!ignoredriveliat.Contains(item.Name))
+                    if (!removableDisks.Contains(item.Name))
                     {
                         try
                         {

@@ -35,13 +35,13 @@ namespace BELRETIA.WinService
             double freeSize = 0;
 
             //剩余空间要减去10MB
-            var ary = DriveInfo.GetDrives().FirstOrDefault(c => c.Name == BELRETIADrivePath);
-            if (ary != null)
+            var drive = DriveInfo.GetDrives().FirstOrDefault(c => c.Name == BELRETIADrivePath);
+            if (drive != null)
             {
                 // The integer division truncates before 10 MB is subtracted. For example,
                 // 5,368,709,120 bytes gives 5120 MB, then 5110. On a nearly full drive the result
                 // can be negative.
-                freeSize = ary.TotalFreeSpace / 1024 / 1024 - 10;
+                freeSize = drive.TotalFreeSpace / 1024 / 1024 - 10;
             }
 
             //智赢通C盘剩余空间 (MB)
@@ -370,10 +370,10 @@ namespace BELRETIA.WinService
                                 {
                                     continue;
                                 }
-                                DateTime dt1 = new DateTime(month.Year, month.Month, acfg.M3_1, acfg.M3_2, acfg.M3_3, now.Value.Second);
-                                if (dt1 > now)
+                                DateTime dayTime = new DateTime(month.Year, month.Month, acfg.M3_1, acfg.M3_2, acfg.M3_3, now.Value.Second);
+                                if (dayTime > now)
                                 {
-                                    nexttime.NextBackUpdateTime = dt1;
+                                    nexttime.NextBackUpdateTime = dayTime;
                                     break;
                                 }
                             }
@@ -464,7 +464,7 @@ namespace BELRETIA.WinService
                             }
 
                             // The same object as nexttime, passed as the task state.
-                            NextBackUpTime tt = (NextBackUpTime)next;
+                            NextBackUpTime nextTime = (NextBackUpTime)next;
 
                             string sn = EncryptHelper.DESEncode(ZYTSN_Temp, Resources.DesKey);
 
@@ -473,12 +473,12 @@ namespace BELRETIA.WinService
                             p.Add("mothedsignid", Guid.NewGuid().ToString());
                             p.Add("sn", sn);
                             p.Add("rule", ((int)this.BELRETIABackUpRule).ToString());
-                            p.Add("clientbackuptime", tt.NextBackUpdateTime.ToString("yyyy-MM-dd HH:mm:ss"));
+                            p.Add("clientbackuptime", nextTime.NextBackUpdateTime.ToString("yyyy-MM-dd HH:mm:ss"));
                             // Seconds from the reference time to the next run. For example, 90
                             // minutes gives 5400.
-                            p.Add("timespan", ((int)(tt.NextBackUpdateTime - now.Value).TotalSeconds).ToString());
+                            p.Add("timespan", ((int)(nextTime.NextBackUpdateTime - now.Value).TotalSeconds).ToString());
                             p.Add("state", "0");
-                            p.Add("code", tt.Code.ToString());
+                            p.Add("code", nextTime.Code.ToString());
                             p.Add("sqlversion", sqlversion);
                             p.Add("zytversion", CommParams.ClientSoftVersion);
 
@@ -745,7 +745,7 @@ namespace BELRETIA.WinService
                 {
                     var allrecords = LiteDBHelper.GetRecords();
 
-                    var writend = allrecords.Where(c => c.IsWrited == true);
+                    var writtenRecords = allrecords.Where(c => c.IsWrited == true);
 
                     DirectoryInfo dri = new DirectoryInfo("C:\\BELRETIATemps\\NewBackUp");
 
@@ -768,7 +768,7 @@ namespace BELRETIA.WinService
                         {
                             // The file has a record: delete it only once that record has been
                             // written and no pending plus data names it.
-                            if (writend.Count(c => c.DbBackUpName == file.Name) > 0 && plusData.Count(c => c.FileName == file.Name) == 0)
+                            if (writtenRecords.Count(c => c.DbBackUpName == file.Name) > 0 && plusData.Count(c => c.FileName == file.Name) == 0)
                             {
                                 File.Delete(file.FullName);
                             }
@@ -828,8 +828,8 @@ namespace BELRETIA.WinService
                 DateTime overdate = DateTime.Today.AddMonths(-3);
                 // The 100 newest records by BackUpTimer are kept. All others that pass the date
                 // test have their records deleted.
-                var t1 = records.Take(100).Select(c => c.Id).ToList();
-                LiteDBHelper.DeleteRecord(records.Where(c => c.BackUpTimer <= overdate && !t1.Contains(c.Id)).Select(c => c.Id).ToList());
+                var newestIds = records.Take(100).Select(c => c.Id).ToList();
+                LiteDBHelper.DeleteRecord(records.Where(c => c.BackUpTimer <= overdate && !newestIds.Contains(c.Id)).Select(c => c.Id).ToList());
             });
             task.Start();
         }

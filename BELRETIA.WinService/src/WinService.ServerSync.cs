@@ -150,11 +150,11 @@ namespace BELRETIA.WinService
                     {
                         for (int h = 0; h < 24; h++)
                         {
-                            var c1 = (y - i).ToString("0000") + mm.ToString("00") + d.ToString("00") + h.ToString("00");
+                            var hourStamp = (y - i).ToString("0000") + mm.ToString("00") + d.ToString("00") + h.ToString("00");
 
-                            result.Add(c1);
-                            var c2 = (y - i).ToString("0000") + "-" + mm.ToString("00") + "-" + d.ToString("00") + "@" + h.ToString("00") + "-";
-                            result.Add(c2);
+                            result.Add(hourStamp);
+                            var dashedHourStamp = (y - i).ToString("0000") + "-" + mm.ToString("00") + "-" + d.ToString("00") + "@" + h.ToString("00") + "-";
+                            result.Add(dashedHourStamp);
                         }
                     }
                 }
@@ -344,8 +344,8 @@ namespace BELRETIA.WinService
                 {
                     try
                     {
-                        string str = "";
-                        int si = 0;
+                        string lastFileNames = "";
+                        int passCount = 0;
                         while (LiteDBHelper.GetServerFileInfoCount() > 0)
                         {
                             if (!Directory.Exists(@"C:\BELRETIATemps\SynchServerBackUp\"))
@@ -354,13 +354,13 @@ namespace BELRETIA.WinService
                             }
 
                             var filelist = LiteDBHelper.GetServerFileInfoList().OrderByDescending(c=>c.FileName).ToList();
-                            var s = string.Join(",", filelist.Select(c => c.FileName));
-                            if (s == str && si >= 5)
+                            var fileNames = string.Join(",", filelist.Select(c => c.FileName));
+                            if (fileNames == lastFileNames && passCount >= 5)
                             {
                                 break;
                             }
-                            str = s;
-                            si++;
+                            lastFileNames = fileNames;
+                            passCount++;
                             foreach (var item in filelist)
                             {
                                 if (item.State == 1)
@@ -545,7 +545,7 @@ namespace BELRETIA.WinService
                 _path = BELRETIADrivePath + "data\\";
             }
 
-            var isiscompleted = false;
+            var isCompleted = false;
             for (var i = info.PartNumber + 1; i <= info.PartCount; i++)
             {
                 //获取文件分片
@@ -554,9 +554,8 @@ namespace BELRETIA.WinService
                     var enSn = CommonHelper.EnCodeRequestParam(ZYTSN);
                     var timestamp = CommonHelper.CreateTimestamp();
                     var txt = CommonHelper.DesEncode(_fileName);
-                    var partnumber = i;
                     var wc = new WebClient();
-                    var bytes = wc.DownloadData($"http://{info.ServerHost}:{CommParams.RemoteServerPort}/Api/?sign=GetFilePart&timestamp={timestamp}&zytsn={enSn}&filename={txt}&PartNumber={partnumber}");
+                    var bytes = wc.DownloadData($"http://{info.ServerHost}:{CommParams.RemoteServerPort}/Api/?sign=GetFilePart&timestamp={timestamp}&zytsn={enSn}&filename={txt}&PartNumber={i}");
 
                     var state = CommonHelper.DesDecode(wc.ResponseHeaders["state"]);
                     if (state == "1")
@@ -602,7 +601,7 @@ namespace BELRETIA.WinService
                                         if (info.PartNumber == info.PartCount)
                                         {
                                             info.State = 4;
-                                            isiscompleted = true;
+                                            isCompleted = true;
                                         }
                                         LiteDBHelper.UpdateServerFileInfo(info);
                                         Log.WriteLog($"写入远程备份文件{_fullName}第{i}片文件成功");
@@ -684,7 +683,7 @@ namespace BELRETIA.WinService
                     break;
                 }
             }
-            if (isiscompleted)
+            if (isCompleted)
             {
                 LiteDBHelper.UpdateRecord(info.RecordId, "RemoteFileState", 4);
                 LiteDBHelper.UpdateRecord(info.RecordId, "IsWrited", true);

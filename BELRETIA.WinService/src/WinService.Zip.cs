@@ -381,13 +381,13 @@ namespace BELRETIA.WinService
         /// </summary>
         public string GetMaxFreeSizeDrive()
         {
-            var driveList = WinServiceApiHelper.GetMoveDiskList();
+            var removableDisks = WinServiceApiHelper.GetRemovableDiskList();
             var drives = DriveInfo.GetDrives().Where(c => c.DriveType == DriveType.Fixed);
             long maxSize = 0;
             string freeDrive = "";
             foreach (var drive in drives)
             {
-                if (driveList.Contains(drive.Name)) continue;
+                if (removableDisks.Contains(drive.Name)) continue;
                 try
                 {
                     var curSize = drive.AvailableFreeSpace;

@@ -428,9 +428,7 @@ bool DBState { get; set; }
                 {
                     return;
                 }
-                string tempPath = "";
-
-                tempPath = AppDomain.CurrentDomain.BaseDirectory + "BELRETIA.AutoBack.Client.exe";
+                string tempPath = AppDomain.CurrentDomain.BaseDirectory + "BELRETIA.AutoBack.Client.exe";
                 //启动进程
                 WinServiceApiHelper.CreateProcess("BELRETIA.AutoBack.Client.exe fromservice", tempPath);
             }
@@ -537,9 +535,9 @@ bool DBState { get; set; }
                             dbItemConfig.ID = Guid.NewGuid();
                             //读取数据库大小
 
-                            int disk = (int)Math.Round(MSSQLHandler.GetDBSize(item.ToString(), BELRETIA.Config.Library.AutoBackConfig.Connstring, false) + 1, 0);
+                            int dbSize = (int)Math.Round(MSSQLHandler.GetDBSize(item, BELRETIA.Config.Library.AutoBackConfig.Connstring, false) + 1, 0);
 
-                            dbItemConfig.Size = disk;
+                            dbItemConfig.Size = dbSize;
 
                             dbConfig.Add(dbItemConfig);
                         }
@@ -607,9 +605,9 @@ bool DBState { get; set; }
 
                             backUpTime = backUpTime + ", 清理方式: " + (localConfigAuto.P5 == true ? "按天清理:" + localConfigAuto.P5_1 + "天" : "顺序清理")
                                 + ",微信提醒:" + (localConfigAuto.P7 == true ? "启用" : "未启用")
-                                + "语音提醒:" + ((localConfigAuto.P9 == null ? false : (bool)localConfigAuto.P9) ? "启用" : "未启用")
+                                + "语音提醒:" + (localConfigAuto.P9 == true ? "启用" : "未启用")
                                 + ", 同步至云盘:" + (localConfigAuto.P6 == true ? "启用" : "未启用")
-                                + ", 云盘清理:" + ((localConfigAuto.P8 == null ? false : (bool)localConfigAuto.P8) ? "启用" : "未启用");
+                                + ", 云盘清理:" + (localConfigAuto.P8 == true ? "启用" : "未启用");
 
                             var tempdata = BELRETIA.Config.Library.AutoBackConfig.GetSelectDB();
                             if (tempdata != null)
@@ -952,7 +950,7 @@ bool DBState { get; set; }
                 }
                 BackUpTimer = new System.Timers.Timer();
                 BELRETIA.Config.Library.AutoBackConfig config = BELRETIA.Config.Library.AutoBackConfig.GetAutoBackConfig();
-                DateTime now = System.DateTime.Now;
+                DateTime now = DateTime.Now;
 
 
 
@@ -1035,7 +1033,7 @@ bool DBState { get; set; }
                         // the first backup comes one full period from now, and now is stored as
                         // the new base for later restarts.
                         BackUpTimer.Interval = minuts * 60 * 1000;
-                        LiteDBHelper.SaveLastBackUpTime(BackUpRule.间隔时间备份, System.DateTime.Now);
+                        LiteDBHelper.SaveLastBackUpTime(BackUpRule.间隔时间备份, DateTime.Now);
                     }
                     BackUpTimerInterval = minuts * 60 * 1000;
                     BELRETIABackUpRule = BackUpRule.间隔时间备份;
@@ -1056,14 +1054,14 @@ bool DBState { get; set; }
                 // already past. A start from the client always discards it and computes a new one.
                 if (!isFromClient)
                 {
-                    var lastUploadCloudTimeModel = LiteDBHelper.GetNextBackUpTimeLastOne();
-                    if (lastUploadCloudTimeModel == null)
+                    var nextBackUpTimeModel = LiteDBHelper.GetNextBackUpTimeLastOne();
+                    if (nextBackUpTimeModel == null)
                     {
                         GetNextBackUpTime(true, now);
                     }
                     else
                     {
-                        if (lastUploadCloudTimeModel.NextBackUpdateTime <= now)
+                        if (nextBackUpTimeModel.NextBackUpdateTime <= now)
                         {
                             GetNextBackUpTime(true, now);
                         }

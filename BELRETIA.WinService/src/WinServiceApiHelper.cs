@@ -95,7 +95,7 @@ namespace BELRETIA.WinService
         /// <summary>
         /// 可移动磁盘的盘符列表(如"E:\")
         /// </summary>
-        public static List<string> GetMoveDiskList()
+        public static List<string> GetRemovableDiskList()
         {
             return DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Removable).Select(d => d.Name).ToList();
         }
