@@ -203,9 +203,9 @@ namespace BRIVEVEL.Utility.Library
 
             EncoderParameters encoderParams = new EncoderParameters();
             // Quality is the JPEG encoder level, 0–100. 100 is the default here.
-            long[] quliatyValue = new long[1];
-            quliatyValue[0] = quality;// 100全质量
-            EncoderParameter encoderParam = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, quliatyValue);
+            long[] qualityValue = new long[1];
+            qualityValue[0] = quality;// 100全质量
+            EncoderParameter encoderParam = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, qualityValue);
             encoderParams.Param[0] = encoderParam;
 
             //获得包含有关适当图像编码器的信息的ImageCodecInfo 对象。            
@@ -233,10 +233,10 @@ namespace BRIVEVEL.Utility.Library
 
                 // A relative name resolves against the application base directory, not the working
                 // directory.
-                Image wateimg = Image.FromFile(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, waterImage));
+                Image waterimg = Image.FromFile(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, waterImage));
                 int xpos, ypos;
-                int ha = wateimg.Height;
-                int wa = wateimg.Width;
+                int ha = waterimg.Height;
+                int wa = waterimg.Width;
                 int rha = toh;
                 int rwa = tow;
                 switch (imagePosition)
@@ -264,8 +264,8 @@ namespace BRIVEVEL.Utility.Library
                         ypos = 0;
                         break;
                 }
-                newCtx.DrawImage(wateimg, new Rectangle(xpos, ypos, wateimg.Width, wateimg.Height), 0, 0, wateimg.Width, wateimg.Height, GraphicsUnit.Pixel);
-                wateimg.Dispose();
+                newCtx.DrawImage(waterimg, new Rectangle(xpos, ypos, waterimg.Width, waterimg.Height), 0, 0, waterimg.Width, waterimg.Height, GraphicsUnit.Pixel);
+                waterimg.Dispose();
             }
             try
             {

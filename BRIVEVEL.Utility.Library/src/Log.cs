@@ -48,30 +48,30 @@ namespace BRIVEVEL.Utility.Library
                     filename = prestring + nt.ToString("yyyy-MM-30") + ".txt";
                 }
 
-                bool isgetcontont = false;
-                bool ishaveopenlog = false;
+                bool hasDayHeader = false;
+                bool isBootTimeLogged = false;
                 if (File.Exists(path + @"Logs\" + filename))
                 {
                     // The whole file is read on each call to look for today's header.
                     string getlogstring = File.ReadAllText(path + @"Logs\" + filename, Encoding.UTF8);
                     if (getlogstring.Contains("※※※" + nt.ToString("MM月dd日") + "※※※"))
                     {
-                        isgetcontont = true;
+                        hasDayHeader = true;
                     }
                     // A message containing "系统开机时间" is skipped if identical text is already in the
                     // file, so it is written once per file.
                     if (msg.Contains("系统开机时间") && getlogstring.Contains(msg))
                     {
-                        ishaveopenlog = true;
+                        isBootTimeLogged = true;
                     }
                 }
-                if (ishaveopenlog)
+                if (isBootTimeLogged)
                 {
                     return;
                 }
                 // The day header is written once per file per calendar day, before that day's
                 // first entry.
-                if (!isgetcontont)
+                if (!hasDayHeader)
                 {
                     File.AppendAllText(path + @"Logs\" + filename, "\r\n \r\n※※※※※※※※※※※" + nt.ToString("MM月dd日") + "※※※※※※※※※※※\r\n \r\n", Encoding.UTF8);
                 }
