@@ -1321,8 +1321,8 @@ namespace BELRETIA.DB.Library
 
 				foreach (var item in list)
 				{
-					var s = localCollent.FindById(item.Id);
-					if (s == null)
+					var existing = localCollent.FindById(item.Id);
+					if (existing == null)
 					{
 						localCollent.Insert(item.Id, item);
 					}
@@ -1334,11 +1334,11 @@ namespace BELRETIA.DB.Library
 
 
 				var lastBackupCollection = localdb.GetCollection<LastBackUpTime>();
-				var cloudBackupCollection = accoundb.GetCollection<LastBackUpTime>().FindAll();
-				foreach (var item in cloudBackupCollection)
+				var accountLastBackUpTimes = accoundb.GetCollection<LastBackUpTime>().FindAll();
+				foreach (var item in accountLastBackUpTimes)
 				{
-					var s = lastBackupCollection.FindById(item.Id);
-					if (s == null)
+					var existing = lastBackupCollection.FindById(item.Id);
+					if (existing == null)
 					{
 						lastBackupCollection.Insert(item.Id, item);
 					}
