@@ -64,13 +64,13 @@ namespace BELRETIA.WinService
                     }
 
                     var config = AutoBackConfig.GetAutoBackConfig();
-                    var analyticDataCount = 0;
-                    // Each pass takes a fresh snapshot of the unwritten rows. analyticDataCount
+                    var passCount = 0;
+                    // Each pass takes a fresh snapshot of the unwritten rows. passCount
                     // counts passes, not items. A row skipped with continue stays unwritten, so a
                     // later pass picks it up again.
                     while (LiteDBHelper.GetPlusNoWritedCount() > 0)
                     {
-                        analyticDataCount++;
+                        passCount++;
                         // ToList fixes the snapshot before any rows are removed inside the loop.
                         // The newest backups are written first, so when free space runs short it
                         // is the older pending items that fail.
@@ -83,7 +83,7 @@ namespace BELRETIA.WinService
                                 frompath = item.Path;
                             }
 
-                            var tempZipFullName = frompath;
+                            var sourcePath = frompath;
 
                             var tempzipfile = "";
 
@@ -91,7 +91,7 @@ namespace BELRETIA.WinService
                             if (record != null && record.IsCompressBackUpFile == true)
                             {
                                 //如果循环次数已经达到51次，则放弃压缩，避免压缩过多导致内存溢出
-                                if (analyticDataCount >= 51)
+                                if (passCount >= 51)
                                 {
                                     // From pass 51 on, a compressed item is given up: it is marked
                                     // written and reported as a compression failure. The outer
@@ -133,11 +133,11 @@ namespace BELRETIA.WinService
                                     {
                                         if (cloudInfo.State != -2)
                                         {
-                                            if (File.Exists(tempZipFullName + cloudInfo.BackupName))
+                                            if (File.Exists(sourcePath + cloudInfo.BackupName))
                                             {
                                                 try
                                                 {
-                                                    File.Delete(tempZipFullName + cloudInfo.BackupName);
+                                                    File.Delete(sourcePath + cloudInfo.BackupName);
                                                 }
                                                 catch (Exception ex)
                                                 {
@@ -150,7 +150,7 @@ namespace BELRETIA.WinService
                                     {
                                         try
                                         {
-                                            File.Delete(tempZipFullName + item.FileName);
+                                            File.Delete(sourcePath + item.FileName);
                                         }
                                         catch (Exception ex)
                                         {
@@ -263,11 +263,11 @@ namespace BELRETIA.WinService
                                             {
                                                 if (cloudInfo.State != -2)
                                                 {
-                                                    if (File.Exists(tempZipFullName + cloudInfo.BackupName))
+                                                    if (File.Exists(sourcePath + cloudInfo.BackupName))
                                                     {
                                                         try
                                                         {
-                                                            File.Delete(tempZipFullName + cloudInfo.BackupName);
+                                                            File.Delete(sourcePath + cloudInfo.BackupName);
                                                         }
                                                         catch (Exception ex)
                                                         {
@@ -280,7 +280,7 @@ namespace BELRETIA.WinService
                                             {
                                                 try
                                                 {
-                                                    File.Delete(tempZipFullName + item.FileName);
+                                                    File.Delete(sourcePath + item.FileName);
                                                 }
                                                 catch (Exception ex)
                                                 {
@@ -333,11 +333,11 @@ namespace BELRETIA.WinService
                                     {
                                         if (cloudInfo.State != -2)
                                         {
-                                            if (File.Exists(tempZipFullName + cloudInfo.BackupName))
+                                            if (File.Exists(sourcePath + cloudInfo.BackupName))
                                             {
                                                 try
                                                 {
-                                                    File.Delete(tempZipFullName + cloudInfo.BackupName);
+                                                    File.Delete(sourcePath + cloudInfo.BackupName);
                                                 }
                                                 catch (Exception ex)
                                                 {
@@ -350,7 +350,7 @@ namespace BELRETIA.WinService
                                     {
                                         try
                                         {
-                                            File.Delete(tempZipFullName + item.FileName);
+                                            File.Delete(sourcePath + item.FileName);
                                         }
                                         catch (Exception ex)
                                         {
@@ -398,11 +398,11 @@ namespace BELRETIA.WinService
                                     {
                                         if (cloudInfo.State != -2)
                                         {
-                                            if (File.Exists(tempZipFullName + cloudInfo.BackupName))
+                                            if (File.Exists(sourcePath + cloudInfo.BackupName))
                                             {
                                                 try
                                                 {
-                                                    File.Delete(tempZipFullName + cloudInfo.BackupName);
+                                                    File.Delete(sourcePath + cloudInfo.BackupName);
                                                 }
                                                 catch (Exception ex)
                                                 {
@@ -415,7 +415,7 @@ namespace BELRETIA.WinService
                                     {
                                         try
                                         {
-                                            File.Delete(tempZipFullName + item.FileName);
+                                            File.Delete(sourcePath + item.FileName);
                                         }
                                         catch (Exception ex)
                                         {
